@@ -1,0 +1,600 @@
+using System;
+using System.Windows.Forms;
+using System.Collections;
+using System.Drawing;
+using System.ComponentModel;
+using System.Net.Sockets;
+using System.Net;
+using SigmaDeviceMapWidget;
+using Northwoods.Go;
+using Analog.BaseLib.Channel;
+using Analog.BaseLib.Pin;
+using Analog.BaseLib.IC;
+using Analog.BaseLib.Registers;
+using System.Timers;
+using System.Runtime.Serialization;
+
+namespace TCPIP
+{
+	/// <summary>
+	/// Summary description for TCPIPADAU1467.
+	/// </summary>
+	[Serializable, ToolboxBitmap(typeof(TCPIPADAU1467), "Icons.tcpip.ico"), PCprotocol("TCPIP")]
+    [Description("TCPIPADAU146x")]
+    [Category("Channel")]
+    public class TCPIPADAU1467 : BaseChannel, ISerializable
+    {
+
+        System.Timers.Timer t;
+        bool ShowSigmaMessagebox=false;
+        uint serializedBufferSize;
+        int serializedport;
+        string serializedipaddress;
+        int selectedconmboindex;
+        TCPIPFormB tcpform;
+        IPAddress TCPIPAddress;
+        int port;
+        Socket m_socWorker;
+      
+
+
+        public TCPIPADAU1467()
+        {
+            serializedipaddress = "";
+            // This is the default position in comboBox1, which holds the buffer sizes. It is
+            // restored from a saved design if one was stored.
+            selectedconmboindex=8;
+            port = 8086;
+            
+             t = new System.Timers.Timer(5000); // 5000 ms interval
+            // Hook up the Elapsed event for the timer. 
+            t.Elapsed += new ElapsedEventHandler(t_Elapsed);
+            t.Start();
+        }
+
+      
+        /// <summary>
+        /// System.Timers.Timer raises Elapsed on a thread-pool thread, so this first connect
+        /// attempt runs off the UI thread. The timer is disposed here, so the handler runs only
+        /// once.
+        /// </summary>
+        private void t_Elapsed(System.Object sender, ElapsedEventArgs e)
+        {
+            
+            // Open the communication after 5 seconds to open dialog box for connection establishment
+           OpenCommunication(this.TCPIPAddress);
+            // This is set only after the first automatic attempt. A failure in that attempt is
+            // silent, and later failures in OpenCommunication and UpdateComs show a message box.
+            ShowSigmaMessagebox = true;
+            if (t != null)
+            {
+                t.Stop();
+                t.Close();
+                t.Dispose();
+                t = null;
+            }
+        }
+
+
+
+
+
+        /// <summary>
+        /// Only files older than rev 56 are remapped. A stored "TCPIP" becomes TCPIP_REV0F.
+        /// Otherwise TrimEnd strips every trailing '0' and '1' before comparing with TCPIP_REV4X.
+        /// </summary>
+        protected virtual void BackWardDeserialization(System.Runtime.Serialization.SerializationInfo info, int rev)
+        {
+
+            //backward compatibility
+            if (rev < 56)
+            {
+                string strPCProtocol =
+                    (string)info.GetValue("commonPCprotocol", typeof(string));
+
+                if (strPCProtocol == "TCPIP")
+                {
+                    this.commonPCprotocol = TCPIP_REV0F;
+                }
+
+                // if PCprotocol is older. Retain old PCprotocol, so that
+                // The highest check below will correct it to reflect selected design
+                if (strPCProtocol.TrimEnd(new char[] { '0', '1' }) == TCPIP_REV4X)
+                {
+                    // Old Rev 4 file
+                    if (strPCProtocol.EndsWith("C"))
+                    {
+                        //reassign rev 4X instead of 40C
+                        this.commonPCprotocol = TCPIP_REV4X_RevC;
+                        // Returning here skips the error report below; both paths end with
+                        // TCPIP_REV4X_RevC.
+                        return;
+                    }
+
+                    // New file formats
+                    Analog.BaseLib.ShowError.DebugRelease("Unrecognised channel PC protocol " + strPCProtocol + ". Old channel, BaseChannel.BackwardDeserialization code needs extension.", true, this.Name);
+                    this.commonPCprotocol = TCPIP_REV4X_RevC;
+                }
+            }
+        }
+
+
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+		{
+			// The base data is written first. If the cast or GetHWDriver(0) then throws, the
+			// values added before the failure stay in the stream and the rest are skipped
+			// silently.
+			base.GetObjectData(info, context);
+            try
+            {
+				info.AddValue("BufferSize", ((ADAU1467EB_TCPIP)GetHWDriver(0)).BufferSize);
+				info.AddValue("port", port);
+                // This stores the IPAddress object itself, which is null if no address was ever
+                // set.
+                info.AddValue("TCPIPAddress", TCPIPAddress);
+                info.AddValue("selectedconmboindex", selectedconmboindex);
+
+
+
+            }
+            catch{}
+          
+        }
+
+        /// <summary>
+        ///  This function is for channel level deserialization.
+        /// </summary>
+        public override void FinishDeserialization()
+        {
+            try
+            {
+                // Every driver must be an ADAU1467EB_TCPIP. A cast failure aborts the loop and is
+                // swallowed, leaving later drivers unchanged.
+                foreach (ADAU1467EB_TCPIP adu in driverTable.Values)
+                {
+                    adu.BufferSize = serializedBufferSize ;
+                    adu.port = serializedport;
+                }
+             
+              
+                // If the stored text does not parse, the exception skips the next line. The
+                // drivers already hold serializedport, but the channel keeps its previous port.
+                TCPIPAddress = IPAddress.Parse(serializedipaddress);
+                port = serializedport;
+
+            }
+            catch { }
+        }
+
+
+
+       
+
+
+        public override BaseHWdriver CleanHWDriver(BaseIC ic)
+        {
+            // The socket is closed before the base releases the driver that may still hold it.
+            this.CloseCommunication();
+            return base.CleanHWDriver (ic);
+        }
+        
+
+		public override void Dispose()
+		{
+            this.CloseCommunication();
+			base.Dispose();
+		}
+
+        /// <summary>
+        /// Context menu
+        /// </summary>
+        /// <param name="evt"></param>
+        /// <param name="view"></param>
+        /// <returns></returns>
+        public override bool OnContextClick(GoInputEventArgs evt, GoView view)
+        {
+   
+            new GoContextMenu(view)
+            {
+                MenuItems = {
+                                new MenuItem("Capture Data", new EventHandler(this.CaptureData)),
+                                new MenuItem ("Data Transfer Settings", new EventHandler (ShowTCPIP))
+                }
+              
+            }.Show(view, evt.ViewPoint);
+            return true;
+        }
+
+        /// <summary>
+        /// Defines HWDriver based on pin selections
+        /// </summary>
+        /// <param name="pin"></param>
+        protected override BaseHWdriver DefineHWDriverDefault(string pcProtocol, BaseHWPin pin)
+        {
+            BaseHWdriver driver = base.DefineHWDriverDefault(pcProtocol, pin);
+
+            int i = 0;
+            // driverplacement is the pin's index in pinarr. If the pin is not in pinarr,
+            // driverplacement is left unset.
+            foreach (BaseHWPin p in pinarr)
+            {
+                if (p == pin)
+                {
+                    ((ADAU1467EB_TCPIP)driver).driverplacement = i;
+                }
+                i++;
+            }
+
+            return driver;
+        }
+        private void ShowTCPIP(object sender, EventArgs e)
+        {
+
+            if (!Analog.Settings.UserSettings.EnableTCPIPUIAccess)
+            {
+                return;
+            }
+
+            if (driverTable.Count > 0)
+            {
+                // The form is built and wired only once and is reused until tcpform_closed clears
+                // it. Handlers are therefore never attached twice.
+                if (tcpform == null)
+                {
+                    tcpform = new TCPIPFormB(this.TCPIPAddress, ((ADAU1467EB_TCPIP)GetHWDriver(0)).BufferSize);
+                    // The index and port are assigned before their change handlers are attached,
+                    // so these initial values do not fire the handlers.
+                    tcpform.comboBox1.SelectedIndex = selectedconmboindex;
+                    tcpform.comboBox1.SelectedIndexChanged += new EventHandler(comboBox1_SelectedIndexChanged);
+                    tcpform.CloseConnection += new EventHandler(tcpform_CloseConnection);
+                    tcpform.OpenConnection += new EventHandler(tcpform_OpenConnection);
+                    tcpform.RegisterASAPConnection += new EventHandler(tcpform_RegisterASAPConnection);
+                    tcpform.Closed += new EventHandler(tcpform_closed);
+                    tcpform.FormClosing += new FormClosingEventHandler(tcpform_FormClosing);
+                    tcpform.BufferSizeChanged += new EventHandler(tcpform_BufferSizeChanged);
+                    tcpform.ipaddresslabel.Validated += new EventHandler(ipaddresslabel_Validated);
+                    tcpform.PortCtrl.Value = port;
+                    tcpform.PortCtrl.ValueChanged += new EventHandler(PortCtrl_ValueChanged);
+                }
+
+                tcpform.WindowState = FormWindowState.Minimized;
+                Point pos = new Point();
+                // PointToScreen(Location) minus Location is the screen position of panelCtrl's
+                // client origin. With the origin at screen X 300 and Width 70, the form opens at X
+                // 370.
+                pos.X = panelCtrl.Width + (panelCtrl.PointToScreen(panelCtrl.Location).X - panelCtrl.Location.X);
+                pos.Y = panelCtrl.Height + (panelCtrl.PointToScreen(panelCtrl.Location).Y - panelCtrl.Location.Y);
+                tcpform.Location = pos;
+                tcpform.WindowState = FormWindowState.Normal;
+                tcpform.Show();
+            }
+        }
+
+
+
+        public override bool UpdateComs(int cs)
+        {
+            // A socket that exists is accepted as is, even if it was closed; CloseCommunication
+            // keeps the reference. Only OpenCommunication replaces it.
+            if (this.m_socWorker == null)
+            {
+                try
+                {
+                  /// Retrieve the host information for the local computer.
+                IPHostEntry addrToHost = Dns.Resolve(Dns.GetHostName());
+                // check to see if there are more then one network address attached 
+                // to the local machine
+                if (addrToHost.AddressList.Length != 0)
+                {
+                 // loop through the addresses attached   
+                    foreach (IPAddress addr in addrToHost.AddressList)
+                    {
+                        //Only support to the IPv4 address
+                        TCPIPAddress = addr;
+                        // Only the first address in the list is used, whatever its family. It
+                        // overwrites any address chosen in the form.
+                        break;
+                    }
+                }
+                else
+                {
+                    // This is not a SocketException, so the catch below does not handle it and it
+                    // reaches the caller.
+                    throw new Exception("no local address");
+                }
+
+
+                    this.m_socWorker = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
+
+                    //change representation to an address & port that can be used by Connect
+                    IPEndPoint Ip_EPoint = new IPEndPoint(this.TCPIPAddress, port);
+                    m_socWorker.Connect(Ip_EPoint);
+                    RegisterASAPConnection();// Register the ASAP connection
+
+                }
+                catch (SocketException sockEx)
+                {
+                    if (ShowSigmaMessagebox)
+                    {
+                        MessageBox.Show("Please verify the IP address and port number and Link Disconnect and connect " + sockEx.Message);
+                    }
+
+                    return false;
+                }
+               
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        ///  This sends the byte array for registering the connection with DSP.
+        /// </summary>
+        public void RegisterASAPConnection()
+        {
+
+            if (!Analog.Settings.UserSettings.EnableTCPIPUIAccess)
+            {
+                return;
+            }
+            try
+            {
+                if (m_socWorker != null && m_socWorker.Connected)
+                {
+                    // The registration frame is a fixed 11 bytes and is sent only on a connected
+                    // socket.
+                    byte[] pArray  = new byte[11];
+                //**********************This pArray is for registering a TCPIP Channel**************
+                pArray[0] = 0x1b; pArray[1] = 0x00; pArray[2] = 0x40;
+                pArray[3] = 0x06; pArray[4] = 0x00; pArray[5] = 0x01;
+                pArray[6] = 0x01; pArray[7] = 0x01; pArray[8] = 0x00;
+                pArray[9] = 0x00; pArray[10] = 0x01;
+                m_socWorker.Send(pArray);
+                }
+                else
+                {
+                    Analog.Logging.SigmaMessageBox.Show("Please do Link connect to register the connection");
+                }
+            }
+            catch (SocketException sockEx)
+            {
+                MessageBox.Show(sockEx.Message);
+            }
+        }              
+          
+
+        
+
+        private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            selectedconmboindex = tcpform.comboBox1.SelectedIndex;
+        }
+
+        /// <summary>
+        /// The port and address are copied back on close as well as on each change, so edits made
+        /// without a Validated or ValueChanged event are still kept.
+        /// </summary>
+        private void tcpform_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            if (driverTable.Count > 0)
+            {
+                port = (int)tcpform.PortCtrl.Value;
+                this.TCPIPAddress = System.Net.IPAddress.Parse(tcpform.ipaddresslabel.Text);
+            }
+        }
+
+        private void ipaddresslabel_Validated(object sender, EventArgs e)
+        {
+            if (driverTable.Count > 0 && tcpform!=null)
+            {
+                this.TCPIPAddress = System.Net.IPAddress.Parse(tcpform.ipaddresslabel.Text);
+            }
+        }
+
+        private void PortCtrl_ValueChanged(object sender, EventArgs e)
+        {
+            if (driverTable.Count > 0 && tcpform != null)
+            {
+                port = (int)tcpform.PortCtrl.Value;
+            }
+        }
+        private void tcpform_closed(object sender, EventArgs e)
+        {
+            tcpform = null;
+        }
+
+
+        /// <summary>
+        /// Returns the number of PCdevices (e.g. o COM ports) for a specific selection
+        /// All controls should always return 0 for unknown pcProtocol
+        /// </summary>
+        /// <returns></returns>
+        protected override int PCdevicesCount(string pcProtocol)
+        {
+            // Only TCPIP_REV4X_RevC exposes a PC device. Every other protocol reports 0, as the
+            // base contract requires.
+            if (pcProtocol == TCPIP_REV4X_RevC)
+            {
+                return 1;
+            }
+
+            return 0;
+        }
+        /// <summary>
+        /// Tell the base class to override a selected PCdevice (e.g. COM port)
+        /// based on a certain system condition
+        /// </summary>
+        /// <param name="pcProtocol"></param>
+        /// <returns>PCdevice to use. Return "" if no change required</returns>
+        protected override string ForceHWdriver(int cs, string pcProtocol, string partNum)
+        {
+            // These four part numbers all use the ADAU1402 driver. An empty string leaves the
+            // selection unchanged.
+            if ((partNum == "ADAU1701") || (partNum == "ADAU1403") || (partNum == "ADAU1401")
+                || (partNum == "ADAU1402"))
+            {
+                return "ADAU1402";
+            }
+
+            return "";
+        }
+
+        #region IHWDriverCollectionMember Members
+        public override int AllowedIC
+        {
+            get { return (int)IC_FLAG.PANELv2; }
+        }
+        #endregion
+        public override Control CreateCtrl(int i)
+        {
+            // Index -1 is handled by the base. Every other index gets a hidden placeholder label.
+            if (i == -1)
+                return base.CreateCtrl(i);
+            else
+            {
+                return new Label()
+                {
+                    Font = new Font("Microsoft Sans Serif", 8),
+                    Size = new Size(70, 25),
+                    Location = new Point(1, 0),
+                    Text = "TCPIP",
+                    Visible = false
+                };
+            }
+        }
+        #region IHWDriverCollectionMember Members
+
+        /// <summary>
+        /// Link the hardware driver to an IC
+        /// </summary>
+        /// <param name="ic"></param>
+        protected override void SetHWDriverAndIC(HWdriverKey key, BaseHWdriver driver, BaseIC ic)
+        {
+            // The base links the driver first so that ProtocolInit sees the linked state.
+            // Failures, including a null ic, are swallowed.
+            base.SetHWDriverAndIC(key, driver, ic);
+
+            try
+            {
+                //Link channel requirements to model
+                if (driver != null)
+                    driver.ProtocolInit(ic.Registers);
+            }
+            catch { }
+        }
+        #endregion
+
+        public void CloseCommunication()
+        {
+            if (this.m_socWorker != null)
+                this.m_socWorker.Close();
+        }
+
+        public void OpenCommunication(IPAddress ipaddress)
+        {
+
+            if (!Analog.Settings.UserSettings.EnableTCPIPUIAccess)
+            {
+                return;
+            }
+            
+            this.TCPIPAddress = ipaddress;            
+
+            try
+            {
+                // Only a connected socket is closed here. An unconnected one is simply replaced.
+                if (m_socWorker != null && m_socWorker.Connected)
+                {
+                    m_socWorker.Close();
+                }
+                this.m_socWorker = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
+               
+                // Each driver is given the new socket before Connect, so all drivers share the
+                // same instance even if Connect fails.
+                IDictionaryEnumerator myEnumerator = this.driverTable.GetEnumerator();
+                for (int i = 0; i < driverTable.Count; i++)
+                {
+                    myEnumerator.MoveNext();
+                    ((ITCPIP)myEnumerator.Value).SocWorker = m_socWorker;
+                }
+
+                IPEndPoint Ip_EPoint = new IPEndPoint(this.TCPIPAddress, port);
+                m_socWorker.Connect(Ip_EPoint);
+
+                
+            }
+            catch (Exception sockEx)
+            {
+                if (ShowSigmaMessagebox)
+                {
+                    MessageBox.Show("Please verify the IP address and port number and Link Disconnect and connect " + sockEx.Message);
+                }
+            }
+        }
+
+        private void tcpform_CloseConnection(object sender, EventArgs e)
+        {
+            if (driverTable.Count > 0)
+            {
+                CloseCommunication();
+            }
+        }
+
+        private void tcpform_OpenConnection(object sender, EventArgs e)
+        {
+            if (driverTable.Count > 0)
+            {
+                OpenCommunication(System.Net.IPAddress.Parse(tcpform.ipaddresslabel.Text));
+            }
+        }
+
+        private void tcpform_RegisterASAPConnection(object sender, EventArgs e)
+        {
+            if (driverTable.Count > 0)
+            {
+                RegisterASAPConnection();
+            }
+        }
+
+        /// <summary>
+        /// The combo items must be numeric text, because the selected item is parsed as the buffer
+        /// size.
+        /// </summary>
+        private void tcpform_BufferSizeChanged(object sender, EventArgs e)
+        {
+            if (driverTable.Count > 0)
+            {
+                ((ADAU1467EB_TCPIP)GetHWDriver(0)).BufferSize = uint.Parse(tcpform.comboBox1.SelectedItem.ToString());
+            }
+        }
+
+        public override void ShowCommunicationError(bool bSuccess)
+        {
+            if (iCaptureWnd != null)
+            {
+                if (bSuccess)
+                    iCaptureWnd.OutputOK();
+                else
+                {
+                    // Exchange resets the flag to 0 and returns the old value. Only the first
+                    // caller that sees 1 shows the warning, and later failures stay silent until
+                    // the flag is set back to 1.
+                    bool bfirsttimeerr = (1 == System.Threading.Interlocked.Exchange(ref _bShowCommsError, 0));
+                    string msg = string.Empty;
+                    iCaptureWnd.OutputError(msg);
+
+                    if (bfirsttimeerr)
+                    {
+                        msg = "ASAP Channel Failed: Please verify the IPaddress and port number!";
+
+                        Analog.Logging.SigmaMessageBox.ShowWarn(msg,"Warn",
+                        MessageBoxButtons.OK, MessageBoxIcon.Asterisk,
+          MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly, false);
+                    }
+                }
+            }
+        }
+    }
+
+}
