@@ -14,11 +14,7 @@ using ADICtrls;
 
 namespace TCPIP
 {
-    [PCprotocol("TCPIP")]
-    [PartNumber("ADAU1442")]
-    [PartProtocol("I2C")]
-
-    public class ADAU1442EB_TCPIP : BaseHWdriver, ITCPIP, IAsyncRead
+    public partial class ADAU1442EB_TCPIP : BaseHWdriver, ITCPIP, IAsyncRead
     {
         protected ArrayList databuffer = new ArrayList();
         protected BitVector32 length, address;
@@ -37,12 +33,18 @@ namespace TCPIP
 
         static ADAU1442EB_TCPIP()
         {
+            // A mask of 255 makes each section eight bits wide, covering bits 0 to 7 of the 32-bit
+            // vector.
             b0 = BitVector32.CreateSection(255);
+            // A section created with a previous section starts at the first bit above that one.
             b1 = BitVector32.CreateSection(255, BaseHWdriver.byte0);
             b2 = BitVector32.CreateSection(255, BaseHWdriver.byte1);
             b3 = BitVector32.CreateSection(255, BaseHWdriver.byte2);
+            // lsb covers bits 0 to 7 and msb the eight bits above it, splitting a 16-bit value into
+            // two bytes.
             lsb = BitVector32.CreateSection(255);
             msb = BitVector32.CreateSection(255, lsb);
+            // A mask of 32767 covers fifteen bits, 0 to 14, so bit 15 is outside this section.
             all = BitVector32.CreateSection(32767);
         }
 
@@ -72,6 +74,10 @@ namespace TCPIP
             return false;
         }
 
+        /// <summary>
+        /// Always reports success, so a true result says nothing about whether any bytes reached
+        /// the board.
+        /// </summary>
         public override bool Write(Package pack)
         {
             PreservedRegValues(pack);
@@ -158,6 +164,10 @@ namespace TCPIP
             return true;
         }
 
+        /// <summary>
+        /// Overrides may change how safe-load writes are split into pages, word counts and zero
+        /// padding.
+        /// </summary>
         protected virtual bool WriteSafeLoad(int pageNum, int numWordinPage, int zeroPading, byte[] addresses, params Package[] packs)
         {
             MemoryField SafeLoadData = ((SigmaSpiSpecMap)spiSpecMap).SafeLoadDataRegs;
@@ -299,6 +309,9 @@ namespace TCPIP
             return packret;
         }
 
+        /// <summary>
+        /// No bounds are enforced here; zero or any uint value is accepted as given.
+        /// </summary>
         public uint BufferSize
         {
             get { return buffersize; }

@@ -17,10 +17,7 @@ using Analog.Logging;
 
 namespace TCPIP
 {
-    [PartProtocol("I2C")]
-    [PCprotocol("TCPIP")]
-    [PartNumber("ADAU1452")]
-    public class ADAU1452EB_TCPIP : BaseHWdriver, ITCPIP,IAsyncRead
+    public partial class ADAU1452EB_TCPIP : BaseHWdriver, ITCPIP,IAsyncRead
     {
         private event AsyncReadHandler _asyncReadCallback;
         private ArrayList _packQueue = new ArrayList();
@@ -50,13 +47,27 @@ namespace TCPIP
         //delay
         const int DELAY = 4;
 
+        /// <summary>
+        /// A mask of 255 makes each section eight bits wide, covering bits 0 to 7 of the 32-bit
+        /// vector.
+        /// </summary>
         protected static BitVector32.Section b0;
+        /// <summary>
+        /// A section created with a previous section starts at the first bit above that one.
+        /// </summary>
         protected static BitVector32.Section b1;
         protected static BitVector32.Section b2;
         protected static BitVector32.Section b3;
         protected BitVector32 bv1;
+        /// <summary>
+        /// lsb covers bits 0 to 7 and msb the eight bits above it, splitting a 16-bit value into
+        /// two bytes.
+        /// </summary>
         protected static BitVector32.Section lsb;
         protected static BitVector32.Section msb;
+        /// <summary>
+        /// A mask of 32767 covers fifteen bits, 0 to 14, so bit 15 is outside this section.
+        /// </summary>
         protected static BitVector32.Section all;
 
         static ADAU1452EB_TCPIP()
@@ -351,6 +362,9 @@ namespace TCPIP
             return withData;
         }
 
+        /// <summary>
+        /// No bounds are enforced here; zero or any uint value is accepted as given.
+        /// </summary>
         public uint BufferSize
         {
             get { return buffersize; }

@@ -29,7 +29,7 @@ namespace TCPIP
     [PCprotocol("TCPIP")]
     [PartProtocol("I2C")]
     [PartNumber("ADAU1467")]
-    public class ADAU1467EB_TCPIP : BaseHWdriver, ITCPIP, IAsyncRead
+    public partial class ADAU1467EB_TCPIP : BaseHWdriver, ITCPIP, IAsyncRead
     {
         #region class definition
 
@@ -716,10 +716,10 @@ namespace TCPIP
         #endregion
         #region class utils
 
-        protected static BitVector32.Section b0 = BitVector32.CreateSection(255);
-        protected static BitVector32.Section b1 = BitVector32.CreateSection(255, byte0);
-        protected static BitVector32.Section b2 = BitVector32.CreateSection(255, byte1);
-        protected static BitVector32.Section b3 = BitVector32.CreateSection(255, byte2);
+        protected static BitVector32.Section b0;
+        protected static BitVector32.Section b1;
+        protected static BitVector32.Section b2;
+        protected static BitVector32.Section b3;
 
 
         protected BitVector32 bv1;
@@ -727,9 +727,9 @@ namespace TCPIP
         /// <summary>
         /// lsb is bits 0 to 7 and msb bits 8 to 15 of the address.
         /// </summary>
-        protected static BitVector32.Section lsb = BitVector32.CreateSection(255);
-        protected static BitVector32.Section msb = BitVector32.CreateSection(255, lsb);
-        protected static BitVector32.Section all = BitVector32.CreateSection(0x7FFF);
+        protected static BitVector32.Section lsb;
+        protected static BitVector32.Section msb;
+        protected static BitVector32.Section all;
 
         /// <summary>
         /// Copies input from startindex up to but not including stopindex; equal indexes give an

@@ -23,6 +23,11 @@ namespace TCPIP
     [PartNumber("ADAU1701EB"), PartProtocol("I2C"), PCprotocol("TCPIP")]
     public class ADAU1701EB_TCPIP : BaseHWdriver, ITCPIP
     {
+        /// <summary>
+        /// This driver's own part number, the same as in its PartNumber attribute.
+        /// </summary>
+        public const string HWDRIVERSTR = "ADAU1701EB";
+
         private Socket m_socWorker;
 
         protected BaseSpiSpecMap spiSpecMap;

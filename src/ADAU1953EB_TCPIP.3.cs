@@ -20,7 +20,7 @@ namespace TCPIP
 	[PartNumber("ADAU1953EB")]
 	[PartProtocol("I2C")]
     [PCprotocol("TCPIP")]
-	public class ADAU1953EB_TCPIP : BaseHWdriver, ITCPIP
+	public partial class ADAU1953EB_TCPIP : BaseHWdriver, ITCPIP
 	{
 		private Socket m_socWorker;
 		protected BaseSpiSpecMap spiSpecMap;
@@ -35,10 +35,17 @@ namespace TCPIP
 
 		//Safeloading
 		protected BitVector32 bv1;
+		// Low byte of a 32 bit vector, bits 0 to 7.
 		static protected BitVector32.Section lsb = BitVector32.CreateSection(0xff);
+		// Next byte, bits 8 to 15, placed directly after lsb.
 		static protected BitVector32.Section msb = BitVector32.CreateSection(0xff, lsb);
+		// Fifteen bits from bit 0, so it covers lsb, msb and bits 16 to 22 are not reached;
+		// e.g. 0x1234 reads lsb 0x34, msb 0x12.
 		static protected BitVector32.Section all = BitVector32.CreateSection(0x7fff);
 
+		/// <summary>
+		/// Raw socket and websocket for the board link; both may be null until a connection is set.
+		/// </summary>
 		public Socket SocWorker
 		{
 			get { return m_socWorker; }
@@ -485,6 +492,9 @@ namespace TCPIP
 			return true;
 		}
 
+		/// <summary>
+		/// make delay in microseconds + 450, relative to embedded processor clock
+		/// </summary>
 		private void WriteWait(byte microseconds)
 		{
 			databuffer.Add((byte)0x04);

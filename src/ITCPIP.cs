@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Analog.BaseLib.IC;
 using Analog.BaseLib.Channel;
+using System.Net.Sockets;
 
 namespace TCPIP
 {
@@ -13,5 +14,10 @@ namespace TCPIP
         /// Size in bytes, shared by drivers that expose a buffer to the channel.
         /// </summary>
         uint BufferSize { get; set; }
+
+        /// <summary>
+        /// Socket the channel hands to each of its drivers, shared by all drivers of that channel.
+        /// </summary>
+        Socket SocWorker { get; set; }
     }
 }

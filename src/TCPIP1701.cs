@@ -58,6 +58,25 @@ namespace TCPIP
         string serializedipaddress;
         bool showsigmamessagebox = false;
         int selectedconmboindex;
+
+        // Key under which the host saves the PC protocol, and the protocol names it may hold.
+        const string HWSTR = "m_CommonPCprotocol";
+        const string TCPIPSTR = "TCPIP";
+        const string TCPIPKEY = "ADAU1701_EVAL_TCPIP";
+        const string USBSTR = "ADAU1701_EVAL_USB";
+        const string USBKEY = "ADAU1701_EVAL_USB01";
+        const string ExceptionOriginPath = "TCPIP1701.BackWardDeserialization: ";
+        const string Invalidpcprotocol = " is not a known PC protocol for this channel";
+        // Keys of the values saved by GetObjectData.
+        const string BUFFS = "BufferSize";
+        const string TCPIPPORT = "Port";
+        const string TCPIPID = "IPAddress";
+        const string TCPIPBUFSIZEINDEX = "BufferSizeIndex";
+        // Menu and label texts.
+        const string CaptureString = "Capture Data";
+        const string TCPIPString = "TCP-IP Settings";
+        const string noconnectedstr = "Not connected";
+
         protected virtual void BackWardDeserialization(System.Runtime.Serialization.SerializationInfo info, int rev)
         {
             if (IsBackwardSerializationSupported())

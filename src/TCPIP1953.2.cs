@@ -23,7 +23,7 @@ namespace TCPIP
 	[Serializable()]
 	[Category("Channel"), Description("TCPIP1953")]
     [PCprotocol("TCPIP")]
-    public class TCPIP1953 : BaseChannel, ISerializable
+    public partial class TCPIP1953 : BaseChannel, ISerializable
 
 	{
 
@@ -386,6 +386,12 @@ namespace TCPIP
                 return "";
         }
 
+        /// <summary>
+        /// This function is called on initialization and when updating the design
+        /// In this function the the channel number cs is usually embedded into the associated device
+        /// </summary>
+        /// <param name="i"></param>
+        /// <returns></returns>
         public override Control CreateCtrl(int i)
         {
 
@@ -420,12 +426,22 @@ namespace TCPIP
         }
 
         //triggered when the form is closed.
+        /// <summary>
+        /// close Communication
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
         void tcpform_CloseConnection(object sender, EventArgs e)
         {
             if (driverTable.Count > 0)
                 CloseCommunication();
         }
 
+        /// <summary>
+        /// Open Communication
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
         void tcpform_OpenConnection(object sender, EventArgs e)
         {
 
@@ -517,6 +533,24 @@ namespace TCPIP
         private System.Net.IPAddress TCPIPAddress;
         int port;
         private int selectedconmboindex;
+        //Protocol name this channel reports and forces
+        const string ProtocolName = Tokens.PcProtocol;
         #endregion     
+
+        /// <summary>
+        /// Keys, names and texts this channel uses for saved data, protocol names and its label.
+        /// </summary>
+        private static class Tokens
+        {
+            public const string DeviceName = "m_CommonPCprotocol";
+            public const string OldDeviceName = "ADAU1953_EVAL";
+            public const string PcProtocol = "ADAU1953_EVAL_TCPIP";
+            public const string TCPBuffer = "BufferSize";
+            public const string TCPPort = "Port";
+            public const string TCPAddress = "IPAddress";
+            public const string TCPSelectedIdx = "SelectedIndex";
+            public const string SigmaFontType = "Microsoft Sans Serif";
+            public const string LabelName = "TCPIP";
+        }
 	}	
 }

@@ -19,7 +19,7 @@ namespace TCPIP
     using System.Windows.Forms;
 
     [ToolboxBitmap(typeof(TCPIPADAU1442), "Icons.tcpip.ico"), Description("TCPIPADAU144x"), Category("Channel"), PCprotocol("TCPIP"), Serializable]
-    public class TCPIPADAU1442 : BaseChannel, ISerializable
+    public partial class TCPIPADAU1442 : BaseChannel, ISerializable
     {
         private int selectedconmboindex = 8;
         private bool ShowSigmaMessagebox;
@@ -59,6 +59,9 @@ namespace TCPIP
             }
         }
 
+        /// <summary>
+        /// The rev argument lets overrides read data stored under older layouts.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void BackWardDeserialization(SerializationInfo info, int rev)
         {
@@ -146,6 +149,10 @@ namespace TCPIP
             base.Dispose();
         }
 
+        /// <summary>
+        /// Runs after the serialization constructor, for setup that needs the whole object graph
+        /// restored.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void FinishDeserialization()
         {
@@ -211,6 +218,9 @@ namespace TCPIP
             }
         }
 
+        /// <summary>
+        /// Returning true reports the context click as handled.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool OnContextClick(GoInputEventArgs evt, GoView view)
         {
@@ -280,6 +290,9 @@ namespace TCPIP
             this.selectedconmboindex = this.tcpform.comboBox1.SelectedIndex;
         }
 
+        /// <summary>
+        /// Takes the address as a parsed IPAddress, so any text must be parsed before this call.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OpenCommunication(System.Net.IPAddress ipaddress)
         {
@@ -355,6 +368,9 @@ namespace TCPIP
             }
         }
 
+        /// <summary>
+        /// The flag tells whether the last communication succeeded.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void ShowCommunicationError(bool bSuccess)
         {

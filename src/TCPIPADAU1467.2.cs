@@ -22,7 +22,7 @@ namespace TCPIP
 	[Serializable, ToolboxBitmap(typeof(TCPIPADAU1467), "Icons.tcpip.ico"), PCprotocol("TCPIP")]
     [Description("TCPIPADAU146x")]
     [Category("Channel")]
-    public class TCPIPADAU1467 : BaseChannel, ISerializable
+    public partial class TCPIPADAU1467 : BaseChannel, ISerializable
     {
 
         System.Timers.Timer t;
@@ -35,9 +35,16 @@ namespace TCPIP
         IPAddress TCPIPAddress;
         int port;
         Socket m_socWorker;
+        const string TCPIP_REV0F = "ADAU1467_EVAL_TCPIP_REV0F";
+        const string TCPIP_REV4X = "ADAU1467_EVAL_TCPIP_REV4C";
+        const string TCPIP_REV4X_RevC = "ADAU1467_EVAL_TCPIP_REV4X_RevC";
       
 
 
+        /// <summary>
+        /// Used when a new node is created. Instances read back from a saved project go through the
+        /// serialization constructor instead, so set-up placed only here does not run for them.
+        /// </summary>
         public TCPIPADAU1467()
         {
             serializedipaddress = "";
@@ -90,7 +97,7 @@ namespace TCPIP
             if (rev < 56)
             {
                 string strPCProtocol =
-                    (string)info.GetValue("commonPCprotocol", typeof(string));
+                    (string)info.GetValue("m_CommonPCprotocol", typeof(string));
 
                 if (strPCProtocol == "TCPIP")
                 {
@@ -120,6 +127,11 @@ namespace TCPIP
 
 
 
+        /// <summary>
+        /// Performs serialization.
+        /// </summary>
+        /// <param name="info">Serialized object</param>
+        /// <param name="context">Streaming context</param>
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
 		{
 			// The base data is written first. If the cast or GetHWDriver(0) then throws, the
@@ -172,6 +184,10 @@ namespace TCPIP
        
 
 
+        /// <summary>
+        /// Resets the state of the hardware driver to its original state
+        /// </summary>
+        /// <returns></returns>
         public override BaseHWdriver CleanHWDriver(BaseIC ic)
         {
             // The socket is closed before the base releases the driver that may still hold it.
@@ -180,6 +196,10 @@ namespace TCPIP
         }
         
 
+		/// <summary>
+		/// This function is called right before the EVAL Master Project is about to close. If the driver
+		/// has allocated any resources, free them in this method.
+		/// </summary>
 		public override void Dispose()
 		{
             this.CloseCommunication();
@@ -228,6 +248,11 @@ namespace TCPIP
 
             return driver;
         }
+        /// <summary>
+        /// This function is called to display the popup window form when the ctrl button is clicked
+        /// </summary>
+        /// <param name="sender">object that from which this function was called</param>
+        /// <param name="e">Arguments to the function</param>
         private void ShowTCPIP(object sender, EventArgs e)
         {
 
@@ -384,6 +409,11 @@ namespace TCPIP
             }
         }
 
+        /// <summary>
+        /// Ths function is called when _IPaddress changes
+        /// </summary>
+        /// <param name="sender">object using this methid</param>
+        /// <param name="e">Event args</param>
         private void ipaddresslabel_Validated(object sender, EventArgs e)
         {
             if (driverTable.Count > 0 && tcpform!=null)
@@ -392,6 +422,11 @@ namespace TCPIP
             }
         }
 
+        /// <summary>
+        /// This function is used when _port changes
+        /// </summary>
+        /// <param name="sender">The object using this function</param>
+        /// <param name="e">Event args</param>
         private void PortCtrl_ValueChanged(object sender, EventArgs e)
         {
             if (driverTable.Count > 0 && tcpform != null)
@@ -441,6 +476,20 @@ namespace TCPIP
         }
 
         #region IHWDriverCollectionMember Members
+        /// <summary>
+        /// Value of AllowedIC should be ICType.None if the driver allows the channel to connect to all ICs.
+        /// When the AllowedIC is not ICType.None it can be derivative of enum class ICType.
+        /// </summary>
+        /// <remarks>
+        ///    The following example shows how ICType can be used.
+        ///    <code>
+        ///     public override int AllowedIC {
+        ///      get {
+        ///         return (int)Analog.BaseLib.IC.ICType.ADAU1761;
+        ///     }
+        ///    }
+        ///    </code>
+        /// </remarks>
         public override int AllowedIC
         {
             get { return (int)IC_FLAG.PANELv2; }
@@ -485,12 +534,19 @@ namespace TCPIP
         }
         #endregion
 
+        /// <summary>
+        /// This function is called to close the communication allocated initially
+        /// </summary>
         public void CloseCommunication()
         {
             if (this.m_socWorker != null)
                 this.m_socWorker.Close();
         }
 
+        /// <summary>
+        /// This function is called to initialize the communication based on  IPaddress and transport.
+        /// </summary>
+        /// <param name="ipaddress">IPAddress from UI</param>
         public void OpenCommunication(IPAddress ipaddress)
         {
 
@@ -569,6 +625,11 @@ namespace TCPIP
             }
         }
 
+        /// <summary>
+        /// This function will take in a boolean to display the proper message box
+        ///  based on the wrapped communication success or failure.
+        /// </summary>
+        /// <param name="bSuccess">true if success, false otherwise</param>
         public override void ShowCommunicationError(bool bSuccess)
         {
             if (iCaptureWnd != null)

@@ -194,6 +194,7 @@ namespace TCPIP
 
 			comboBox1.Location = new Point(90, 64);
 			comboBox1.Name = "comboBox1";
+			comboBox1.Items.AddRange(new object[] { "256", "384", "512", "640", "768", "896", "1024", "1280", "1500" });
 			comboBox1.Size = new Size(140, 21);
 			comboBox1.SelectedIndexChanged += comboBox1_SelectedIndexChanged;
 
