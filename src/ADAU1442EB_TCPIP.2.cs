@@ -239,18 +239,17 @@ namespace TCPIP
             {
                 ReadData((ushort)pack.address, pack.values.Length);
             }
-            b = Flush();
-
-
             pack.status = ComStatus.QUEUED;
             ArrayList packq = new ArrayList();
             packq.Add(pack);
             // The second element is the tick counter used by TimerElapsed for the read timeout.
             packq.Add(0);
+            // Queued before the flush, so the reply cannot arrive before its pack is waiting.
             _packQueue.Add(packq);
+            b = Flush();
 
-            // The read is queued even when the flush failed, so it still times out and reports
-            // through the callback.
+            // The read is queued even when the flush failed, so it stays queued until it times
+            // out.
             if (!b)return null;
 
                 PackageReturn packret = new PackageReturn();
@@ -263,14 +262,14 @@ namespace TCPIP
             foreach (Package pack in packs)
             {
                 ReadData((ushort)pack.address, pack.values.Length);
-                bool b;
-                b = Flush();
-                if (!b) return null;
-
                 ArrayList packq = new ArrayList();
                 packq.Add(pack);
                 packq.Add(0);
                 _packQueue.Add(packq);
+
+                bool b;
+                b = Flush();
+                if (!b) return null;
             }
             PackageReturn packret = new PackageReturn();
             return packret;
@@ -286,14 +285,13 @@ namespace TCPIP
                 {
                     ReadData((ushort)pack.address, pack.values.Length);
                     i += pack.values.Length;
-                    bool b = Flush();
-                    if (!b) return null;
-
                     ArrayList packq = new ArrayList();
                     packq.Add(pack);
                     packq.Add(0);
                     _packQueue.Add(packq);
-   
+
+                    bool b = Flush();
+                    if (!b) return null;
                 }
                 else
                 {
@@ -551,9 +549,9 @@ namespace TCPIP
                     pStateObj.workSocket = m_socWorker;
 
                     m_socWorker.BeginReceive(pStateObj.buffer, 0, messagelength + 14, SocketFlags.None, new AsyncCallback(ReceiveCallBack), pStateObj);
-                    // The timeout timer starts only when no read was pending; it is stopped again
-                    // when the queue empties.
-                    if (_packQueue.Count == 0) _timer.Start();
+                    // The caller queued the read before this flush, so the timeout timer runs
+                    // from now; it is stopped again when the queue empties.
+                    _timer.Start();
                 }
                 catch
                 {

@@ -282,15 +282,14 @@ namespace TCPIP
             {
                 ReadData((ushort)pack.address, pack.values.Length);
             }
-            ackState = Flush();
-
-            // The package is queued even when the send failed, and then it times out through the
-            // timer.
+            // The package is queued before the send, so the reply finds it waiting, and it stays
+            // queued when the send failed until it times out.
             pack.status = ComStatus.WaitingForReply;
             ArrayList newpack = new ArrayList();
             newpack.Add(pack);
             newpack.Add(0);
             _packQueue.Add(newpack);
+            ackState = Flush();
 
             if (!ackState)
             {
@@ -307,15 +306,15 @@ namespace TCPIP
             foreach (Package p1 in packs)
             {
                 ReadData((ushort)p1.address, p1.values.Length);
+                ArrayList newpack = new ArrayList();
+                newpack.Add(p1);
+                newpack.Add(0);
+                _packQueue.Add(newpack);
                 ackState = Flush();
                 if (ackState == false)
                 {
                     return null;
                 }
-                ArrayList newpack = new ArrayList();
-                newpack.Add(p1);
-                newpack.Add(0);
-                _packQueue.Add(newpack);
             }
             PackageReturn returnMessage = new PackageReturn();
             return returnMessage;
@@ -332,15 +331,15 @@ namespace TCPIP
                 {
                     ReadData((ushort)p1.address, p1.values.Length);
                     size += p1.values.Length;
+                    ArrayList newpack = new ArrayList();
+                    newpack.Add(p1);
+                    newpack.Add(0);
+                    _packQueue.Add(newpack);
                     bool result = Flush();
                     if (!result)
                     {
                         return null;
                     }
-                    ArrayList newpack = new ArrayList();
-                    newpack.Add(p1);
-                    newpack.Add(0);
-                    _packQueue.Add(newpack);
                 }
                 else
                 {
@@ -582,18 +581,13 @@ namespace TCPIP
                     size = datatosend[9] | datatosend[8] << 8 | datatosend[7] << 16 | datatosend[6] << 24;
                     so = new StateObject();
                     so.workSocket = m_socWorker;
-                    // The receive is posted after the send and before the package is queued by the
-                    // caller, so the reply is matched against _packQueue only when it arrives, not
-                    // when it is requested.
+                    // The receive is posted after the send; the caller queued the package before,
+                    // so the reply is matched against _packQueue when it arrives.
                     m_socWorker.BeginReceive(so.buffer, 0, size+14, SocketFlags.None,
                                             new AsyncCallback(ReceiveCallBack), so);
-                    // The timer is started only when nothing is pending yet, because
-                    // RemoveFromPackQueue stops it once the queue empties. The caller adds the
-                    // package right after Flush returns.
-                    if (_packQueue.Count == 0)
-                    {
-                        _timer.Start();
-                    }
+                    // The timer runs while packages are pending; RemoveFromPackQueue stops it
+                    // once the queue empties.
+                    _timer.Start();
                 }
                 catch
                 {

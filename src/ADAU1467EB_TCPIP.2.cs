@@ -319,14 +319,15 @@ namespace TCPIP
                 ReadData((ushort)pack.address, pack.values.Length);
             else
                 ReadData((ushort)pack.address, pack.values.Length);
-            bool test = Flush();
             pack.status = ComStatus.Success;
             ArrayList temp = new ArrayList();
             temp.Add(pack);
             temp.Add(0);
-            // Each pending read is queued as [pack, age in timer ticks]. The data arrives later
-            // through the async read callback, not in the returned PackageReturn.
+            // Each pending read is queued as [pack, age in timer ticks], before it is sent. The
+            // data arrives later through the async read callback, not in the returned
+            // PackageReturn.
             _packQueue.Add(temp);
+            bool test = Flush();
             if (test)
                 return new PackageReturn();
             return null;
@@ -338,14 +339,14 @@ namespace TCPIP
             {
                 // Each read is flushed separately so that each gets its own reply receive.
                 ReadData((ushort)pack.address, pack.values.Length);
-                if (!Flush())
-                {
-                    return null;
-                }
                 ArrayList temp = new ArrayList();
                 temp.Add(pack);
                 temp.Add(0);
                 _packQueue.Add(temp);
+                if (!Flush())
+                {
+                    return null;
+                }
             }
             return new PackageReturn();
         }
@@ -361,14 +362,14 @@ namespace TCPIP
                     ArrayList temp;
                     ReadData((ushort)pack.address, pack.values.Length);
                     totalLength += pack.values.Length;
-                    if (!Flush())
-                    {
-                        return null;
-                    }
                     temp = new ArrayList();
                     temp.Add(pack);
                     temp.Add(0);
                     _packQueue.Add(temp);
+                    if (!Flush())
+                    {
+                        return null;
+                    }
                 }
                 else
                 {
@@ -579,11 +580,9 @@ namespace TCPIP
                     so.workSocket = m_socWorker;
                     m_socWorker.BeginReceive(so.buffer, 0, length + 14, SocketFlags.None, new AsyncCallback(ReceiveCallBack), so);
 
-                    // Callers add the pending read to _packQueue after Flush returns, so an empty
-                    // queue here means this is the first outstanding read and the timeout timer
-                    // has to start.
-                    if (_packQueue.Count == 0)
-                        _timer.Start();
+                    // Callers add the pending read to _packQueue before Flush, so the timeout
+                    // timer runs from here until the queue empties.
+                    _timer.Start();
                 }
                 catch
                 {

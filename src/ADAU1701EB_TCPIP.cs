@@ -315,10 +315,23 @@ namespace TCPIP
                 return null;
 
             ulong trytoread = 0;
-            do
+            byte[] ret8aray = new byte[lengthread];
+            int next = 0;
+            // Each read is answered in pack order by 0x0b, two bytes, the status and the data, as
+            // Read(Package) parses it; the data of all replies is gathered in ret8aray.
+            while ((long)trytoread != lengthread)
             {
-            }//end do
-            while ((long)trytoread != lengthread);
+                while (!packs[next].read) next++;
+                byte[] reply = new byte[4 + packs[next++].values.Length];
+                for (int got = 0; got < reply.Length; )
+                {
+                    int iRx = m_socWorker.Receive(reply, got, reply.Length - got, SocketFlags.None);
+                    if (iRx == 0) return null;
+                    got += iRx;
+                }
+                Array.Copy(reply, 4, ret8aray, (int)trytoread, reply.Length - 4);
+                trytoread += (ulong)(reply.Length - 4);
+            }//end while
 
 		    PackageReturn rt = new PackageReturn();
             // One result slot per three packs: pack i lands in slot i / 3, so with 6 packs, packs
@@ -326,7 +339,6 @@ namespace TCPIP
             rt.ReturnData = new Double[(int)packs.Length / 3];//precatch
             rt.ReturnBytes = new Object[packs.Length / 3];
             rt.Name = packs[0].parameterName;
-            byte[] ret8aray = new byte[trytoread];
 		    if (trytoread>0)//get the total length of the readpacket
 		    {
 			    int start =0;

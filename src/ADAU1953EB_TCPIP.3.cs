@@ -261,17 +261,29 @@ namespace TCPIP
 			if (flush)
 			{
 				ulong recUID = 0;
-                do
-                {
-                }
-                while ((long)recUID != size);
+				byte[] recvBuffer = new byte[size];
+				int next = 0;
+				// Each read is answered in pack order by 0x0b, two bytes, the status and the data,
+				// as Read(Package) parses it; the data of all replies is gathered in recvBuffer.
+				while ((long)recUID != size)
+				{
+					while (!packs[next].read) next++;
+					byte[] reply = new byte[4 + packs[next++].values.Length];
+					for (int got = 0; got < reply.Length; )
+					{
+						int br = this.m_socWorker.Receive(reply, got, reply.Length - got, SocketFlags.None);
+						if (br == 0) return null;
+						got += br;
+					}
+					Array.Copy(reply, 4, recvBuffer, (int)recUID, reply.Length - 4);
+					recUID += (ulong)(reply.Length - 4);
+				}
 
 				PackageReturn ret = new PackageReturn();
                 // The result has one slot for every three packages, so package i fills slot i / 3.
                 ret.ReturnData = new double[packs.Length / 3];
                 ret.ReturnBytes = new object[packs.Length / 3];
 				ret.Name = packs[0].parameterName;
-				byte[] recvBuffer = new byte[recUID];
 				if(recUID > 0)
 				{
 					int position = 0;

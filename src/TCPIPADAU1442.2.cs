@@ -299,9 +299,7 @@ namespace TCPIP
             this.TCPIPAddress = ipaddress;
             try
             {
-                // m_socWorker is read before any null check; when it is null the resulting
-                // exception lands in the catch below and no socket is created.
-                if (this.m_socWorker.Connected)
+                if ((this.m_socWorker != null) && this.m_socWorker.Connected)
                 {
                     this.m_socWorker.Close();
                 }
