@@ -12,7 +12,7 @@ using Analog.BaseLib.Pin;
 using Northwoods.Go;
 using TCPIP;
 
-static class Program
+public static class Program
 {
     [STAThread]
     static int Main(string[] args)
@@ -78,7 +78,7 @@ static class Program
         return 0;
     }
 
-    static BaseChannel MakeChannel(string part)
+    public static BaseChannel MakeChannel(string part)
     {
         switch (part)
         {
@@ -92,7 +92,7 @@ static class Program
     }
 
     /// <summary>The part's IC: its driver's part number and its memory map.</summary>
-    static BaseIC MakeIC(string part)
+    public static BaseIC MakeIC(string part)
     {
         var map = new SigmaSpiSpecMap();
         string partNumber = part;

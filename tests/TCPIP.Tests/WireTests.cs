@@ -1,0 +1,230 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using Analog.BaseLib.Channel;
+using Analog.BaseLib.IC;
+using Analog.BaseLib.Pin;
+using Board;
+using Xunit;
+
+namespace TCPIP.Tests
+{
+    public class WireTests
+    {
+        static readonly byte[] Word = { 0x00, 0x80, 0x00, 0x00 };
+        const uint Address = 0x0010;
+
+        public static readonly TheoryData<string> Parts = new TheoryData<string> { "ADAU1442", "ADAU1452", "ADAU1467", "ADAU1701", "ADAU1953" };
+        public static readonly TheoryData<string> AsyncParts = new TheoryData<string> { "ADAU1442", "ADAU1452", "ADAU1467" };
+        public static readonly TheoryData<string> ShortParts = new TheoryData<string> { "ADAU1701", "ADAU1953" };
+
+        [Theory, MemberData(nameof(Parts))]
+        public void LinkReachesEveryDriverAndRegisters(string part)
+        {
+            using (var rig = new Rig(part, open: false))
+            {
+                BaseHWdriver second = rig.Channel.Link(new BaseHWPin(Program.MakeIC(part)));
+                Assert.True(rig.Channel.UpdateComs(0));
+                ((dynamic)rig.Channel).OpenCommunication(IPAddress.Loopback);
+                ((dynamic)rig.Channel).RegisterASAPConnection();
+
+                var socket = ((ITCPIP)rig.Driver).SocWorker;
+                Assert.True(socket.Connected);
+                Assert.Same(socket, ((ITCPIP)second).SocWorker);
+                Assert.True(rig.Board.WaitForFrames(2));
+                Assert.All(rig.Board.Frames, f => Assert.Equal("register", f.Command));
+                Assert.Equal(new byte[] { 0x00, 0x40, 0x06, 0x00, 0x01, 0x01, 0x01, 0x00, 0x00, 0x01 }, rig.Board.Frames[0].Bytes);
+            }
+        }
+
+        [Theory, MemberData(nameof(Parts))]
+        public void DirectWriteIsHeldByTheBoard(string part)
+        {
+            using (var rig = new Rig(part))
+            {
+                Assert.True(rig.Driver.Write(rig.Pack(Address, Word)));
+                Assert.True(rig.Board.WaitForFrames(1));
+                Assert.Equal(Word, rig.Board.Memory(0x38, Address));
+                Assert.False(rig.Board.Frames.Last().Safeload);
+            }
+        }
+
+        [Theory, MemberData(nameof(AsyncParts))]
+        public void SafeloadBatchGoesInPagesThroughTheSafeloadRegisters(string part)
+        {
+            using (var rig = new Rig(part))
+            {
+                var packs = Enumerable.Range(0, 6).Select(i => rig.Pack(Address + (uint)i, new byte[] { 0, 0, 0, (byte)i }, EnMode.AutoSafeLoad)).ToArray();
+                Assert.True(rig.Driver.Write(packs));
+
+                Assert.True(rig.Board.WaitForFrames(4));
+                Frame[] frames = rig.Board.Frames;
+                Assert.All(frames, f => Assert.True(f.Safeload));
+                Assert.Equal(new uint[] { 0x6000, 0x6005, 0x6000, 0x6005 }, frames.Select(f => f.Address));
+                Assert.Equal(packs.Take(5).SelectMany(p => p.values), frames[0].Bytes);
+                Assert.Equal(packs[5].values, frames[2].Bytes);
+                // Target address of each page, then its word count.
+                Assert.Equal(new byte[] { 0, 0, 0x00, 0x10 }, frames[1].Bytes.Take(4));
+                Assert.Equal(new byte[] { 0, 0, 0x00, 0x15 }, frames[3].Bytes.Take(4));
+                Assert.Equal(5, frames[1].Bytes.Last(b => b != 0));
+                Assert.Equal(1, frames[3].Bytes.Last(b => b != 0));
+            }
+        }
+
+        [Theory, MemberData(nameof(ShortParts))]
+        public void SafeloadBatchIsSentAsOneSafeloadWrite(string part)
+        {
+            using (var rig = new Rig(part))
+            {
+                rig.Driver.Write(rig.Pack(Address, Word));
+                Assert.True(rig.Driver.Write(new[] { rig.Pack(Address, Word, EnMode.AutoSafeLoad), rig.Pack(Address + 1, Word, EnMode.AutoSafeLoad) }));
+
+                Assert.True(rig.Board.WaitForFrames(2));
+                Frame safeload = rig.Board.Frames.Last();
+                Assert.True(safeload.Safeload);
+                Assert.Equal(Address, safeload.Address);
+                Assert.Equal(Word.Concat(Word), safeload.Bytes);
+            }
+        }
+
+        [Theory, MemberData(nameof(Parts))]
+        public void ReadGivesBackTheBytes(string part)
+        {
+            using (var rig = new Rig(part))
+            {
+                rig.Driver.Write(rig.Pack(Address, Word));
+                Package read = rig.Pack(Address, new byte[4]);
+                byte[] got = rig.Driver is IAsyncRead
+                    ? (byte[])rig.AsyncRead(d => d.Read(read)).Result.ReturnBytes
+                    : (byte[])rig.Driver.Read(read).ReturnBytes;
+                Assert.Equal(Word, got);
+            }
+        }
+
+        [Theory, MemberData(nameof(Parts))]
+        public void ReadWriteSendsWritesAndReturnsReads(string part)
+        {
+            using (var rig = new Rig(part))
+            {
+                var second = new byte[] { 0x01, 0x00, 0x00, 0x00 };
+                Package read = rig.Pack(Address, new byte[4], fix: true);
+                read.read = true;
+                var packs = new[] { rig.Pack(Address, Word, fix: true), rig.Pack(Address + 1, second, fix: true), read };
+
+                PackageReturn ret = rig.Driver is IAsyncRead
+                    ? rig.AsyncRead(d => d.ReadWrite(packs)).Result
+                    : rig.Driver.ReadWrite(packs);
+
+                Assert.Equal(second, rig.Board.Memory(0x38, Address + 1));
+                Assert.Equal(Word, read.values);
+                Assert.Equal(0.5, Convert.ToDouble(ret.ReturnData.GetValue(0)));
+            }
+        }
+
+        [Theory]
+        [InlineData("ADAU1442", 0x1052, 0x11, 0x02)]
+        [InlineData("ADAU1452", 0x1052, 0x11, 0x02)]
+        [InlineData("ADAU1467", 0x1052, 0x11, 0x02)]
+        [InlineData("ADAU1701", 0x1052, 0x11, 0x02)]
+        [InlineData("ADAU1953", 0x0100, 0x04, 0x00)]
+        public void HaltAndResumeWriteTheCoreControl(string part, int register, int halt, int resume)
+        {
+            using (var rig = new Rig(part))
+            {
+                rig.Driver.Halt(true);
+                rig.Driver.Halt(false);
+                // The 14-byte family only queues the halt; the next write takes it along.
+                rig.Driver.Write(rig.Pack(Address, Word));
+
+                Assert.True(rig.Board.WaitForFrames(3));
+                Frame[] core = rig.Board.Frames.Where(f => f.Address == register).ToArray();
+                Assert.Equal(new[] { halt, resume }, core.Select(f => (int)f.Bytes[0]));
+            }
+        }
+
+        [Theory, MemberData(nameof(ShortParts))]
+        public void BufferSizeSplitsAWriteIntoFrames(string part)
+        {
+            using (var rig = new Rig(part))
+            {
+                ((ITCPIP)rig.Driver).BufferSize = 18;
+                byte[] data = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
+                rig.Driver.Write(rig.Pack(Address, data));
+
+                Assert.True(rig.Board.WaitForFrames(2));
+                System.Threading.Thread.Sleep(200);
+                Frame[] frames = rig.Board.Frames.Where(f => f.Command == "write").ToArray();
+                Assert.True(frames.Length > 1);
+                Assert.All(frames, f => Assert.True(10 + f.Bytes.Length <= 18));
+                Assert.Equal(data, frames.SelectMany(f => f.Bytes));
+            }
+        }
+
+        [Fact]
+        public void UnansweredReadTimesOutAfterHundredTicks()
+        {
+            using (var rig = new Rig("ADAU1442"))
+            {
+                rig.Board.Silent = true;
+                var driver = (ADAU1442EB_TCPIP)rig.Driver;
+                AsyncReadArgs got = null;
+                driver.RegisterAsyncReadCallback((s, e) => got = e);
+                Package read = rig.Pack(Address, new byte[4]);
+                driver.Read(read);
+                for (int i = 0; i < 99; i++)
+                    driver.TimerElapsed(null, null);
+                Assert.Null(got);
+                driver.TimerElapsed(null, null);
+                Assert.Same(read, got.Pack);
+                Assert.Null(got.Result);
+            }
+        }
+
+        [Theory, MemberData(nameof(Parts))]
+        public void NackShowsTheHostMessageAndNoData(string part)
+        {
+            using (var rig = new Rig(part))
+            {
+                var error = new StringWriter();
+                TextWriter before = Console.Error;
+                Console.SetError(error);
+                try
+                {
+                    rig.Board.ReplyStatus = 1;
+                    Package read = rig.Pack(Address, new byte[4]);
+                    PackageReturn ret = rig.Driver is IAsyncRead ? rig.AsyncRead(d => d.Read(read)).Result : rig.Driver.Read(read);
+                    Assert.Null(ret.ReturnBytes);
+                }
+                finally
+                {
+                    Console.SetError(before);
+                }
+                Assert.NotEqual("", error.ToString());
+            }
+        }
+
+        [Theory, MemberData(nameof(Parts))]
+        public void ReadOfAnUnreadableRegisterThrows(string part)
+        {
+            using (var rig = new Rig(part))
+            {
+                var map = ((SigmaRegisters)rig.IC.Registers).SpiMap;
+                map.Fields.Add(new MemoryField("Status", 0x7000, 1, 4, false, false));
+                Assert.ThrowsAny<Exception>(() => rig.Driver.Read(rig.Pack(0x7000, new byte[4])));
+                Assert.DoesNotContain(rig.Board.Frames, f => f.Command == "read");
+            }
+        }
+
+        [Fact]
+        public void SafeloadOutsideParameterRamSendsNothingAndReportsFalse()
+        {
+            using (var rig = new Rig("ADAU1467"))
+            {
+                Assert.False(rig.Driver.Write(rig.Pack(0x7000, Word, EnMode.AutoSafeLoad)));
+                System.Threading.Thread.Sleep(100);
+                Assert.Empty(rig.Board.Frames);
+            }
+        }
+    }
+}
