@@ -33,6 +33,23 @@ namespace TCPIP
             t.Start();
         }
 
+        public TCPIP1701(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            : base(info, context)
+        {
+            // Values GetObjectData could not write are missing and keep their defaults
+            foreach (System.Runtime.Serialization.SerializationEntry entry in info)
+            {
+                switch (entry.Name)
+                {
+                    case BUFFS: serializedBufferSize = (uint)entry.Value; break;
+                    case TCPIPPORT: serializedport = (int)entry.Value; break;
+                    case TCPIPID: serializedipaddress = Convert.ToString(entry.Value); break;
+                    case TCPIPBUFSIZEINDEX: selectedconmboindex = (int)entry.Value; break;
+                }
+            }
+            BackWardDeserialization(info, Revision);
+        }
+
         /// <summary>
         /// Runs once, five seconds after construction. The first automatic connect attempt shows no
         /// error dialog, because the flag is only set after it. The timer is then disposed so it
@@ -53,11 +70,11 @@ namespace TCPIP
             }
         }
 
-        uint serializedBufferSize;
+        uint serializedBufferSize = 1500;
         int serializedport;
         string serializedipaddress;
         bool showsigmamessagebox = false;
-        int selectedconmboindex;
+        int selectedconmboindex = 8;
 
         // Key under which the host saves the PC protocol, and the protocol names it may hold.
         const string HWSTR = "m_CommonPCprotocol";
@@ -408,6 +425,7 @@ namespace TCPIP
             if (driverTable.Count > 0)
             {
                 CloseCommunication();
+                tcpform.UpdateText(false);
             }
         }
 
@@ -416,6 +434,7 @@ namespace TCPIP
             if (driverTable.Count > 0)
             {
                 OpenCommunication(IPAddress.Parse(tcpform.ipaddresslabel.Text));
+                tcpform.UpdateText(m_socWorker.Connected);
             }
         }
 
@@ -430,7 +449,7 @@ namespace TCPIP
 
         Socket m_socWorker;
         IPAddress TCPIPAddress;
-        int port;
+        int port = 8086;
         /// <summary>
         /// The address is stored before connecting, so it is kept even when the connect fails. The
         /// new socket is given to every driver before Connect, so the drivers hold it in either

@@ -119,7 +119,7 @@ namespace TCPIP
             catch { }
         }
 
-        private uint serializedBufferSize;
+        private uint serializedBufferSize = 1500;
         private int serializedport;
         private string serializedipaddress;
         
@@ -131,8 +131,6 @@ namespace TCPIP
         {
             try
             {
-                // serializedBufferSize and serializedport are never assigned in this class, so
-                // these still hold their defaults unless set elsewhere.
                 for (int i = 0; i < driverTable.Count; i++)
                     ((ADAU1953EB_TCPIP)(GetHWDriver(i))).BufferSize = serializedBufferSize;
 
@@ -434,7 +432,10 @@ namespace TCPIP
         void tcpform_CloseConnection(object sender, EventArgs e)
         {
             if (driverTable.Count > 0)
+            {
                 CloseCommunication();
+                tcpform.UpdateText(false);
+            }
         }
 
         /// <summary>
@@ -446,7 +447,10 @@ namespace TCPIP
         {
 
             if (driverTable.Count > 0)
+            {
                 OpenCommunication(IPAddress.Parse(tcpform.ipaddresslabel.Text));
+                tcpform.UpdateText(m_socWorker.Connected);
+            }
             
         }
 
@@ -461,17 +465,13 @@ namespace TCPIP
         public void OpenCommunication(IPAddress ipaddress)
         {
 
-            // UpdateComs creates and connects a socket only when none exists; if it fails, nothing
-            // below runs and the requested address is not stored.
-            if (UpdateComs(0) && SysCommonInfo.IsWriteMode)
+            if (SysCommonInfo.IsWriteMode)
             {
                 TCPIPAddress = ipaddress;
                 try
                 {
-                    // UpdateComs has just ensured m_socWorker is non-null, so this dereference
-                    // only runs after a successful connect; a connected socket is closed before
-                    // being replaced.
-                    if (m_socWorker.Connected)
+                    // A connected socket is closed before being replaced.
+                    if (m_socWorker != null && m_socWorker.Connected)
                         m_socWorker.Close();
                     // A fresh socket is needed because a closed Socket cannot be reconnected;
                     // every driver must then be handed this new instance.
@@ -531,8 +531,8 @@ namespace TCPIP
         #region variable declaration and Initialization
                 //IpAddress to be used in connection
         private System.Net.IPAddress TCPIPAddress;
-        int port;
-        private int selectedconmboindex;
+        int port = 8086;
+        private int selectedconmboindex = 8;
         //Protocol name this channel reports and forces
         const string ProtocolName = Tokens.PcProtocol;
         #endregion     

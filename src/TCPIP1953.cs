@@ -26,6 +26,18 @@ namespace TCPIP
         /// </summary>
         public TCPIP1953(SerializationInfo info, StreamingContext context) : base(info, context)
         {
+            // Values GetObjectData could not write are missing and keep their defaults
+            foreach (SerializationEntry entry in info)
+            {
+                switch (entry.Name)
+                {
+                    case Tokens.TCPBuffer: serializedBufferSize = (uint)entry.Value; break;
+                    case Tokens.TCPPort: serializedport = (int)entry.Value; break;
+                    case Tokens.TCPAddress: serializedipaddress = Convert.ToString(entry.Value); break;
+                    case Tokens.TCPSelectedIdx: selectedconmboindex = (int)entry.Value; break;
+                }
+            }
+            BackWardDeserialization(info, Revision);
         }
         #endregion Constructors
         #endregion Deserializer

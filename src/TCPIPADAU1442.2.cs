@@ -24,7 +24,7 @@ namespace TCPIP
         private int selectedconmboindex = 8;
         private bool ShowSigmaMessagebox;
         private Socket m_socWorker;
-        private uint serializedBufferSize;
+        private uint serializedBufferSize = 1500;
         private string serializedipaddress = "";
         private int serializedport;
         private System.Timers.Timer t;
@@ -299,9 +299,7 @@ namespace TCPIP
             this.TCPIPAddress = ipaddress;
             try
             {
-                // m_socWorker is read before any null check; when it is null the resulting
-                // exception lands in the catch below and no socket is created.
-                if (this.m_socWorker.Connected)
+                if ((this.m_socWorker != null) && this.m_socWorker.Connected)
                 {
                     this.m_socWorker.Close();
                 }
@@ -420,6 +418,7 @@ namespace TCPIP
             if (base.driverTable.Count > 0)
             {
                 this.CloseCommunication();
+                this.tcpform.UpdateText(false);
             }
         }
 
@@ -441,6 +440,7 @@ namespace TCPIP
             if (base.driverTable.Count > 0)
             {
                 this.OpenCommunication(System.Net.IPAddress.Parse(this.tcpform.ipaddresslabel.Text));
+                this.tcpform.UpdateText(this.m_socWorker.Connected);
             }
         }
 

@@ -29,7 +29,18 @@ namespace TCPIP
         public TCPIPADAU1442(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
-
+            // Values GetObjectData could not write are missing and keep their defaults
+            foreach (SerializationEntry entry in info)
+            {
+                switch (entry.Name)
+                {
+                    case "bsize": this.serializedBufferSize = (uint) entry.Value; break;
+                    case "Port": this.serializedport = (int) entry.Value; break;
+                    case "IPAddress": this.serializedipaddress = Convert.ToString(entry.Value); break;
+                    case "CbIndex": this.selectedconmboindex = (int) entry.Value; break;
+                }
+            }
+            this.BackWardDeserialization(info, base.Revision);
         }
 
         #endregion

@@ -27,13 +27,13 @@ namespace TCPIP
 
         System.Timers.Timer t;
         bool ShowSigmaMessagebox=false;
-        uint serializedBufferSize;
+        uint serializedBufferSize = 1500;
         int serializedport;
         string serializedipaddress;
-        int selectedconmboindex;
+        int selectedconmboindex = 8;
         TCPIPFormB tcpform;
         IPAddress TCPIPAddress;
-        int port;
+        int port = 8086;
         Socket m_socWorker;
         const string TCPIP_REV0F = "ADAU1467_EVAL_TCPIP_REV0F";
         const string TCPIP_REV4X = "ADAU1467_EVAL_TCPIP_REV4C";
@@ -594,6 +594,7 @@ namespace TCPIP
             if (driverTable.Count > 0)
             {
                 CloseCommunication();
+                tcpform.UpdateText(false);
             }
         }
 
@@ -602,6 +603,7 @@ namespace TCPIP
             if (driverTable.Count > 0)
             {
                 OpenCommunication(System.Net.IPAddress.Parse(tcpform.ipaddresslabel.Text));
+                tcpform.UpdateText(m_socWorker.Connected);
             }
         }
 

@@ -32,7 +32,21 @@ namespace TCPIP
         /// This constructor is required by ISerializable deserialization. If it is removed, loading
         /// a saved project fails with a SerializationException instead of building the node.
         /// </summary>
-        public TCPIPADAU1467(SerializationInfo info, StreamingContext context) { }
+        public TCPIPADAU1467(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+            // Values GetObjectData could not write are missing and keep their defaults
+            foreach (SerializationEntry entry in info)
+            {
+                switch (entry.Name)
+                {
+                    case "BufferSize": serializedBufferSize = (uint)entry.Value; break;
+                    case "port": serializedport = (int)entry.Value; break;
+                    case "TCPIPAddress": serializedipaddress = Convert.ToString(entry.Value); break;
+                    case "selectedconmboindex": selectedconmboindex = (int)entry.Value; break;
+                }
+            }
+            BackWardDeserialization(info, Revision);
+        }
         #endregion
     }
 }
