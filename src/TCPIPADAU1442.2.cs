@@ -24,7 +24,7 @@ namespace TCPIP
         private int selectedconmboindex = 8;
         private bool ShowSigmaMessagebox;
         private Socket m_socWorker;
-        private uint serializedBufferSize;
+        private uint serializedBufferSize = 1500;
         private string serializedipaddress = "";
         private int serializedport;
         private System.Timers.Timer t;
@@ -418,6 +418,7 @@ namespace TCPIP
             if (base.driverTable.Count > 0)
             {
                 this.CloseCommunication();
+                this.tcpform.UpdateText(false);
             }
         }
 
@@ -439,6 +440,7 @@ namespace TCPIP
             if (base.driverTable.Count > 0)
             {
                 this.OpenCommunication(System.Net.IPAddress.Parse(this.tcpform.ipaddresslabel.Text));
+                this.tcpform.UpdateText(this.m_socWorker.Connected);
             }
         }
 
