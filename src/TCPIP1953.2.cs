@@ -465,13 +465,17 @@ namespace TCPIP
         public void OpenCommunication(IPAddress ipaddress)
         {
 
-            if (SysCommonInfo.IsWriteMode)
+            // UpdateComs creates and connects a socket only when none exists; if it fails, nothing
+            // below runs and the requested address is not stored.
+            if (UpdateComs(0) && SysCommonInfo.IsWriteMode)
             {
                 TCPIPAddress = ipaddress;
                 try
                 {
-                    // A connected socket is closed before being replaced.
-                    if (m_socWorker != null && m_socWorker.Connected)
+                    // UpdateComs has just ensured m_socWorker is non-null, so this dereference
+                    // only runs after a successful connect; a connected socket is closed before
+                    // being replaced.
+                    if (m_socWorker.Connected)
                         m_socWorker.Close();
                     // A fresh socket is needed because a closed Socket cannot be reconnected;
                     // every driver must then be handed this new instance.

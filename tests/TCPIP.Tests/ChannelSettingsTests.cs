@@ -76,8 +76,9 @@ namespace TCPIP.Tests
                 openClose.PerformClick();
                 Assert.Equal("Close", openClose.Text);
                 ((Button)form.Controls["button2"]).PerformClick();
-                Assert.True(board.WaitForFrames(1));
-                Assert.Equal("register", board.Frames.Single().Command);
+                // The 1953 also registers on the link to its own host that it makes first.
+                Assert.True(board.WaitForFrames(type == typeof(TCPIP1953) ? 2 : 1));
+                Assert.All(board.Frames, f => Assert.Equal("register", f.Command));
                 form.comboBox1.SelectedIndex = 0;
                 Assert.Equal(256u, driver.BufferSize);
                 openClose.PerformClick();

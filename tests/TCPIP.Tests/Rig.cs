@@ -17,6 +17,7 @@ namespace TCPIP.Tests
         public readonly BaseIC IC;
         public readonly BaseHWdriver Driver;
         public readonly EvalBoard Board;
+        readonly int opened;
 
         public Rig(string part, bool open = true)
         {
@@ -32,7 +33,13 @@ namespace TCPIP.Tests
             // The 1953 registers on the link to its own host before it opens the one asked for.
             if (open && part == "ADAU1953")
                 Board.WaitForFrames(1);
+            opened = Board.Frames.Length;
         }
+
+        /// <summary>The frames the board decoded since the link was opened.</summary>
+        public Board.Frame[] Frames => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(Board.Frames, opened));
+
+        public bool WaitForFrames(int count) => Board.WaitForFrames(opened + count);
 
         /// <summary>Sets a private field; stop: stops the timer the field holds instead.</summary>
         public static void Set(object target, string field, object value, bool stop = false)

@@ -32,9 +32,9 @@ namespace TCPIP.Tests
                 var socket = ((ITCPIP)rig.Driver).SocWorker;
                 Assert.True(socket.Connected);
                 Assert.Same(socket, ((ITCPIP)second).SocWorker);
-                Assert.True(rig.Board.WaitForFrames(2));
-                Assert.All(rig.Board.Frames, f => Assert.Equal("register", f.Command));
-                Assert.Equal(new byte[] { 0x00, 0x40, 0x06, 0x00, 0x01, 0x01, 0x01, 0x00, 0x00, 0x01 }, rig.Board.Frames[0].Bytes);
+                Assert.True(rig.WaitForFrames(2));
+                Assert.All(rig.Frames, f => Assert.Equal("register", f.Command));
+                Assert.Equal(new byte[] { 0x00, 0x40, 0x06, 0x00, 0x01, 0x01, 0x01, 0x00, 0x00, 0x01 }, rig.Frames[0].Bytes);
             }
         }
 
@@ -44,9 +44,9 @@ namespace TCPIP.Tests
             using (var rig = new Rig(part))
             {
                 Assert.True(rig.Driver.Write(rig.Pack(Address, Word)));
-                Assert.True(rig.Board.WaitForFrames(1));
+                Assert.True(rig.WaitForFrames(1));
                 Assert.Equal(Word, rig.Board.Memory(0x38, Address));
-                Assert.False(rig.Board.Frames.Last().Safeload);
+                Assert.False(rig.Frames.Last().Safeload);
             }
         }
 
@@ -58,8 +58,8 @@ namespace TCPIP.Tests
                 var packs = Enumerable.Range(0, 6).Select(i => rig.Pack(Address + (uint)i, new byte[] { 0, 0, 0, (byte)i }, EnMode.AutoSafeLoad)).ToArray();
                 Assert.True(rig.Driver.Write(packs));
 
-                Assert.True(rig.Board.WaitForFrames(4));
-                Frame[] frames = rig.Board.Frames;
+                Assert.True(rig.WaitForFrames(4));
+                Frame[] frames = rig.Frames;
                 Assert.All(frames, f => Assert.True(f.Safeload));
                 Assert.Equal(new uint[] { 0x6000, 0x6005, 0x6000, 0x6005 }, frames.Select(f => f.Address));
                 Assert.Equal(packs.Take(5).SelectMany(p => p.values), frames[0].Bytes);
@@ -80,8 +80,8 @@ namespace TCPIP.Tests
                 rig.Driver.Write(rig.Pack(Address, Word));
                 Assert.True(rig.Driver.Write(new[] { rig.Pack(Address, Word, EnMode.AutoSafeLoad), rig.Pack(Address + 1, Word, EnMode.AutoSafeLoad) }));
 
-                Assert.True(rig.Board.WaitForFrames(2));
-                Frame safeload = rig.Board.Frames.Last();
+                Assert.True(rig.WaitForFrames(2));
+                Frame safeload = rig.Frames.Last();
                 Assert.True(safeload.Safeload);
                 Assert.Equal(Address, safeload.Address);
                 Assert.Equal(Word.Concat(Word), safeload.Bytes);
@@ -137,8 +137,8 @@ namespace TCPIP.Tests
                 // The 14-byte family only queues the halt; the next write takes it along.
                 rig.Driver.Write(rig.Pack(Address, Word));
 
-                Assert.True(rig.Board.WaitForFrames(3));
-                Frame[] core = rig.Board.Frames.Where(f => f.Address == register).ToArray();
+                Assert.True(rig.WaitForFrames(3));
+                Frame[] core = rig.Frames.Where(f => f.Address == register).ToArray();
                 Assert.Equal(new[] { halt, resume }, core.Select(f => (int)f.Bytes[0]));
             }
         }
@@ -152,9 +152,9 @@ namespace TCPIP.Tests
                 byte[] data = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
                 rig.Driver.Write(rig.Pack(Address, data));
 
-                Assert.True(rig.Board.WaitForFrames(2));
+                Assert.True(rig.WaitForFrames(2));
                 System.Threading.Thread.Sleep(200);
-                Frame[] frames = rig.Board.Frames.Where(f => f.Command == "write").ToArray();
+                Frame[] frames = rig.Frames.Where(f => f.Command == "write").ToArray();
                 Assert.True(frames.Length > 1);
                 Assert.All(frames, f => Assert.True(10 + f.Bytes.Length <= 18));
                 Assert.Equal(data, frames.SelectMany(f => f.Bytes));
@@ -212,7 +212,7 @@ namespace TCPIP.Tests
                 var map = ((SigmaRegisters)rig.IC.Registers).SpiMap;
                 map.Fields.Add(new MemoryField("Status", 0x7000, 1, 4, false, false));
                 Assert.ThrowsAny<Exception>(() => rig.Driver.Read(rig.Pack(0x7000, new byte[4])));
-                Assert.DoesNotContain(rig.Board.Frames, f => f.Command == "read");
+                Assert.DoesNotContain(rig.Frames, f => f.Command == "read");
             }
         }
 
@@ -223,7 +223,7 @@ namespace TCPIP.Tests
             {
                 Assert.False(rig.Driver.Write(rig.Pack(0x7000, Word, EnMode.AutoSafeLoad)));
                 System.Threading.Thread.Sleep(100);
-                Assert.Empty(rig.Board.Frames);
+                Assert.Empty(rig.Frames);
             }
         }
     }
