@@ -41,7 +41,8 @@ public static class Program
         uint address = Convert.ToUInt32(args[1], 16);
         byte[] bytes = Enumerable.Range(0, args[2].Length / 2).Select(i => Convert.ToByte(args[2].Substring(2 * i, 2), 16)).ToArray();
         channel.OpenCommunication(IPAddress.Parse(args.Length > 3 ? args[3] : "127.0.0.1"));
-        channel.RegisterASAPConnection();
+        if (part != "ADAU1472")
+            channel.RegisterASAPConnection();
 
         driver.Halt(true);
         driver.Write(new Package(null, ic, "Parameter") { address = address, values = bytes, mode = EnMode.Single });
@@ -87,6 +88,7 @@ public static class Program
             case "ADAU1467": return new TCPIPADAU1467();
             case "ADAU1701": return new TCPIP1701();
             case "ADAU1953": return new TCPIP1953();
+            case "ADAU1472": return new TCPIPADAU1472();
         }
         throw new ArgumentException("unknown part " + part);
     }

@@ -12,8 +12,6 @@ using Northwoods.Go;
 using TCPIP;
 using Xunit;
 
-// Windows Forms under mono crashes now and then when two tests drive forms at once.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TCPIP.Tests
 {
