@@ -30,32 +30,16 @@ namespace Board
         }
     }
 
-    public class EvalBoard : IDisposable
+    /// <summary>What a board holds: the bytes last written to each chip and register, and the frames it decoded.</summary>
+    public abstract class BoardMemory
     {
-        readonly Framing framing;
-        readonly TcpListener listener;
-        readonly TextWriter log;
         readonly Dictionary<Tuple<int, uint>, byte[]> memory = new Dictionary<Tuple<int, uint>, byte[]>();
         readonly List<Frame> frames = new List<Frame>();
-        TcpClient client;
+        protected readonly TextWriter log;
 
-        public EvalBoard(IPAddress address, int port, Framing framing, TextWriter log)
+        protected BoardMemory(TextWriter log)
         {
-            this.framing = framing;
             this.log = log;
-            listener = new TcpListener(address, port);
-        }
-
-        public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
-
-        /// <summary>What the board does to its replies: a status to send instead of 0, or no reply at all.</summary>
-        public byte ReplyStatus { get; set; }
-        public bool Silent { get; set; }
-
-        public void Start()
-        {
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
         }
 
         public Frame[] Frames
@@ -79,6 +63,55 @@ namespace Board
                 byte[] bytes;
                 return memory.TryGetValue(Tuple.Create(chip, address), out bytes) ? bytes : null;
             }
+        }
+
+        /// <summary>Keeps the bytes of a write.</summary>
+        protected void Store(Frame write)
+        {
+            lock (memory)
+                memory[Tuple.Create(write.Chip, write.Address)] = write.Bytes;
+        }
+
+        /// <summary>Fills a read with the bytes held, cut or padded with zeros to the length asked.</summary>
+        protected void Answer(Frame read, int length)
+        {
+            read.Bytes = new byte[length];
+            byte[] held = Memory(read.Chip, read.Address) ?? new byte[0];
+            Array.Copy(held, read.Bytes, Math.Min(held.Length, length));
+        }
+
+        /// <summary>Keeps and prints a decoded frame.</summary>
+        protected void Record(Frame frame)
+        {
+            lock (frames)
+                frames.Add(frame);
+            log.WriteLine(frame);
+        }
+    }
+
+    public class EvalBoard : BoardMemory, IDisposable
+    {
+        readonly Framing framing;
+        readonly TcpListener listener;
+        TcpClient client;
+
+        public EvalBoard(IPAddress address, int port, Framing framing, TextWriter log)
+            : base(log)
+        {
+            this.framing = framing;
+            listener = new TcpListener(address, port);
+        }
+
+        public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
+
+        /// <summary>What the board does to its replies: a status to send instead of 0, or no reply at all.</summary>
+        public byte ReplyStatus { get; set; }
+        public bool Silent { get; set; }
+
+        public void Start()
+        {
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
         }
 
         void Serve()
@@ -129,8 +162,7 @@ namespace Board
                     int count = (int)Number(head, 3 + wide, wide);
                     frame.Address = Number(head, 3 + 2 * wide, 2);
                     frame.Bytes = Read(stream, count);
-                    lock (memory)
-                        memory[Tuple.Create(frame.Chip, frame.Address)] = frame.Bytes;
+                    Store(frame);
                     break;
                 case 10:
                     byte[] request = Read(stream, wide + 1 + wide + 2 + (framing == Framing.Long ? 2 : 0));
@@ -138,18 +170,14 @@ namespace Board
                     frame.Chip = request[wide];
                     int length = (int)Number(request, wide + 1, wide);
                     frame.Address = Number(request, 1 + 2 * wide, 2);
-                    frame.Bytes = new byte[length];
-                    byte[] held = Memory(frame.Chip, frame.Address) ?? new byte[0];
-                    Array.Copy(held, frame.Bytes, Math.Min(held.Length, length));
+                    Answer(frame, length);
                     if (!Silent)
                         Reply(stream, frame);
                     break;
                 default:
                     throw new IOException("unknown command " + command);
             }
-            lock (frames)
-                frames.Add(frame);
-            log.WriteLine(frame);
+            Record(frame);
             return true;
         }
 

@@ -15,15 +15,13 @@ using WebSocketSharp.Server;
 
 namespace Board
 {
-    public class WsBoard : IDisposable
+    public class WsBoard : BoardMemory, IDisposable
     {
         readonly WebSocketServer server;
-        readonly TextWriter log;
-        readonly Dictionary<Tuple<int, uint>, byte[]> memory = new Dictionary<Tuple<int, uint>, byte[]>();
-        readonly List<Frame> frames = new List<Frame>();
 
         /// <summary>Port 0 takes a free port.</summary>
         public WsBoard(int port, TextWriter log)
+            : base(log)
         {
             if (port == 0)
             {
@@ -32,7 +30,6 @@ namespace Board
                 port = ((IPEndPoint)free.LocalEndpoint).Port;
                 free.Stop();
             }
-            this.log = log;
             server = new WebSocketServer(IPAddress.Loopback, port);
             server.AddWebSocketService<Session>("/ws", session => session.Board = this);
         }
@@ -46,30 +43,6 @@ namespace Board
         public void Start()
         {
             server.Start();
-        }
-
-        /// <summary>The commands decoded, one for each device and address of a message.</summary>
-        public Frame[] Frames
-        {
-            get { lock (frames) return frames.ToArray(); }
-        }
-
-        /// <summary>Waits until at least count commands were decoded.</summary>
-        public bool WaitForFrames(int count, int milliseconds = 3000)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
-            while (Frames.Length < count && DateTime.Now < end)
-                Thread.Sleep(10);
-            return Frames.Length >= count;
-        }
-
-        public byte[] Memory(int chip, uint address)
-        {
-            lock (memory)
-            {
-                byte[] bytes;
-                return memory.TryGetValue(Tuple.Create(chip, address), out bytes) ? bytes : null;
-            }
         }
 
         /// <summary>Carries out one message; the reply to its reads, or null.</summary>
@@ -86,23 +59,18 @@ namespace Board
                 string value = (string)line["value"];
                 if (method == "read")
                 {
-                    frame.Bytes = new byte[int.Parse(value)];
-                    byte[] held = Memory(frame.Chip, frame.Address) ?? new byte[0];
-                    Array.Copy(held, frame.Bytes, Math.Min(held.Length, frame.Bytes.Length));
+                    Answer(frame, int.Parse(value));
                     read.Add(new JObject { ["device"] = line["device"], ["address"] = line["address"],
                         ["value"] = string.Concat(frame.Bytes.Select(b => b.ToString("X2"))) });
                 }
                 else if (method == "write" || method == "safeload")
                 {
                     frame.Bytes = Enumerable.Range(0, value.Length / 2).Select(i => Convert.ToByte(value.Substring(2 * i, 2), 16)).ToArray();
-                    lock (memory)
-                        memory[Tuple.Create(frame.Chip, frame.Address)] = frame.Bytes;
+                    Store(frame);
                 }
                 else
                     continue;
-                lock (frames)
-                    frames.Add(frame);
-                log.WriteLine(frame);
+                Record(frame);
             }
             if (read.Count == 0 || Silent)
                 return null;
