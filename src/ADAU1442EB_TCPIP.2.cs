@@ -83,7 +83,7 @@ namespace TCPIP
             PreservedRegValues(pack);
             SetPackPartProtocol(pack);
 
-            MemoryField field = new MemoryField();
+            MemoryField field = spiSpecMap.GetMemoryField(pack.address);
 
             if (field.IsRam)
             {
@@ -461,8 +461,6 @@ namespace TCPIP
         {
             if (OnOff)
             {
-                // Both branches write register 0x1052 but only queue the data; nothing is flushed
-                // here.
                 int data = 0x1052;
                 byte[] databa = new byte[2];
                 databa[0] = 0x11;
@@ -478,6 +476,7 @@ namespace TCPIP
 
                 WriteData((ushort)data, databa, 2, false);
             }
+            Flush();
         }
 
         protected byte[] GetAddresses(Package pack, int Pages, bool safeLoad)

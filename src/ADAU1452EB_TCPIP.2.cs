@@ -113,9 +113,7 @@ namespace TCPIP
         {
             PreservedRegValues(pack);
             SetPackPartProtocol(pack);
-            MemoryField m = new MemoryField();
-            // A newly built MemoryField is tested here, not one looked up by the pack address, so
-            // this branch doesn't depend on the pack.
+            MemoryField m = spiSpecMap.GetMemoryField(pack.address);
             if (!m.IsRam)
             {
                 WriteData((ushort)pack.address, pack.values, pack.values.Length, false);
@@ -503,8 +501,6 @@ namespace TCPIP
         {
             if (OnOff)
             { 
-                // Halt only queues the 2-byte write to the direct access address and doesn't
-                // flush. The next Flush sends it together with whatever follows.
                 int adr = DIRECTACCESS;
                 byte[] halt = new byte[2] { 0x11, 0xc0 };
                 WriteData((ushort)adr, halt, 2, false);
@@ -515,6 +511,7 @@ namespace TCPIP
                 byte[] halt = new byte[2] { 0x02, 0x00 };
                 WriteData((ushort)adr, halt, 2, false);
             }
+            Flush();
         }
         //generate the address for safeload as it is shared among all the drivers
         protected byte[] GetAddresses(Package pack, int Pages, bool safeLoad)

@@ -502,9 +502,6 @@ namespace TCPIP
         }
 
 
-        /// <summary>
-        /// Only queues the write; it goes out with the next Flush.
-        /// </summary>
         public override void Halt(bool OnOff)
         {
 
@@ -512,7 +509,7 @@ namespace TCPIP
                 WriteData(0x1052, new byte[2] { 0x11, 0xC0 }, 0x2, false);
             else
                 WriteData(0x1052, new byte[2] { 0x2, 0x0 }, 0x2, false);
-
+            Flush();
         }
 
         /// <summary>

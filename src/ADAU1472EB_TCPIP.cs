@@ -347,10 +347,9 @@ namespace TCPIP
 
         public override void Halt(bool OnOff)
         {
-            // Halt only queues the 2-byte write to the direct access register and doesn't flush.
-            // The next Flush sends it together with whatever follows.
             byte[] halt = OnOff ? new byte[2] { 0x11, 0xc0 } : new byte[2] { 0x02, 0x00 };
             WriteData(DIRECTACCESS, halt, 2, false);
+            Flush();
         }
 
         /// <summary>

@@ -328,11 +328,7 @@ namespace TCPIP
 
         protected override string ForceHWdriver(int cs, string pcProtocol, string partNum)
         {
-            // The other parts of the 145x family use the ADAU1452 driver
-            if (partNum == "ADAU1450" || partNum == "ADAU1451")
-            {
-                return "ADAU1452";
-            }
+            // No driver name is forced for any cs, protocol or part number.
             return "";
         }
 

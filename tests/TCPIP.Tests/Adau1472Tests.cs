@@ -75,7 +75,7 @@ namespace TCPIP.Tests
             Assert.Equal(256u, channel.iIclild.Device.Properties["Buffer Size"]);
 
             // A write, 7 safeload words as pages of 5 and 2, a read back as 8.24, mixed reads and
-            // writes, and halts that go out with the next command.
+            // writes, and halts.
             Assert.True(driver.Write(Pack(0x20010, 1, 0, 0, 0)));
             Package[] words = Enumerable.Range(0, 7).Select(i => Pack((uint)(0x20100 + i), 0, 0, 0, (byte)i)).ToArray();
             foreach (Package p in words)
@@ -89,11 +89,10 @@ namespace TCPIP.Tests
             back.read = true;
             Assert.Equal(new byte[] { 0, 0, 0, 9 }, driver.ReadWrite(new[] { Pack(0x20020, 0, 0, 0, 9), back }).ReturnBytes);
             driver.Halt(true);
-            Assert.True(driver.Write(Pack(0x20030, 0, 0, 0, 1)));
-            Assert.True(board.WaitForFrames(10));
+            Assert.True(board.WaitForFrames(9));
             Assert.Equal(new byte[] { 0x11, 0xC0 }, board.Memory(0x38, 0x1052));
             driver.Halt(false);
-            Assert.NotNull(driver.Read(Pack(0x20030, 0, 0, 0, 0)));
+            Assert.True(board.WaitForFrames(10));
             Assert.Equal(new byte[] { 0x02, 0x00 }, board.Memory(0x38, 0x1052));
 
             Frame[] safeload = board.Frames.Where(f => f.Safeload).ToArray();

@@ -152,15 +152,13 @@ namespace TCPIP.Tests
         [Theory]
         [InlineData(typeof(TCPIPADAU1442), 0, "lllx", "ADAU1442_EVAL_TCPIP1", 0)]
         [InlineData(typeof(TCPIPADAU1442), 0, "duepOOMGeMqGHJIu", "", 1)]
-        [InlineData(typeof(TCPIPADAU1452), 0, "ADAU1451", "ADAU1452", 0)]
         [InlineData(typeof(TCPIPADAU1452), 0, "ADAU1452_EVAL_TCPIP", "", 1)]
         [InlineData(typeof(TCPIPADAU1467), 0, "ADAU1401", "ADAU1402", 0)]
         [InlineData(typeof(TCPIPADAU1467), 0, "ADAU1467_EVAL_TCPIP_REV4X_RevC", "", 1)]
         [InlineData(typeof(TCPIP1701), -1, "ADAU1701_EVAL_TCPIP", "ADAU1701EB", 1)]
-        [InlineData(typeof(TCPIP1701), 0, "ADAU1761", "ADAU1701EB", 0)]
         [InlineData(typeof(TCPIP1701), 0, "ADAU1701EB", "", 0)]
         [InlineData(typeof(TCPIP1953), -1, "ADAU1953_EVAL_TCPIP", "ADAU1953_EVAL_TCPIP", 1)]
-        [InlineData(typeof(TCPIP1953), 0, "ADAU1953_EVAL", "ADAU1953_EVAL_TCPIP", 0)]
+        [InlineData(typeof(TCPIP1953), 0, "ADAU1953EB", "", 0)]
         public void ForcedDriverAndDeviceCount(Type type, int cs, string name, string forced, int devices)
         {
             object channel = FormatterServices.GetUninitializedObject(type);

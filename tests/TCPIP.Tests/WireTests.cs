@@ -69,6 +69,14 @@ namespace TCPIP.Tests
                 Assert.Equal(new byte[] { 0, 0, 0x00, 0x15 }, frames[3].Bytes.Take(4));
                 Assert.Equal(5, frames[1].Bytes.Last(b => b != 0));
                 Assert.Equal(1, frames[3].Bytes.Last(b => b != 0));
+
+                // A single pack in parameter RAM goes the same way.
+                rig.Driver.Write(rig.Pack(Address, Word, EnMode.AutoSafeLoad));
+                Assert.True(rig.WaitForFrames(6));
+                frames = rig.Frames;
+                Assert.Equal(new uint[] { 0x6000, 0x6005 }, frames.Skip(4).Select(f => f.Address));
+                Assert.Equal(Word, frames[4].Bytes);
+                Assert.Equal(new byte[] { 0, 0, 0x00, 0x10 }, frames[5].Bytes.Take(4));
             }
         }
 
@@ -123,21 +131,19 @@ namespace TCPIP.Tests
         }
 
         [Theory]
-        [InlineData("ADAU1442", 0x1052, 0x11, 0x02)]
-        [InlineData("ADAU1452", 0x1052, 0x11, 0x02)]
-        [InlineData("ADAU1467", 0x1052, 0x11, 0x02)]
-        [InlineData("ADAU1701", 0x1052, 0x11, 0x02)]
-        [InlineData("ADAU1953", 0x0100, 0x04, 0x00)]
-        public void HaltAndResumeWriteTheCoreControl(string part, int register, int halt, int resume)
+        [InlineData("ADAU1442", 0x1052, 0x11, 0x02, 2)]
+        [InlineData("ADAU1452", 0x1052, 0x11, 0x02, 2)]
+        [InlineData("ADAU1467", 0x1052, 0x11, 0x02, 2)]
+        [InlineData("ADAU1701", 0x1052, 0x11, 0x02, 2)]
+        [InlineData("ADAU1953", 0x0100, 0x04, 0x00, 3)]
+        public void HaltAndResumeWriteTheCoreControl(string part, int register, int halt, int resume, int frames)
         {
             using (var rig = new Rig(part))
             {
                 rig.Driver.Halt(true);
                 rig.Driver.Halt(false);
-                // The 14-byte family only queues the halt; the next write takes it along.
-                rig.Driver.Write(rig.Pack(Address, Word));
 
-                Assert.True(rig.WaitForFrames(3));
+                Assert.True(rig.WaitForFrames(frames));
                 Frame[] core = rig.Frames.Where(f => f.Address == register).ToArray();
                 Assert.Equal(new[] { halt, resume }, core.Select(f => (int)f.Bytes[0]));
             }
