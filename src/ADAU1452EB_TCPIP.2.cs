@@ -136,11 +136,6 @@ namespace TCPIP
             if (pack.mode == EnMode.AutoSafeLoad)
             {
                 SafeLoad(pack);
-                bool result = Flush();
-                if (!result)
-                {
-                    return false;
-                }
             }
             return true;
         }

@@ -71,12 +71,21 @@ namespace TCPIP.Tests
                 Assert.Equal(1, frames[3].Bytes.Last(b => b != 0));
 
                 // A single pack in parameter RAM goes the same way.
-                rig.Driver.Write(rig.Pack(Address, Word, EnMode.AutoSafeLoad));
+                Assert.True(rig.Driver.Write(rig.Pack(Address, Word, EnMode.AutoSafeLoad)));
                 Assert.True(rig.WaitForFrames(6));
                 frames = rig.Frames;
                 Assert.Equal(new uint[] { 0x6000, 0x6005 }, frames.Skip(4).Select(f => f.Address));
                 Assert.Equal(Word, frames[4].Bytes);
                 Assert.Equal(new byte[] { 0, 0, 0x00, 0x10 }, frames[5].Bytes.Take(4));
+
+                // With one SingleSafeLoad pack, each pack goes alone: that one plainly, the others by safeload.
+                Assert.True(rig.Driver.Write(new[] { rig.Pack(0x40, Word, EnMode.SingleSafeLoad), rig.Pack(0x41, Word, EnMode.AutoSafeLoad), rig.Pack(0x42, Word, EnMode.AutoSafeLoad) }));
+                Assert.True(rig.WaitForFrames(11));
+                frames = rig.Frames.Skip(6).ToArray();
+                Assert.Equal(new uint[] { 0x40, 0x6000, 0x6005, 0x6000, 0x6005 }, frames.Select(f => f.Address));
+                Assert.False(frames[0].Safeload);
+                Assert.Equal(new byte[] { 0, 0, 0x00, 0x41 }, frames[2].Bytes.Take(4));
+                Assert.Equal(new byte[] { 0, 0, 0x00, 0x42 }, frames[4].Bytes.Take(4));
             }
         }
 
