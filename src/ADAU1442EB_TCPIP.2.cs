@@ -75,7 +75,7 @@ namespace TCPIP
         }
 
         /// <summary>
-        /// Always reports success, so a true result says nothing about whether any bytes reached
+        /// False when a direct write could not be sent; true says nothing about whether any bytes reached
         /// the board.
         /// </summary>
         public override bool Write(Package pack)
@@ -90,7 +90,7 @@ namespace TCPIP
                 if (pack.mode == 0 || pack.mode == 3)
                 {
                     WriteData((ushort)pack.address, pack.values, pack.values.Length, false);
-                    Flush();
+                    if (!Flush()) return false;
                 }
         
                 if (pack.mode == 1)
@@ -103,7 +103,7 @@ namespace TCPIP
             else
             {
                 WriteData((ushort)pack.address, pack.values, pack.values.Length, false);
-                Flush();
+                if (!Flush()) return false;
             }
             return true;
         }
@@ -132,7 +132,7 @@ namespace TCPIP
             }
 
             // Only the first package's mode decides safe-load handling; batches in other modes are
-            // silently skipped here.
+            // written one package at a time.
             if (packs[0].mode == 1)
             {
                 // Example: 12 packages with a page size of 5 give 2 full pages plus a remainder
@@ -159,6 +159,11 @@ namespace TCPIP
                     bool b = WriteSafeLoad(0, packs.Length, 0, addr, packs);
                     if (!b) return false;
                 }
+            }
+            else
+            {
+                foreach (Package pack in packs)
+                    if (!Write(pack)) return false;
             }
 
             return true;
@@ -245,11 +250,12 @@ namespace TCPIP
             // The second element is the tick counter used by TimerElapsed for the read timeout.
             packq.Add(0);
             // Queued before the flush, so the reply cannot arrive before its pack is waiting.
-            _packQueue.Add(packq);
+            lock (_packQueue)
+                _packQueue.Add(packq);
             b = Flush();
 
-            // The read is queued even when the flush failed, so it stays queued until it times
-            // out.
+            // A read whose flush failed is taken off the queue again, so it does not time out later.
+            if (!b) lock (_packQueue) _packQueue.Remove(packq);
             if (!b)return null;
 
                 PackageReturn packret = new PackageReturn();
@@ -265,10 +271,12 @@ namespace TCPIP
                 ArrayList packq = new ArrayList();
                 packq.Add(pack);
                 packq.Add(0);
-                _packQueue.Add(packq);
+                lock (_packQueue)
+                    _packQueue.Add(packq);
 
                 bool b;
                 b = Flush();
+                if (!b) lock (_packQueue) _packQueue.Remove(packq);
                 if (!b) return null;
             }
             PackageReturn packret = new PackageReturn();
@@ -288,9 +296,11 @@ namespace TCPIP
                     ArrayList packq = new ArrayList();
                     packq.Add(pack);
                     packq.Add(0);
-                    _packQueue.Add(packq);
+                    lock (_packQueue)
+                        _packQueue.Add(packq);
 
                     bool b = Flush();
+                    if (!b) lock (_packQueue) _packQueue.Remove(packq);
                     if (!b) return null;
                 }
                 else
@@ -515,9 +525,9 @@ namespace TCPIP
             }
 
             StateObject pStateObj1;
-            // When the socket is not connected nothing is sent, yet a queued read still arms a
-            // receive below and Flush can still return true.
-            if (m_socWorker.Connected)
+            // When the socket is not connected nothing is sent, the queued commands are dropped
+            // and Flush returns false.
+            if (m_socWorker != null && m_socWorker.Connected)
             {
                 try
                 {
@@ -530,6 +540,11 @@ namespace TCPIP
                     databuffer.Clear();
                     return false;
                 }
+            }
+            else
+            {
+                databuffer.Clear();
+                return false;
             }
 
             byte disconnectstate = 10;
@@ -606,13 +621,14 @@ namespace TCPIP
                 Package pack = null;
                 // Replies are matched by address only, so if two pending reads share an address
                 // the first queued one takes the reply.
-                for (int i = 0; i < _packQueue.Count; ++i)
-                    if (((Package)((ArrayList)_packQueue[i])[0]).address == pAddress)
-                    {
-                        pack = (Package)((ArrayList)_packQueue[i])[0];
-                        this.RemoveFromPackQueue(i);
-                        break;
-                    }
+                lock (_packQueue)
+                    for (int i = 0; i < _packQueue.Count; ++i)
+                        if (((Package)((ArrayList)_packQueue[i])[0]).address == pAddress)
+                        {
+                            pack = (Package)((ArrayList)_packQueue[i])[0];
+                            this.RemoveFromPackQueue(i);
+                            break;
+                        }
 
 
                 if (pack != null)
@@ -662,7 +678,7 @@ namespace TCPIP
                         _asyncReadCallback(this, new AsyncReadArgs(pack, packret));
                 }
             }
-            catch (SocketException)
+            catch (Exception)
             {
                 if (_asyncReadCallback != null)
                     _asyncReadCallback(this, new AsyncReadArgs(null, null));
@@ -678,20 +694,23 @@ namespace TCPIP
         {
             // Each queue entry is [package, tick count]; ticks advance every 100 ms, so an entry
             // times out after about 10 s.
-            foreach (ArrayList a in _packQueue)
-                a[1] = ((int)a[1]) + 1;
-            for (int i = 0; i < _packQueue.Count; ++i)
+            lock (_packQueue)
             {
-                // Equality rather than >= relies on each entry being checked on every tick; the
-                // callback then gets the package with a null result.
-                if ((int)(((ArrayList)_packQueue[i])[1]) == 100)
+                foreach (ArrayList a in _packQueue)
+                    a[1] = ((int)a[1]) + 1;
+                for (int i = 0; i < _packQueue.Count; ++i)
                 {
-                    Package pack = (Package)((ArrayList)_packQueue[i])[0];
-                    this.RemoveFromPackQueue(i);
-                    // Step back so the entry that moved into the removed slot is not skipped.
-                    --i;
-                    if (_asyncReadCallback != null)
-                        _asyncReadCallback(this, new AsyncReadArgs(pack, null));
+                    // Equality rather than >= relies on each entry being checked on every tick; the
+                    // callback then gets the package with a null result.
+                    if ((int)(((ArrayList)_packQueue[i])[1]) == 100)
+                    {
+                        Package pack = (Package)((ArrayList)_packQueue[i])[0];
+                        this.RemoveFromPackQueue(i);
+                        // Step back so the entry that moved into the removed slot is not skipped.
+                        --i;
+                        if (_asyncReadCallback != null)
+                            _asyncReadCallback(this, new AsyncReadArgs(pack, null));
+                    }
                 }
             }
         }

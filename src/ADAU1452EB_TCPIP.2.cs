@@ -205,6 +205,17 @@ namespace TCPIP
                     }
                 }
             }
+            else
+            {
+                // A batch in any other mode is written one package at a time
+                foreach (Package p1 in packs)
+                {
+                    if (!Write(p1))
+                    {
+                        return false;
+                    }
+                }
+            }
 
             return true;
         }
@@ -275,17 +286,20 @@ namespace TCPIP
             {
                 ReadData((ushort)pack.address, pack.values.Length);
             }
-            // The package is queued before the send, so the reply finds it waiting, and it stays
-            // queued when the send failed until it times out.
+            // The package is queued before the send, so the reply finds it waiting, and taken off
+            // the queue again when the send failed.
             pack.status = ComStatus.WaitingForReply;
             ArrayList newpack = new ArrayList();
             newpack.Add(pack);
             newpack.Add(0);
-            _packQueue.Add(newpack);
+            lock (_packQueue)
+                _packQueue.Add(newpack);
             ackState = Flush();
 
             if (!ackState)
             {
+                lock (_packQueue)
+                    _packQueue.Remove(newpack);
                 return null;
             }
             PackageReturn returnMessage = new PackageReturn();
@@ -302,10 +316,13 @@ namespace TCPIP
                 ArrayList newpack = new ArrayList();
                 newpack.Add(p1);
                 newpack.Add(0);
-                _packQueue.Add(newpack);
+                lock (_packQueue)
+                    _packQueue.Add(newpack);
                 ackState = Flush();
                 if (ackState == false)
                 {
+                    lock (_packQueue)
+                        _packQueue.Remove(newpack);
                     return null;
                 }
             }
@@ -327,10 +344,13 @@ namespace TCPIP
                     ArrayList newpack = new ArrayList();
                     newpack.Add(p1);
                     newpack.Add(0);
-                    _packQueue.Add(newpack);
+                    lock (_packQueue)
+                        _packQueue.Add(newpack);
                     bool result = Flush();
                     if (!result)
                     {
+                        lock (_packQueue)
+                            _packQueue.Remove(newpack);
                         return null;
                     }
                 }
@@ -630,15 +650,18 @@ namespace TCPIP
                     rxaddress = BitConverter.ToUInt16(tmp1, 0);
                 }
                 Package tmpPackage = null;
-                for (int i = 0; i < _packQueue.Count; i++)
+                lock (_packQueue)
                 {
-                    // Replies are matched by address alone, so with two pending reads of the same
-                    // address the first queued entry takes the first reply.
-                    if (((_packQueue[i] as ArrayList)[0] as Package).address == rxaddress)
+                    for (int i = 0; i < _packQueue.Count; i++)
                     {
-                        tmpPackage = (Package)(_packQueue[i] as ArrayList)[0];
-                        RemoveFromPackQueue(i);
-                        break;
+                        // Replies are matched by address alone, so with two pending reads of the same
+                        // address the first queued entry takes the first reply.
+                        if (((_packQueue[i] as ArrayList)[0] as Package).address == rxaddress)
+                        {
+                            tmpPackage = (Package)(_packQueue[i] as ArrayList)[0];
+                            RemoveFromPackQueue(i);
+                            break;
+                        }
                     }
                 }
                 if (tmpPackage != null)
@@ -691,7 +714,7 @@ namespace TCPIP
 
                 }
             }
-            catch (System.Net.Sockets.SocketException)
+            catch (Exception)
             {
                 AsyncReadHandler callback1 = _asyncReadCallback;
                 if (null != callback1)
@@ -739,23 +762,26 @@ namespace TCPIP
         {
             // Each tick is 100 ms, so a request is dropped and reported with null data after 100
             // ticks, about 10 seconds without a reply.
-            foreach (ArrayList pack in _packQueue)
+            lock (_packQueue)
             {
-                pack[1] = (int)pack[1] + 1;
-            }
-
-            for (int i = 0; i < _packQueue.Count; i++)
-            {
-                if ((int)(_packQueue[i] as ArrayList)[1] == 100)
+                foreach (ArrayList pack in _packQueue)
                 {
-                    Package tmpPackage = (Package)(_packQueue[i] as ArrayList)[0];
-                    RemoveFromPackQueue(i);
-                    // Steps back so the element that moved into the removed slot is not skipped.
-                    i--;
-                    AsyncReadHandler callback1 = _asyncReadCallback;
-                    if (null != callback1)
+                    pack[1] = (int)pack[1] + 1;
+                }
+
+                for (int i = 0; i < _packQueue.Count; i++)
+                {
+                    if ((int)(_packQueue[i] as ArrayList)[1] == 100)
                     {
-                        callback1(this, new AsyncReadArgs(tmpPackage,null));
+                        Package tmpPackage = (Package)(_packQueue[i] as ArrayList)[0];
+                        RemoveFromPackQueue(i);
+                        // Steps back so the element that moved into the removed slot is not skipped.
+                        i--;
+                        AsyncReadHandler callback1 = _asyncReadCallback;
+                        if (null != callback1)
+                        {
+                            callback1(this, new AsyncReadArgs(tmpPackage,null));
+                        }
                     }
                 }
             }

@@ -157,6 +157,15 @@ namespace TCPIP
                     }
                 }
             }
+            else
+            {
+                // A batch in any other mode is written one pack at a time.
+                foreach (Package p in packs)
+                {
+                    if (!Write(p))
+                        return false;
+                }
+            }
             #endregion
             return true;
         }
@@ -167,6 +176,14 @@ namespace TCPIP
             // non-empty.
             _isBetweenTwoPages = false;
             packs = ReOrderPacks(packs);
+            // A batch of one-word packs writes only this page's packs, from the address of the first.
+            if (packs.Length > 1)
+            {
+                _isBetweenTwoPages = false;
+                packs = ReOrderPacks(packs.Skip(pageNum * (int)(this.spiSpecMap as SigmaSpiSpecMap).SafeLoadDataRegs.Size).Take(numWordinPage).ToArray());
+                addresses = UpdateAddress(packs[0]);
+                pageNum = 0;
+            }
             // When lower and upper memory packs are mixed, each group is safe-loaded separately,
             // with a start address taken from its first pack. The result is true only if both
             // writes succeed.
@@ -326,10 +343,14 @@ namespace TCPIP
             // Each pending read is queued as [pack, age in timer ticks], before it is sent. The
             // data arrives later through the async read callback, not in the returned
             // PackageReturn.
-            _packQueue.Add(temp);
+            lock (_packQueue)
+                _packQueue.Add(temp);
             bool test = Flush();
             if (test)
                 return new PackageReturn();
+            // A read whose send failed is taken off the queue again.
+            lock (_packQueue)
+                _packQueue.Remove(temp);
             return null;
         }
 
@@ -342,9 +363,12 @@ namespace TCPIP
                 ArrayList temp = new ArrayList();
                 temp.Add(pack);
                 temp.Add(0);
-                _packQueue.Add(temp);
+                lock (_packQueue)
+                    _packQueue.Add(temp);
                 if (!Flush())
                 {
+                    lock (_packQueue)
+                        _packQueue.Remove(temp);
                     return null;
                 }
             }
@@ -365,9 +389,12 @@ namespace TCPIP
                     temp = new ArrayList();
                     temp.Add(pack);
                     temp.Add(0);
-                    _packQueue.Add(temp);
+                    lock (_packQueue)
+                        _packQueue.Add(temp);
                     if (!Flush())
                     {
+                        lock (_packQueue)
+                            _packQueue.Remove(temp);
                         return null;
                     }
                 }
@@ -624,13 +651,16 @@ namespace TCPIP
                 // Replies are matched to pending reads by start address only. With two reads of
                 // the same address outstanding, the earlier queue entry takes the first reply. A
                 // reply that matches nothing is dropped without a callback.
-                for (int i = 0; i < _packQueue.Count; i++)
+                lock (_packQueue)
                 {
-                    if (((_packQueue[i] as ArrayList)[0] as Package).address == startAddr)
+                    for (int i = 0; i < _packQueue.Count; i++)
                     {
-                        pack = (Package)(_packQueue[i] as ArrayList)[0];
-                        RemoveFromPackQueue(i);
-                        break;
+                        if (((_packQueue[i] as ArrayList)[0] as Package).address == startAddr)
+                        {
+                            pack = (Package)(_packQueue[i] as ArrayList)[0];
+                            RemoveFromPackQueue(i);
+                            break;
+                        }
                     }
                 }
                 if (pack != null)
@@ -672,7 +702,7 @@ namespace TCPIP
                         _asyncReadCallback(this, new AsyncReadArgs(pack, pR));
                 }
             }
-            catch (SocketException)
+            catch (Exception)
             {
                 // A socket failure is reported with both pack and result null, so handlers cannot
                 // tell which read failed.
@@ -761,20 +791,23 @@ namespace TCPIP
         /// </summary>
         public void TimerElapsed(Object sender, ElapsedEventArgs args)
         {
-            foreach (ArrayList temp in _packQueue)
+            lock (_packQueue)
             {
-                temp[1] = (int)(temp[1]) + 1;
-            }
-            for (int i = 0; i < _packQueue.Count; i++)
-            {
-                if ((int)(_packQueue[i] as ArrayList)[1] == 100)
+                foreach (ArrayList temp in _packQueue)
                 {
-                    Package pack = (Package)(_packQueue[i] as ArrayList)[0];
-                    RemoveFromPackQueue(i);
-                    // Step back so the entry shifted into slot i is not skipped.
-                    i--;
-                    if (_asyncReadCallback != null)
-                        _asyncReadCallback(this, new AsyncReadArgs(pack, null));
+                    temp[1] = (int)(temp[1]) + 1;
+                }
+                for (int i = 0; i < _packQueue.Count; i++)
+                {
+                    if ((int)(_packQueue[i] as ArrayList)[1] == 100)
+                    {
+                        Package pack = (Package)(_packQueue[i] as ArrayList)[0];
+                        RemoveFromPackQueue(i);
+                        // Step back so the entry shifted into slot i is not skipped.
+                        i--;
+                        if (_asyncReadCallback != null)
+                            _asyncReadCallback(this, new AsyncReadArgs(pack, null));
+                    }
                 }
             }
         }
@@ -811,9 +844,9 @@ namespace TCPIP
                     page1Packs.Add(pack);
             }
 
-            page0Packs.OrderBy(pk0 => pk0.address);
+            page0Packs = page0Packs.OrderBy(pk0 => pk0.address).ToList();
             if (page1Packs.Count > 0)
-                page1Packs.OrderBy(pk1 => pk1.address);
+                page1Packs = page1Packs.OrderBy(pk1 => pk1.address).ToList();
 
             sorted_array.AddRange(page0Packs);
             sorted_array.AddRange(page1Packs);

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using System.Net.Sockets;
@@ -99,7 +100,7 @@ namespace TCPIP
             PreservedRegValues(pack);
             SetPackPartProtocol(pack);
 
-            MemoryField memoryfield = default(MemoryField);
+            MemoryField memoryfield = spiSpecMap.GetMemoryField(pack.address);
             if (memoryfield.IsRam)
             {
                 if (pack.mode == 0 || pack.mode == 3)
@@ -156,8 +157,8 @@ namespace TCPIP
             }//end foreach
 
 
-            // Without mode 3, only a first pack in mode 1 sends anything; any other mode returns
-            // true with nothing sent.
+            // Without mode 3, a first pack in mode 1 sends the batch by safeload; in any other mode
+            // each pack is written on its own.
             if ((packs[0]).mode == 1) // =0 is write immeiate and =1 is safeload...
             {
                 this.wordlenghtinbytes = 4; //all packets written must be divisible with 4,weather write or safeloadwrite
@@ -180,6 +181,11 @@ namespace TCPIP
                         WriteSafeLoad(wholesafeloadpacks, rest, 0, addresss, packs);
                 }//end if
             }//end if
+            else
+            {
+                foreach (Package singlepack in packs)
+                    Write(singlepack);
+            }//end else
             return true;
         }//end of Write
 
@@ -187,6 +193,8 @@ namespace TCPIP
         protected virtual void WriteSafeLoad(int pageNum, int numWordinPage, int zeroPading, byte[] addresses, params Package[] packs)
         {
             List<byte> bytelist = new List<byte>();
+            // Only this page's packs are sent, from the address of its first pack.
+            packs = packs.Skip(pageNum * (int)((SigmaSpiSpecMap)spiSpecMap).SafeLoadDataRegs.Size).Take(numWordinPage).ToArray();
             //assuming that singletransaction is set...and there is a data chain ordered by address for the packs
             foreach (Package p in packs)
             {
@@ -242,8 +250,8 @@ namespace TCPIP
              * the resceiver will try to read as many bytes from
              * his receive buffers... resulting in errormessages
              */
-            byte[] byteframe = new byte[charLen];
-            for(int iRxi = 0; iRxi < charLen ; iRxi++)
+            byte[] byteframe = new byte[iRx];
+            for(int iRxi = 0; iRxi < iRx ; iRxi++)
                 byteframe[iRxi] = RecvBytes[iRxi];
             Byte[] ByteReceived = (Byte[])pack.values;
             rt.Name = pack.parameterName;
@@ -564,7 +572,7 @@ namespace TCPIP
                 return false;
 
             // The buffer is cleared even when the socket is not connected, so queued bytes are
-            // then dropped. False means only that nothing was queued.
+            // then dropped and false is returned, as when nothing was queued.
             byte[] returndata = new byte[databuffer.Count];
 
             for (int i = 0; i < databuffer.Count; i++)
@@ -573,6 +581,11 @@ namespace TCPIP
             // Send data to the remote host. 
             if(m_socWorker.Connected)
                 m_socWorker.Send(returndata);
+            else
+            {
+                databuffer.Clear();
+                return false;
+            }
 
             databuffer.Clear();
             return true;

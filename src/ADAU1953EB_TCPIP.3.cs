@@ -138,6 +138,12 @@ namespace TCPIP
 				SafeLoad(newpack);
 
 			}
+			else
+			{
+				// Packages in any other mode are written one at a time.
+				foreach (Package p in packs)
+					Write(p);
+			}
 			Flush();
 			return true;
 		}
@@ -180,9 +186,9 @@ namespace TCPIP
 			Decoder d = Encoding.UTF8.GetDecoder();
 			int charLen = d.GetChars(rec, 0, br, c, 0);
 			ASCIIEncoding e = new ASCIIEncoding();
-			byte[] byteString = new byte[charLen];
+			byte[] byteString = new byte[br];
 
-			for (int i = 0; i < charLen; i++)
+			for (int i = 0; i < br; i++)
 			{
 				byteString[i] = rec[i];
 			}
@@ -494,11 +500,16 @@ namespace TCPIP
 				buff[i] = (byte)databuffer[i];
 			}
 
-            // If the socket is not connected, the buffer is still cleared and true is returned, so
-            // the queued frames are dropped silently.
+            // If the socket is not connected, the buffer is still cleared and false is returned, so
+            // the queued frames are dropped.
             if (m_socWorker.Connected)
             {
                 m_socWorker.Send(buff);
+            }
+            else
+            {
+                databuffer.Clear();
+                return false;
             }
             databuffer.Clear();
 			return true;

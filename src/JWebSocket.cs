@@ -177,6 +177,8 @@ namespace TCPIP
             add
             {
                 _OnError = value;
+                // Detached first, so a second add does not deliver each error twice.
+                Ws.OnError -= OnErrorEvent;
                 if (_OnError is null)
                     Ws.OnError -= OnErrorEvent;
                 else
@@ -206,6 +208,7 @@ namespace TCPIP
             add
             {
                 _OnClose = value;
+                Ws.OnClose -= OnCloseEvent;
                 if (_OnClose is null)
                     Ws.OnClose -= OnCloseEvent;
                 else
@@ -234,6 +237,7 @@ namespace TCPIP
             add
             {
                 _OnOpen = value;
+                Ws.OnOpen -= OnOpenEvent;
                 if (_OnOpen is null)
                     Ws.OnOpen -= OnOpenEvent;
                 else
@@ -261,6 +265,7 @@ namespace TCPIP
             add
             {
                 _OnMessage = value;
+                Ws.OnMessage -= OnMessageEvent;
                 if (_OnMessage is null)
                     Ws.OnMessage -= OnMessageEvent;
                 else

@@ -29,6 +29,7 @@ namespace TCPIP
             selectedconmboindex = 8;
             port = 8086;
             t = new System.Timers.Timer(5000);
+            t.AutoReset = false;
             t.Elapsed += new System.Timers.ElapsedEventHandler(t_Elapsed);
             t.Start();
         }
@@ -166,6 +167,7 @@ namespace TCPIP
 
         public override void Dispose()
         {
+            t?.Dispose();
             CloseCommunication();
             base.Dispose();
         }
@@ -238,22 +240,23 @@ namespace TCPIP
 
 
         /// <summary>
-        /// Works only while no socket exists. It connects to the first address of the local host on
+        /// Works while no connected socket exists. It connects to the first IPv4 address of the local host on
         /// the configured port, then sends the connection request.
         /// </summary>
         public override bool UpdateComs(int cs)
         {
-            if (m_socWorker == null)
+            if (m_socWorker == null || !m_socWorker.Connected)
             {
                 try
                 {
                     IPHostEntry localhostentry = Dns.Resolve(Dns.GetHostName());
                     if (localhostentry.AddressList.Length > 0)
                     {
-                        // Only the first address is used, e.g. of three local addresses the first
+                        // Only the first IPv4 address is used, e.g. of three local addresses the first
                         // one is taken.
                         foreach (IPAddress l in localhostentry.AddressList)
                         {
+                            if (l.AddressFamily != AddressFamily.InterNetwork) continue;
                             TCPIPAddress = l;
                             break;
                         }
@@ -264,7 +267,11 @@ namespace TCPIP
                         throw new Exception("No IP Address present");
                     }
 
+                    CloseCommunication();
                     m_socWorker = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
+                    // The drivers send on the same socket as the channel.
+                    foreach (ITCPIP driver in driverTable.Values)
+                        driver.SocWorker = m_socWorker;
                     IPAddress ip = TCPIPAddress;
                     IPEndPoint remoteEndPoint = new IPEndPoint(ip, port);
                     m_socWorker.Connect(remoteEndPoint);
@@ -290,7 +297,7 @@ namespace TCPIP
             {
                 try
                 {
-                    if (m_socWorker.Connected)
+                    if (m_socWorker != null && m_socWorker.Connected)
                     {
                         // A fixed 11-byte request, sent as is; no setting changes its contents.
                         byte[] asap = { 0x1B, 0x00, 0x40, 0x06, 0x00, 0x01, 0x01, 0x01, 0x00, 0x00, 0x01 };
@@ -320,14 +327,18 @@ namespace TCPIP
 
 
         /// <summary>
-        /// The address text must parse as an IP address here, or IPAddress.Parse throws.
+        /// Address text that does not parse as an IP address leaves the address as it was.
         /// </summary>
         private void tcpform_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (driverTable.Count > 0)
             {
                 port = (int)tcpform.PortCtrl.Value;
-                TCPIPAddress = IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                try
+                {
+                    TCPIPAddress = IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                }
+                catch (FormatException) { }
             }
         }
 
@@ -335,7 +346,11 @@ namespace TCPIP
         {
             if (driverTable.Count > 0 && tcpform != null)
             {
-                TCPIPAddress = IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                try
+                {
+                    TCPIPAddress = IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                }
+                catch (FormatException) { }
             }
         }
 
@@ -433,7 +448,14 @@ namespace TCPIP
         {
             if (driverTable.Count > 0)
             {
-                OpenCommunication(IPAddress.Parse(tcpform.ipaddresslabel.Text));
+                try
+                {
+                    OpenCommunication(IPAddress.Parse(tcpform.ipaddresslabel.Text));
+                }
+                catch (FormatException)
+                {
+                    return;
+                }
                 tcpform.UpdateText(m_socWorker.Connected);
             }
         }
@@ -464,7 +486,7 @@ namespace TCPIP
             TCPIPAddress = ipaddress;
             try
             {
-                if (m_socWorker != null && m_socWorker.Connected)
+                if (m_socWorker != null)
                 {
                     m_socWorker.Close();
                 }

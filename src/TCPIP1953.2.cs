@@ -77,6 +77,7 @@ namespace TCPIP
             // The first connection attempt is delayed by five seconds and made only once; the
             // timer disposes itself in its handler.
             t = new System.Timers.Timer(5000);
+            t.AutoReset = false;
             t.Elapsed += new System.Timers.ElapsedEventHandler(t_Elapsed);
             t.Start();
 		}
@@ -156,6 +157,7 @@ namespace TCPIP
 
         public override void Dispose() // When closing down: shut down TCPIP connection
         {
+            t?.Dispose();
             CloseCommunication();
             base.Dispose();            
         }
@@ -234,7 +236,7 @@ namespace TCPIP
 
         public override bool UpdateComs(int cs)
         {
-            if (m_socWorker == null)
+            if (m_socWorker == null || !m_socWorker.Connected)
             {
                 // Get local IP address             
                 try
@@ -250,8 +252,9 @@ namespace TCPIP
                     {
                         foreach (IPAddress addr in IPHost.AddressList)
                         {
-                            // Only the first address of the local host is used; the loop breaks on
+                            // Only the first IPv4 address of the local host is used; the loop breaks on
                             // its first pass, so later adapters are ignored.
+                            if (addr.AddressFamily != AddressFamily.InterNetwork) continue;
                             TCPIPAddress = addr;
                             break;
                         }
@@ -261,8 +264,12 @@ namespace TCPIP
                         throw new Exception("There is NO IP address found for the local machine...it is a must for making the socket communication");
                     }
                     // Create the socket...
+                    CloseCommunication();
                     m_socWorker = new Socket(AddressFamily.InterNetwork,
                         SocketType.Stream, ProtocolType.IP);
+                    // The drivers send on the same socket as the channel.
+                    foreach (ITCPIP driver in driverTable.Values)
+                        driver.SocWorker = m_socWorker;
                     IPEndPoint ipLocal = new IPEndPoint(TCPIPAddress, port);
                     // This connects to the local machine's own address on the configured port,
                     // replacing any address set earlier from the settings window.
@@ -332,9 +339,15 @@ namespace TCPIP
             {
 
                 port = (int)tcpform.PortCtrl.Value;
-                // Parse throws on text that is not an IP address; that exception is not caught
+                // Parse throws on text that is not an IP address; the address then stays as it was
                 // here.
-                TCPIPAddress = IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                try
+                {
+                    TCPIPAddress = IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                }
+                catch (FormatException)
+                {
+                }
             }
             }
 
@@ -342,8 +355,13 @@ namespace TCPIP
         {
             if (driverTable.Count > 0 && tcpform!=null)
             {
-               
-                TCPIPAddress = IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                try
+                {
+                    TCPIPAddress = IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                }
+                catch (FormatException)
+                {
+                }
             }
         }
 
@@ -448,7 +466,14 @@ namespace TCPIP
 
             if (driverTable.Count > 0)
             {
-                OpenCommunication(IPAddress.Parse(tcpform.ipaddresslabel.Text));
+                try
+                {
+                    OpenCommunication(IPAddress.Parse(tcpform.ipaddresslabel.Text));
+                }
+                catch (FormatException)
+                {
+                    return;
+                }
                 tcpform.UpdateText(m_socWorker.Connected);
             }
             
@@ -456,7 +481,7 @@ namespace TCPIP
 
         public void CloseCommunication()
         {
-            // Only closes the socket; the reference is kept, so UpdateComs will not create a new
+            // Only closes the socket; the reference is kept, and UpdateComs then creates a new
             // one afterwards.
             if (m_socWorker!=null)
                 m_socWorker.Close();
@@ -465,7 +490,7 @@ namespace TCPIP
         public void OpenCommunication(IPAddress ipaddress)
         {
 
-            // UpdateComs creates and connects a socket only when none exists; if it fails, nothing
+            // UpdateComs creates and connects a socket when no connected one exists; if it fails, nothing
             // below runs and the requested address is not stored.
             if (UpdateComs(0) && SysCommonInfo.IsWriteMode)
             {

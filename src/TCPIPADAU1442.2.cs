@@ -38,6 +38,7 @@ namespace TCPIP
             // One-shot delayed connect: after 5000 ms the timer opens the connection to
             // TCPIPAddress, then disposes itself.
             this.t = new System.Timers.Timer(5000.0);
+            this.t.AutoReset = false;
             this.t.Elapsed += new System.Timers.ElapsedEventHandler(this.t_Elapsed);
             this.t.Start();
         }
@@ -144,6 +145,7 @@ namespace TCPIP
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Dispose()
         {
+            this.t?.Dispose();
             // Closing the socket first keeps the connection from outliving the component.
             this.CloseCommunication();
             base.Dispose();
@@ -211,10 +213,16 @@ namespace TCPIP
         private void ipaddresslabel_Validated(object sender, EventArgs e)
         {
             // Both checks are needed because the form may be closed and drivers may not be created
-            // yet; an unparsable text throws from Parse here.
+            // yet; an unparsable text is left aside and the address kept.
             if ((base.driverTable.Count > 0) && (this.tcpform != null))
             {
-                this.TCPIPAddress = System.Net.IPAddress.Parse(this.tcpform.ipaddresslabel.Text);
+                try
+                {
+                    this.TCPIPAddress = System.Net.IPAddress.Parse(this.tcpform.ipaddresslabel.Text);
+                }
+                catch (FormatException)
+                {
+                }
             }
         }
 
@@ -246,7 +254,7 @@ namespace TCPIP
         {
             try
             {
-                if (this.m_socWorker.Connected)
+                if ((this.m_socWorker != null) && this.m_socWorker.Connected)
                 {
                     // Fixed registration message sent to the board once the socket is connected.
                     byte[] buffer = new byte[] { 
@@ -299,7 +307,7 @@ namespace TCPIP
             this.TCPIPAddress = ipaddress;
             try
             {
-                if ((this.m_socWorker != null) && this.m_socWorker.Connected)
+                if (this.m_socWorker != null)
                 {
                     this.m_socWorker.Close();
                 }
@@ -430,7 +438,13 @@ namespace TCPIP
                 // Port and address are copied back when the form closes, so the edits persist even
                 // without Validated or ValueChanged firing.
                 this.port = (int) this.tcpform.PortCtrl.Value;
-                this.TCPIPAddress = System.Net.IPAddress.Parse(this.tcpform.ipaddresslabel.Text);
+                try
+                {
+                    this.TCPIPAddress = System.Net.IPAddress.Parse(this.tcpform.ipaddresslabel.Text);
+                }
+                catch (FormatException)
+                {
+                }
             }
         }
 
@@ -439,7 +453,14 @@ namespace TCPIP
         {
             if (base.driverTable.Count > 0)
             {
-                this.OpenCommunication(System.Net.IPAddress.Parse(this.tcpform.ipaddresslabel.Text));
+                try
+                {
+                    this.OpenCommunication(System.Net.IPAddress.Parse(this.tcpform.ipaddresslabel.Text));
+                }
+                catch (FormatException)
+                {
+                    return;
+                }
                 this.tcpform.UpdateText(this.m_socWorker.Connected);
             }
         }
@@ -456,13 +477,13 @@ namespace TCPIP
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool UpdateComs(int cs)
         {
-            // Connects only once: when a socket already exists, true is returned without checking
+            // Connects again unless a socket exists; an existing socket is kept only after checking
             // that it is still connected.
-            if (this.m_socWorker == null)
+            if ((this.m_socWorker == null) || !this.m_socWorker.Connected)
             {
                 try
                 {
-                    // Takes the first address resolved for the local host name as the target; if
+                    // Takes the first IPv4 address resolved for the local host name as the target; if
                     // none is found the thrown Exception is not a SocketException and passes out
                     // of this method.
                     System.Net.IPHostEntry hostEntry = Dns.Resolve(Dns.GetHostName());
@@ -470,6 +491,7 @@ namespace TCPIP
                     {
                         foreach (IPAddress address in hostEntry.AddressList)
                         {
+                            if (address.AddressFamily != AddressFamily.InterNetwork) continue;
                             this.TCPIPAddress = address;
                             break;
                         }
@@ -478,7 +500,11 @@ namespace TCPIP
                     {
                         throw new Exception("Couldn't get an ip address for this computer.");
                     }
+                    this.CloseCommunication();
                     this.m_socWorker = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
+                    // The drivers send on the same socket as the channel.
+                    foreach (ITCPIP driver in base.driverTable.Values)
+                        driver.SocWorker = this.m_socWorker;
                     System.Net.IPAddress address2 = this.TCPIPAddress;
                     IPEndPoint remoteEP = new IPEndPoint(address2, this.port);
                     this.m_socWorker.Connect(remoteEP);
@@ -493,7 +519,7 @@ namespace TCPIP
                         MessageBox.Show("There is a problem with your TCPIP connection. Please check your ethernet cable and IP address. " + exception.Message);
                     }
                     // Returning false reports the failed connect to the caller; m_socWorker stays
-                    // set, so the next call takes the early true path.
+                    // set but unconnected, so the next call connects again.
                     return false;
                 }
             }

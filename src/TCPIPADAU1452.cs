@@ -49,6 +49,7 @@ namespace TCPIP
         {
             // One-shot connect to the address known by then, 5 s after creation
             t = new System.Timers.Timer(5000);
+            t.AutoReset = false;
             t.Elapsed += new System.Timers.ElapsedEventHandler(t_Elapsed);
             t.Start();
         }
@@ -160,6 +161,7 @@ namespace TCPIP
         /// </summary>
         public override void Dispose()
         {
+            t?.Dispose();
             CloseCommunication();
             base.Dispose();
         }
@@ -228,13 +230,14 @@ namespace TCPIP
         }
 
         /// <summary>
-        /// Connects to this machine's own address on the port and registers, when no link exists yet
+        /// Connects to this machine's own IPv4 address on the port, hands the link to every driver and
+        /// registers, when no connected link exists
         /// </summary>
         /// <param name="cs"></param>
         /// <returns></returns>
         public override bool UpdateComs(int cs)
         {
-            if (m_socWorker == null)
+            if (m_socWorker == null || !m_socWorker.Connected)
             {
                 try
                 {
@@ -243,8 +246,13 @@ namespace TCPIP
                     {
                         throw new Exception("Couldn't get an ip address for this computer.");
                     }
-                    TCPIPAddress = host.AddressList[0];
+                    TCPIPAddress = host.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? TCPIPAddress;
+                    CloseCommunication();
                     m_socWorker = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
+                    foreach (ITCPIP driver in driverTable.Values)
+                    {
+                        driver.SocWorker = m_socWorker;
+                    }
                     m_socWorker.Connect(new IPEndPoint(TCPIPAddress, port));
                     RegisterASAPConnection();
                 }
@@ -291,7 +299,14 @@ namespace TCPIP
             if (driverTable.Count > 0)
             {
                 port = (int)tcpform.PortCtrl.Value;
-                TCPIPAddress = IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                // Text that is no address leaves the address as it was
+                try
+                {
+                    TCPIPAddress = IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                }
+                catch (FormatException)
+                {
+                }
             }
         }
 
@@ -299,7 +314,13 @@ namespace TCPIP
         {
             if (driverTable.Count > 0 && tcpform != null)
             {
-                TCPIPAddress = IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                try
+                {
+                    TCPIPAddress = IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                }
+                catch (FormatException)
+                {
+                }
             }
         }
 
@@ -391,7 +412,7 @@ namespace TCPIP
             TCPIPAddress = ipaddress;
             try
             {
-                if (m_socWorker != null && m_socWorker.Connected)
+                if (m_socWorker != null)
                 {
                     m_socWorker.Close();
                 }
@@ -429,7 +450,14 @@ namespace TCPIP
         {
             if (driverTable.Count > 0)
             {
-                OpenCommunication(IPAddress.Parse(tcpform.ipaddresslabel.Text));
+                try
+                {
+                    OpenCommunication(IPAddress.Parse(tcpform.ipaddresslabel.Text));
+                }
+                catch (FormatException)
+                {
+                    return;
+                }
                 tcpform.UpdateText(m_socWorker.Connected);
             }
         }

@@ -54,6 +54,7 @@ namespace TCPIP
             port = 8086;
             
              t = new System.Timers.Timer(5000); // 5000 ms interval
+            t.AutoReset = false;
             // Hook up the Elapsed event for the timer. 
             t.Elapsed += new ElapsedEventHandler(t_Elapsed);
             t.Start();
@@ -202,6 +203,7 @@ namespace TCPIP
 		/// </summary>
 		public override void Dispose()
 		{
+            t?.Dispose();
             this.CloseCommunication();
 			base.Dispose();
 		}
@@ -300,9 +302,9 @@ namespace TCPIP
 
         public override bool UpdateComs(int cs)
         {
-            // A socket that exists is accepted as is, even if it was closed; CloseCommunication
-            // keeps the reference. Only OpenCommunication replaces it.
-            if (this.m_socWorker == null)
+            // A socket that exists is kept while it is connected; one that was closed or failed to
+            // connect is replaced by a new one.
+            if (this.m_socWorker == null || !this.m_socWorker.Connected)
             {
                 try
                 {
@@ -316,8 +318,9 @@ namespace TCPIP
                     foreach (IPAddress addr in addrToHost.AddressList)
                     {
                         //Only support to the IPv4 address
+                        if (addr.AddressFamily != AddressFamily.InterNetwork) continue;
                         TCPIPAddress = addr;
-                        // Only the first address in the list is used, whatever its family. It
+                        // Only the first IPv4 address in the list is used. It
                         // overwrites any address chosen in the form.
                         break;
                     }
@@ -330,7 +333,11 @@ namespace TCPIP
                 }
 
 
+                    CloseCommunication();
                     this.m_socWorker = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
+                    // The drivers send on the same socket as the channel.
+                    foreach (ITCPIP driver in driverTable.Values)
+                        driver.SocWorker = m_socWorker;
 
                     //change representation to an address & port that can be used by Connect
                     IPEndPoint Ip_EPoint = new IPEndPoint(this.TCPIPAddress, port);
@@ -405,7 +412,11 @@ namespace TCPIP
             if (driverTable.Count > 0)
             {
                 port = (int)tcpform.PortCtrl.Value;
-                this.TCPIPAddress = System.Net.IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                try
+                {
+                    this.TCPIPAddress = System.Net.IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                }
+                catch (FormatException) { }
             }
         }
 
@@ -418,7 +429,12 @@ namespace TCPIP
         {
             if (driverTable.Count > 0 && tcpform!=null)
             {
-                this.TCPIPAddress = System.Net.IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                // Text that is no address leaves the address as it was.
+                try
+                {
+                    this.TCPIPAddress = System.Net.IPAddress.Parse(tcpform.ipaddresslabel.Text);
+                }
+                catch (FormatException) { }
             }
         }
 
@@ -559,8 +575,8 @@ namespace TCPIP
 
             try
             {
-                // Only a connected socket is closed here. An unconnected one is simply replaced.
-                if (m_socWorker != null && m_socWorker.Connected)
+                // The old socket, connected or not, is closed before it is replaced.
+                if (m_socWorker != null)
                 {
                     m_socWorker.Close();
                 }
@@ -602,7 +618,14 @@ namespace TCPIP
         {
             if (driverTable.Count > 0)
             {
-                OpenCommunication(System.Net.IPAddress.Parse(tcpform.ipaddresslabel.Text));
+                try
+                {
+                    OpenCommunication(System.Net.IPAddress.Parse(tcpform.ipaddresslabel.Text));
+                }
+                catch (FormatException)
+                {
+                    return;
+                }
                 tcpform.UpdateText(m_socWorker.Connected);
             }
         }

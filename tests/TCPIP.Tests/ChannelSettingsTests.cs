@@ -70,6 +70,10 @@ namespace TCPIP.Tests
                 var driver = (ITCPIP)channel.Link(Pin(part));
                 TCPIPFormB form = OpenSettings(channel);
                 var openClose = (Button)form.Controls["button1"];
+                // Text that is no address opens nothing and is not kept.
+                form.ipaddresslabel.Text = "no address";
+                openClose.PerformClick();
+                Assert.Equal("Open", openClose.Text);
                 form.ipaddresslabel.Text = "127.0.0.1";
                 form.PortCtrl.Value = board.Port;
 
@@ -85,6 +89,8 @@ namespace TCPIP.Tests
                 Assert.Equal("Open", openClose.Text);
                 Assert.False(driver.SocWorker.Connected);
 
+                form.ipaddresslabel.Text = "no address";
+                type.GetMethod("ipaddresslabel_Validated", Private).Invoke(channel, new object[] { form.ipaddresslabel, EventArgs.Empty });
                 form.Close();
                 TCPIPFormB again = OpenSettings(channel);
                 Assert.NotSame(form, again);

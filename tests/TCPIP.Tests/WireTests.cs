@@ -25,14 +25,27 @@ namespace TCPIP.Tests
             using (var rig = new Rig(part, open: false))
             {
                 BaseHWdriver second = rig.Channel.Link(new BaseHWPin(Program.MakeIC(part)));
+                // Before any link, registering says so and throws nothing.
+                ((dynamic)rig.Channel).RegisterASAPConnection();
+                var nobody = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+                nobody.Start();
+                Rig.Set(rig.Channel, "port", ((IPEndPoint)nobody.LocalEndpoint).Port);
+                nobody.Stop();
+                Assert.False(rig.Channel.UpdateComs(0));
+                // A failed or closed link is made anew, and the drivers get it.
+                Rig.Set(rig.Channel, "port", rig.Board.Port);
                 Assert.True(rig.Channel.UpdateComs(0));
+                Assert.True(((ITCPIP)second).SocWorker.Connected);
+                ((dynamic)rig.Channel).CloseCommunication();
+                Assert.True(rig.Channel.UpdateComs(0));
+                Assert.True(((ITCPIP)second).SocWorker.Connected);
                 ((dynamic)rig.Channel).OpenCommunication(IPAddress.Loopback);
                 ((dynamic)rig.Channel).RegisterASAPConnection();
 
                 var socket = ((ITCPIP)rig.Driver).SocWorker;
                 Assert.True(socket.Connected);
                 Assert.Same(socket, ((ITCPIP)second).SocWorker);
-                Assert.True(rig.WaitForFrames(2));
+                Assert.True(rig.WaitForFrames(3));
                 Assert.All(rig.Frames, f => Assert.Equal("register", f.Command));
                 Assert.Equal(new byte[] { 0x00, 0x40, 0x06, 0x00, 0x01, 0x01, 0x01, 0x00, 0x00, 0x01 }, rig.Frames[0].Bytes);
             }
@@ -47,6 +60,33 @@ namespace TCPIP.Tests
                 Assert.True(rig.WaitForFrames(1));
                 Assert.Equal(Word, rig.Board.Memory(0x38, Address));
                 Assert.False(rig.Frames.Last().Safeload);
+
+                // A pack made by address has no name; a batch of plain writes writes each pack.
+                Assert.True(rig.Driver.Write(new Package(null, rig.IC, Address + 1) { values = Word }));
+                Assert.True(rig.Driver.Write(new[] { rig.Pack(Address + 2, Word), rig.Pack(Address + 3, Word) }));
+                Assert.True(rig.WaitForFrames(4));
+                Assert.Equal(Word, rig.Board.Memory(0x38, Address + 1));
+                Assert.Equal(Word, rig.Board.Memory(0x38, Address + 3));
+            }
+        }
+
+        [Theory, MemberData(nameof(Parts))]
+        public void ClosedLinkReportsFailureAndLeavesNothingPending(string part)
+        {
+            using (var rig = new Rig(part))
+            {
+                ((dynamic)rig.Channel).CloseCommunication();
+                Assert.Null(rig.Driver.Read(rig.Pack(Address, new byte[4])));
+                if (rig.Driver is IAsyncRead)
+                {
+                    Assert.False(rig.Driver.Write(rig.Pack(Address, Word)));
+                    AsyncReadArgs got = null;
+                    ((IAsyncRead)rig.Driver).RegisterAsyncReadCallback((s, e) => got = e);
+                    dynamic driver = rig.Driver;
+                    for (int i = 0; i < 100; i++)
+                        driver.TimerElapsed(null, null);
+                    Assert.Null(got);
+                }
             }
         }
 
@@ -89,6 +129,45 @@ namespace TCPIP.Tests
             }
         }
 
+        [Fact]
+        public void Adau1467SafeloadBatchGoesInAddressOrderAndSplitsTheMemoriesOfAPage()
+        {
+            using (var rig = new Rig("ADAU1467"))
+            {
+                var packs = new uint[] { 0x12, 0x10, 0x11, 0x13, 0x14, 0x15 }.Select(a => rig.Pack(a, new byte[] { 0, 0, 0, (byte)a }, EnMode.AutoSafeLoad)).ToList();
+                packs.ForEach(p => p.Is_Lower_Memory = true);
+                packs.Add(rig.Pack(0x30, new byte[] { 0, 0, 0, 0x30 }, EnMode.AutoSafeLoad));
+                Assert.True(rig.Driver.Write(packs.ToArray()));
+
+                Assert.True(rig.WaitForFrames(6));
+                Frame[] frames = rig.Frames;
+                // Data, then the target address and word count: bytes 6-7 for lower memory, 10-11 for upper.
+                Assert.Equal(new byte[] { 0, 0, 0, 0x10, 0, 0, 0, 0x11, 0, 0, 0, 0x12, 0, 0, 0, 0x13, 0, 0, 0, 0x14 }, frames[0].Bytes);
+                Assert.Equal(new byte[] { 0, 0, 0, 0x10, 0, 0, 0, 5, 0, 0, 0, 0 }, frames[1].Bytes);
+                Assert.Equal(new byte[] { 0, 0, 0, 0x15 }, frames[2].Bytes);
+                Assert.Equal(new byte[] { 0, 0, 0, 0x15, 0, 0, 0, 1, 0, 0, 0, 0 }, frames[3].Bytes);
+                Assert.Equal(new byte[] { 0, 0, 0, 0x30 }, frames[4].Bytes);
+                Assert.Equal(new byte[] { 0, 0, 0, 0x30, 0, 0, 0, 0, 0, 0, 0, 1 }, frames[5].Bytes);
+            }
+        }
+
+        [Fact]
+        public void Adau1701SafeloadBatchSendsEachPageOnce()
+        {
+            using (var rig = new Rig("ADAU1701"))
+            {
+                var packs = Enumerable.Range(0, 7).Select(i => rig.Pack(Address + (uint)i, new byte[] { 0, 0, 0, (byte)i }, EnMode.AutoSafeLoad)).ToArray();
+                Assert.True(rig.Driver.Write(packs));
+
+                Assert.True(rig.WaitForFrames(2));
+                System.Threading.Thread.Sleep(200);
+                Frame[] frames = rig.Frames;
+                Assert.Equal(new uint[] { Address, Address + 5 }, frames.Select(f => f.Address));
+                Assert.Equal(packs.Take(5).SelectMany(p => p.values), frames[0].Bytes);
+                Assert.Equal(packs.Skip(5).SelectMany(p => p.values), frames[1].Bytes);
+            }
+        }
+
         [Theory, MemberData(nameof(ShortParts))]
         public void SafeloadBatchIsSentAsOneSafeloadWrite(string part)
         {
@@ -110,12 +189,14 @@ namespace TCPIP.Tests
         {
             using (var rig = new Rig(part))
             {
-                rig.Driver.Write(rig.Pack(Address, Word));
+                // Bytes that happen to read as text come back whole.
+                byte[] text = { 0xC3, 0xA9, 0xC3, 0xA9 };
+                rig.Driver.Write(rig.Pack(Address, text));
                 Package read = rig.Pack(Address, new byte[4]);
                 byte[] got = rig.Driver is IAsyncRead
                     ? (byte[])rig.AsyncRead(d => d.Read(read)).Result.ReturnBytes
                     : (byte[])rig.Driver.Read(read).ReturnBytes;
-                Assert.Equal(Word, got);
+                Assert.Equal(text, got);
             }
         }
 
@@ -193,6 +274,57 @@ namespace TCPIP.Tests
                 driver.TimerElapsed(null, null);
                 Assert.Same(read, got.Pack);
                 Assert.Null(got.Result);
+            }
+        }
+
+        [Theory, MemberData(nameof(AsyncParts))]
+        public void LinkClosedByTheBoardDuringAReadReportsASocketError(string part)
+        {
+            using (var rig = new Rig(part))
+            {
+                rig.Board.Silent = true;
+                AsyncReadArgs got = rig.AsyncRead(d =>
+                {
+                    PackageReturn ret = d.Read(rig.Pack(0x0000, new byte[4]));
+                    rig.WaitForFrames(1);
+                    rig.Board.Dispose();
+                    return ret;
+                });
+                Assert.NotNull(got);
+                Assert.Null(got.Pack);
+                Assert.Null(got.Result);
+            }
+        }
+
+        [Theory, MemberData(nameof(AsyncParts))]
+        public void ReadsQueuedWhileTheTimerTicksAllTimeOut(string part)
+        {
+            using (var rig = new Rig(part))
+            {
+                rig.Board.Silent = true;
+                int timedOut = 0;
+                ((IAsyncRead)rig.Driver).RegisterAsyncReadCallback((s, e) => System.Threading.Interlocked.Increment(ref timedOut));
+                dynamic driver = rig.Driver;
+                Exception failed = null;
+                bool reading = true;
+                var ticks = new System.Threading.Thread(() =>
+                {
+                    try
+                    {
+                        while (reading)
+                            driver.TimerElapsed(null, null);
+                    }
+                    catch (Exception e) { failed = e; }
+                });
+                ticks.Start();
+                for (int i = 0; i < 1000; i++)
+                    rig.Driver.Read(rig.Pack(Address, new byte[4]));
+                reading = false;
+                ticks.Join();
+                Assert.Null(failed);
+                for (int i = 0; i < 100; i++)
+                    driver.TimerElapsed(null, null);
+                Assert.Equal(1000, timedOut);
             }
         }
 
