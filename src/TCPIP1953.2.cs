@@ -339,7 +339,7 @@ namespace TCPIP
             {
 
                 port = (int)tcpform.PortCtrl.Value;
-                // Parse throws on text that is not an IP address; the address then stays as it was
+                // Parse throws on text that is not an IP address; that exception is caught
                 // here.
                 try
                 {
