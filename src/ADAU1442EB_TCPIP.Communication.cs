@@ -29,7 +29,7 @@ namespace TCPIP
         private uint buffersize = 1500;
 
         protected static BitVector32.Section b0, b1, b2, b3, lsb, msb, all;
-        protected BitVector32 bv1;
+        protected BitVector32 pageaddress;
 
         static ADAU1442EB_TCPIP()
         {
@@ -173,7 +173,7 @@ namespace TCPIP
         /// Overrides may change how safe-load writes are split into pages, word counts and zero
         /// padding.
         /// </summary>
-        protected virtual bool WriteSafeLoad(int pageNum, int numWordinPage, int zeroPading, byte[] addresses, params Package[] packs)
+        protected virtual bool WriteSafeLoad(int pageNum, int numWordinPage, int zeroPadding, byte[] addresses, params Package[] packs)
         {
             MemoryField SafeLoadData = ((SigmaSpiSpecMap)spiSpecMap).SafeLoadDataRegs;
             MemoryField SafeLoadAddress = ((SigmaSpiSpecMap)spiSpecMap).SafeLoadAddressRegs;
@@ -335,11 +335,11 @@ namespace TCPIP
             address = new BitVector32(addr);
 
 
-            byte ni = (byte)driverplacement;
+            byte driverid = (byte)driverplacement;
 
             // The size field counts the 14 header bytes plus the payload, e.g. a 4-byte write
             // gives 18.
-            BitVector32 crc = new BitVector32(14 + size);
+            BitVector32 totallength = new BitVector32(14 + size);
 
 
             databuffer.Add((byte)9);
@@ -349,12 +349,12 @@ namespace TCPIP
             else
                 databuffer.Add((byte)0);
 
-            databuffer.Add(ni);
+            databuffer.Add(driverid);
 
-            databuffer.Add((byte)crc[b3]);
-            databuffer.Add((byte)crc[b2]);
-            databuffer.Add((byte)crc[b1]);
-            databuffer.Add((byte)crc[b0]);
+            databuffer.Add((byte)totallength[b3]);
+            databuffer.Add((byte)totallength[b2]);
+            databuffer.Add((byte)totallength[b1]);
+            databuffer.Add((byte)totallength[b0]);
 
             databuffer.Add((byte)_chipAddress);
 
@@ -380,13 +380,13 @@ namespace TCPIP
 
             // A read request is always 14 bytes: no payload, just two trailing zero bytes after
             // the address.
-            BitVector32 crc = new BitVector32(14);
+            BitVector32 totallength = new BitVector32(14);
 
             databuffer.Add((byte)10);
-            databuffer.Add((byte)crc[b3]);
-            databuffer.Add((byte)crc[b2]);
-            databuffer.Add((byte)crc[b1]);
-            databuffer.Add((byte)crc[b0]);
+            databuffer.Add((byte)totallength[b3]);
+            databuffer.Add((byte)totallength[b2]);
+            databuffer.Add((byte)totallength[b1]);
+            databuffer.Add((byte)totallength[b0]);
 
             databuffer.Add((byte)_chipAddress);
 
@@ -495,15 +495,15 @@ namespace TCPIP
             MemoryField SafeLoadData = ((SigmaSpiSpecMap)spiSpecMap).SafeLoadDataRegs;
 
             byte[] output = new byte[Pages * 2];
-            bv1 = new BitVector32(startaddress);
+            pageaddress = new BitVector32(startaddress);
             for (int i = 0; i < output.Length; i = i + 2)
             {
                 // Each address is stored most significant byte first.
-                output[i] = (byte)bv1[msb];
-                output[i + 1] = (byte)bv1[lsb];
+                output[i] = (byte)pageaddress[msb];
+                output[i + 1] = (byte)pageaddress[lsb];
                 // Each page's start address advances by the page size in words; the 15-bit section
                 // keeps the sum within 0..32767.
-                bv1[all] = bv1.Data + (int)SafeLoadData.Size;
+                pageaddress[all] = pageaddress.Data + (int)SafeLoadData.Size;
             }
             return output;
         }
@@ -524,16 +524,16 @@ namespace TCPIP
 
             }
 
-            StateObject pStateObj1;
+            StateObject sendstate;
             // When the socket is not connected nothing is sent, the queued commands are dropped
             // and Flush returns false.
             if (m_socWorker != null && m_socWorker.Connected)
             {
                 try
                 {
-                    pStateObj1 = new StateObject();
-                    pStateObj1.workSocket = m_socWorker;
-                    m_socWorker.BeginSend(b, 0, b.Length, SocketFlags.None, new AsyncCallback(SendCallback), pStateObj1);
+                    sendstate = new StateObject();
+                    sendstate.workSocket = m_socWorker;
+                    m_socWorker.BeginSend(b, 0, b.Length, SocketFlags.None, new AsyncCallback(SendCallback), sendstate);
                 }
                 catch
                 {
@@ -547,22 +547,22 @@ namespace TCPIP
                 return false;
             }
 
-            byte disconnectstate = 10;
+            byte readcommand = 10;
 
             // Only a read request (command 10) at the head of the buffer arms a receive;
             // write-only buffers are sent without waiting for a reply.
-            if ((byte)databuffer[0] == disconnectstate)
+            if ((byte)databuffer[0] == readcommand)
             {
                 try
                 {
                     // A read request's length field sits in bytes 6..9, most significant first, so
                     // the expected reply is that payload length plus the 14-byte header.
                     int messagelength = b[9] | b[8] << 8 | b[7] << 16 | b[6] << 24;
-                    StateObject pStateObj;
-                    pStateObj = new StateObject();
-                    pStateObj.workSocket = m_socWorker;
+                    StateObject receivestate;
+                    receivestate = new StateObject();
+                    receivestate.workSocket = m_socWorker;
 
-                    m_socWorker.BeginReceive(pStateObj.buffer, 0, messagelength + 14, SocketFlags.None, new AsyncCallback(ReceiveCallBack), pStateObj);
+                    m_socWorker.BeginReceive(receivestate.buffer, 0, messagelength + 14, SocketFlags.None, new AsyncCallback(ReceiveCallBack), receivestate);
                     // The caller queued the read before this flush, so the timeout timer runs
                     // from now; it is stopped again when the queue empties.
                     _timer.Start();
@@ -613,7 +613,7 @@ namespace TCPIP
                 ushort pAddress;
                 // The reply carries the address big-endian in bytes 10..11; the bytes are swapped
                 // on little-endian hosts so the value compares equal to Package.address.
-                if (BitConverter.IsLittleEndian == true)
+                if (BitConverter.IsLittleEndian)
                     pAddress = BitConverter.ToUInt16(new byte[] { inputBuffer[11], inputBuffer[10] }, 0);
                 else
                     pAddress = BitConverter.ToUInt16(new byte[] { inputBuffer[10], inputBuffer[11] }, 0);
@@ -640,14 +640,14 @@ namespace TCPIP
                     packret.Name = pack.parameterName;
                     // The payload is whatever arrived past the 14-byte header; a reply shorter
                     // than 14 bytes makes this length negative and throws.
-                    byte[] dwBytesReturned = new byte[byteLength - 14];
+                    byte[] bytesreturned = new byte[byteLength - 14];
                     // Only a reply with command byte 0x0B fills the result; any other reply still
                     // reaches the callback with an empty PackageReturn.
                     if (inputBuffer[0] == 0x0B)
                     {
-                        for (int i = 0; i < dwBytesReturned.Length; ++i)
+                        for (int i = 0; i < bytesreturned.Length; ++i)
                         {
-                            dwBytesReturned[i] = inputBuffer[i + 14];
+                            bytesreturned[i] = inputBuffer[i + 14];
                         }
 
                         // Byte 12 is the reply status; zero means success.
@@ -655,17 +655,17 @@ namespace TCPIP
                         {
                             if (pack.GetType() == typeof(FixInt32Package))
                             {
-                                ((FixInt32Package)pack).Values = dwBytesReturned;
+                                ((FixInt32Package)pack).Values = bytesreturned;
                                 packret.ReturnData = new Double[1];
                                 packret.ReturnData.SetValue(((FixInt32Package)pack).TruncatedValue, 0);
-                                packret.ReturnBytes = dwBytesReturned;
+                                packret.ReturnBytes = bytesreturned;
                                 packret.ReadAddress = pAddress;
                             }
                             else
                             {
-                                pack.values = dwBytesReturned;
-                                packret.ReturnData = dwBytesReturned;
-                                packret.ReturnBytes = dwBytesReturned;
+                                pack.values = bytesreturned;
+                                packret.ReturnData = bytesreturned;
+                                packret.ReturnBytes = bytesreturned;
                                 packret.ReadAddress = pAddress;
                             }
                         }
