@@ -30,7 +30,7 @@ namespace TCPIP
         private System.Timers.Timer t;
         private TCPIPFormB tcpform;
         private System.Net.IPAddress TCPIPAddress;
-        private int port = 0x1f96;
+        private int port = 8086;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public TCPIPADAU1442()
@@ -115,7 +115,7 @@ namespace TCPIP
             }
             Label label = new Label {
                 Font = new Font("KRUMSDoB", 8f),
-                Size = new Size(70, 0x19),
+                Size = new Size(70, 25),
                 Location = new Point(1, 0),
                 Text = "lll",
                 Visible = false
@@ -391,7 +391,7 @@ namespace TCPIP
                     // Interlocked.Exchange reads and clears the flag in one step, so only one
                     // failing call since the flag was last set to 1 shows the warning, even across
                     // threads.
-                    bool flag = true == (Interlocked.Exchange(ref this._bShowCommsError, 0) == 1);
+                    bool flag = Interlocked.Exchange(ref this._bShowCommsError, 0) == 1;
                     string messageBoxText = string.Empty;
                     // The capture window always receives the empty text, before the warning text
                     // is assigned.
