@@ -22,16 +22,16 @@ namespace TCPIP
     ToolboxBitmap(typeof(TCPIP1701), "Icons.tcpip.ico")]
     public class TCPIP1701 : BaseChannel, System.Runtime.Serialization.ISerializable
     {
-        System.Timers.Timer t;
+        System.Timers.Timer connectTimer;
         public TCPIP1701()
         {
             serializedipaddress = "";
-            selectedconmboindex = 8;
+            selectedcomboindex = 8;
             port = 8086;
-            t = new System.Timers.Timer(5000);
-            t.AutoReset = false;
-            t.Elapsed += new System.Timers.ElapsedEventHandler(t_Elapsed);
-            t.Start();
+            connectTimer = new System.Timers.Timer(5000);
+            connectTimer.AutoReset = false;
+            connectTimer.Elapsed += new System.Timers.ElapsedEventHandler(connectTimer_Elapsed);
+            connectTimer.Start();
         }
 
         public TCPIP1701(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
@@ -45,7 +45,7 @@ namespace TCPIP
                     case BUFFS: serializedBufferSize = (uint)entry.Value; break;
                     case TCPIPPORT: serializedport = (int)entry.Value; break;
                     case TCPIPID: serializedipaddress = Convert.ToString(entry.Value); break;
-                    case TCPIPBUFSIZEINDEX: selectedconmboindex = (int)entry.Value; break;
+                    case TCPIPBUFSIZEINDEX: selectedcomboindex = (int)entry.Value; break;
                 }
             }
             BackWardDeserialization(info, Revision);
@@ -56,18 +56,18 @@ namespace TCPIP
         /// error dialog, because the flag is only set after it. The timer is then disposed so it
         /// never fires again.
         /// </summary>
-        void t_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        void connectTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             OpenCommunication(TCPIPAddress);
             // Must stay after OpenCommunication; moving it earlier would make the start-up attempt
             // show a message box.
             showsigmamessagebox = true;
-            if (t != null)
+            if (connectTimer != null)
             {
-                t.Stop();
-                t.Close();
-                t.Dispose();
-                t = null;
+                connectTimer.Stop();
+                connectTimer.Close();
+                connectTimer.Dispose();
+                connectTimer = null;
             }
         }
 
@@ -75,7 +75,7 @@ namespace TCPIP
         int serializedport;
         string serializedipaddress;
         bool showsigmamessagebox = false;
-        int selectedconmboindex = 8;
+        int selectedcomboindex = 8;
 
         // Key under which the host saves the PC protocol, and the protocol names it may hold.
         const string HWSTR = "m_CommonPCprotocol";
@@ -133,7 +133,7 @@ namespace TCPIP
                 info.AddValue(BUFFS, ((ADAU1701EB_TCPIP)GetHWDriver(0)).BufferSize);
                 info.AddValue(TCPIPPORT, port);
                 info.AddValue(TCPIPID, TCPIPAddress.ToString());
-                info.AddValue(TCPIPBUFSIZEINDEX, selectedconmboindex);
+                info.AddValue(TCPIPBUFSIZEINDEX, selectedcomboindex);
             }
             catch { }
         }
@@ -167,7 +167,7 @@ namespace TCPIP
 
         public override void Dispose()
         {
-            t?.Dispose();
+            connectTimer?.Dispose();
             CloseCommunication();
             base.Dispose();
         }
@@ -215,7 +215,7 @@ namespace TCPIP
                     tcpform = new TCPIPFormB(this.TCPIPAddress, ((ADAU1701EB_TCPIP)GetHWDriver(0)).BufferSize);
                     // Initial values are set before their change handlers are attached, so filling
                     // the form does not write back into the channel.
-                    tcpform.comboBox1.SelectedIndex = selectedconmboindex;
+                    tcpform.comboBox1.SelectedIndex = selectedcomboindex;
                     tcpform.comboBox1.SelectedIndexChanged += new EventHandler(comboBox1_SelectedIndexChanged);
                     tcpform.CloseConnection += new EventHandler(tcpform_CloseConnection);
                     tcpform.OpenConnection += new EventHandler(tcpform_OpenConnection);
@@ -322,7 +322,7 @@ namespace TCPIP
 
         private void comboBox1_SelectedIndexChanged(object sender, System.EventArgs e)
         {
-            selectedconmboindex = tcpform.comboBox1.SelectedIndex;
+            selectedcomboindex = tcpform.comboBox1.SelectedIndex;
         }
 
 

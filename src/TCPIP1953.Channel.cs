@@ -27,7 +27,7 @@ namespace TCPIP
 
 	{
 
-        private System.Timers.Timer t;
+        private System.Timers.Timer connectTimer;
         bool ShowSigmaMessagebox;
 
         //reserialization of eVal1953
@@ -71,18 +71,18 @@ namespace TCPIP
             serializedipaddress = "";
             // Default index into the buffer-size combo box; it is saved and restored with the
             // project.
-            selectedconmboindex = 8;
+            selectedcomboindex = 8;
             port = 8086;
 
             // The first connection attempt is delayed by five seconds and made only once; the
             // timer disposes itself in its handler.
-            t = new System.Timers.Timer(5000);
-            t.AutoReset = false;
-            t.Elapsed += new System.Timers.ElapsedEventHandler(t_Elapsed);
-            t.Start();
+            connectTimer = new System.Timers.Timer(5000);
+            connectTimer.AutoReset = false;
+            connectTimer.Elapsed += new System.Timers.ElapsedEventHandler(connectTimer_Elapsed);
+            connectTimer.Start();
 		}
 
-        void t_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        void connectTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {            
 
                 // Runs on a thread-pool thread from System.Timers.Timer, not the UI thread.
@@ -91,12 +91,12 @@ namespace TCPIP
             // Error message boxes stay suppressed until after this first automatic attempt, so a
             // failed start-up connect is silent.
             ShowSigmaMessagebox = true;
-            if (t != null)
+            if (connectTimer != null)
             {
-                t.Stop();
-                t.Close();
-                t.Dispose();
-                t = null;
+                connectTimer.Stop();
+                connectTimer.Close();
+                connectTimer.Dispose();
+                connectTimer = null;
             }           
         }
 
@@ -114,7 +114,7 @@ namespace TCPIP
                 info.AddValue(Tokens.TCPBuffer, ((ADAU1953EB_TCPIP)(GetHWDriver(0))).BufferSize);
                 info.AddValue(Tokens.TCPPort, port);
                 info.AddValue(Tokens.TCPAddress, TCPIPAddress);
-                info.AddValue(Tokens.TCPSelectedIdx, selectedconmboindex);
+                info.AddValue(Tokens.TCPSelectedIdx, selectedcomboindex);
 
             }
             catch { }
@@ -157,7 +157,7 @@ namespace TCPIP
 
         public override void Dispose() // When closing down: shut down TCPIP connection
         {
-            t?.Dispose();
+            connectTimer?.Dispose();
             CloseCommunication();
             base.Dispose();            
         }
@@ -210,7 +210,7 @@ namespace TCPIP
                     // The form is created only once; tcpform_closed clears it so the next request
                     // builds a new one.
                     tcpform = new TCPIPFormB(TCPIPAddress, ((ADAU1953EB_TCPIP)GetHWDriver(0)).BufferSize);
-                    tcpform.comboBox1.SelectedIndex = (int)selectedconmboindex;
+                    tcpform.comboBox1.SelectedIndex = (int)selectedcomboindex;
                     tcpform.comboBox1.SelectedIndexChanged += new EventHandler(comboBox1_SelectedIndexChanged);
                     tcpform.CloseConnection += new EventHandler(tcpform_CloseConnection);
                     tcpform.OpenConnection += new EventHandler(tcpform_OpenConnection);
@@ -330,7 +330,7 @@ namespace TCPIP
         #region Events for tcpipform member
         void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
         {
-            selectedconmboindex = tcpform.comboBox1.SelectedIndex;
+            selectedcomboindex = tcpform.comboBox1.SelectedIndex;
         }
 
         private void tcpform_FormClosing(object sender, FormClosingEventArgs e)
@@ -561,7 +561,7 @@ namespace TCPIP
                 //IpAddress to be used in connection
         private System.Net.IPAddress TCPIPAddress;
         int port = 8086;
-        private int selectedconmboindex = 8;
+        private int selectedcomboindex = 8;
         //Protocol name this channel reports and forces
         const string ProtocolName = Tokens.PcProtocol;
         #endregion     

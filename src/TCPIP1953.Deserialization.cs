@@ -34,7 +34,7 @@ namespace TCPIP
                     case Tokens.TCPBuffer: serializedBufferSize = (uint)entry.Value; break;
                     case Tokens.TCPPort: serializedport = (int)entry.Value; break;
                     case Tokens.TCPAddress: serializedipaddress = Convert.ToString(entry.Value); break;
-                    case Tokens.TCPSelectedIdx: selectedconmboindex = (int)entry.Value; break;
+                    case Tokens.TCPSelectedIdx: selectedcomboindex = (int)entry.Value; break;
                 }
             }
             BackWardDeserialization(info, Revision);

@@ -21,13 +21,13 @@ namespace TCPIP
     [ToolboxBitmap(typeof(TCPIPADAU1442), "Icons.tcpip.ico"), Description("TCPIPADAU144x"), Category("Channel"), PCprotocol("TCPIP"), Serializable]
     public partial class TCPIPADAU1442 : BaseChannel, ISerializable
     {
-        private int selectedconmboindex = 8;
+        private int selectedcomboindex = 8;
         private bool ShowSigmaMessagebox;
         private Socket m_socWorker;
         private uint serializedBufferSize = 1500;
         private string serializedipaddress = "";
         private int serializedport;
-        private System.Timers.Timer t;
+        private System.Timers.Timer connectTimer;
         private TCPIPFormB tcpform;
         private System.Net.IPAddress TCPIPAddress;
         private int port = 8086;
@@ -37,26 +37,26 @@ namespace TCPIP
         {
             // One-shot delayed connect: after 5000 ms the timer opens the connection to
             // TCPIPAddress, then disposes itself.
-            this.t = new System.Timers.Timer(5000.0);
-            this.t.AutoReset = false;
-            this.t.Elapsed += new System.Timers.ElapsedEventHandler(this.t_Elapsed);
-            this.t.Start();
+            this.connectTimer = new System.Timers.Timer(5000.0);
+            this.connectTimer.AutoReset = false;
+            this.connectTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.connectTimer_Elapsed);
+            this.connectTimer.Start();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void t_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        private void connectTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             this.OpenCommunication(this.TCPIPAddress);
             // Set only after the first automatic attempt, so failures of that attempt stay silent
             // while later ones show a message box.
             this.ShowSigmaMessagebox = true;
-            // t is nulled after disposal so this handler never stops or disposes the timer twice.
-            if (this.t != null)
+            // connectTimer is nulled after disposal so this handler never stops or disposes the timer twice.
+            if (this.connectTimer != null)
             {
-                this.t.Stop();
-                this.t.Close();
-                this.t.Dispose();
-                this.t = null;
+                this.connectTimer.Stop();
+                this.connectTimer.Close();
+                this.connectTimer.Dispose();
+                this.connectTimer = null;
             }
         }
 
@@ -145,7 +145,7 @@ namespace TCPIP
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Dispose()
         {
-            this.t?.Dispose();
+            this.connectTimer?.Dispose();
             // Closing the socket first keeps the connection from outliving the component.
             this.CloseCommunication();
             base.Dispose();
@@ -202,7 +202,7 @@ namespace TCPIP
                 // Writes "IPAddress" as an IPAddress object, while FinishDeserialization parses
                 // serializedipaddress as a string.
                 info.AddValue("IPAddress", this.TCPIPAddress);
-                info.AddValue("CbIndex", this.selectedconmboindex);
+                info.AddValue("CbIndex", this.selectedcomboindex);
             }
             catch
             {
@@ -295,7 +295,7 @@ namespace TCPIP
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
         {
-            this.selectedconmboindex = this.tcpform.comboBox1.SelectedIndex;
+            this.selectedcomboindex = this.tcpform.comboBox1.SelectedIndex;
         }
 
         /// <summary>
@@ -346,7 +346,7 @@ namespace TCPIP
                     // The form is created once and reused; tcpform_closed nulls the field so the
                     // next call builds a fresh form with current values.
                     this.tcpform = new TCPIPFormB(this.TCPIPAddress, ((ADAU1442EB_TCPIP) base.GetHWDriver(0)).BufferSize);
-                    this.tcpform.comboBox1.SelectedIndex = this.selectedconmboindex;
+                    this.tcpform.comboBox1.SelectedIndex = this.selectedcomboindex;
                     this.tcpform.comboBox1.SelectedIndexChanged += new EventHandler(this.comboBox1_SelectedIndexChanged);
                     this.tcpform.CloseConnection += new EventHandler(this.tcpform_CloseConnection);
                     this.tcpform.OpenConnection += new EventHandler(this.tcpform_OpenConnection);

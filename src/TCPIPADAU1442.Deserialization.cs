@@ -37,7 +37,7 @@ namespace TCPIP
                     case "bsize": this.serializedBufferSize = (uint) entry.Value; break;
                     case "Port": this.serializedport = (int) entry.Value; break;
                     case "IPAddress": this.serializedipaddress = Convert.ToString(entry.Value); break;
-                    case "CbIndex": this.selectedconmboindex = (int) entry.Value; break;
+                    case "CbIndex": this.selectedcomboindex = (int) entry.Value; break;
                 }
             }
             this.BackWardDeserialization(info, base.Revision);

@@ -37,8 +37,8 @@ namespace TCPIP
         private uint serializedBufferSize = 1500;
         private int serializedport;
         private string serializedipaddress = "";
-        private int selectedconmboindex = 8;
-        private System.Timers.Timer t;
+        private int selectedcomboindex = 8;
+        private System.Timers.Timer connectTimer;
         private TCPIPFormB tcpform;
         private bool ShowSigmaMessagebox;
 
@@ -48,27 +48,27 @@ namespace TCPIP
         public TCPIPADAU1452()
         {
             // One-shot connect to the address known by then, 5 s after creation
-            t = new System.Timers.Timer(5000);
-            t.AutoReset = false;
-            t.Elapsed += new System.Timers.ElapsedEventHandler(t_Elapsed);
-            t.Start();
+            connectTimer = new System.Timers.Timer(5000);
+            connectTimer.AutoReset = false;
+            connectTimer.Elapsed += new System.Timers.ElapsedEventHandler(connectTimer_Elapsed);
+            connectTimer.Start();
         }
 
         /// <summary>
         /// The signature matches System.Timers.Timer.Elapsed, which fires on a thread-pool thread,
         /// so any form work added here must be marshalled to the UI thread.
         /// </summary>
-        private void t_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        private void connectTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             OpenCommunication(TCPIPAddress);
             // Failures of this first attempt stay silent, later ones show a message box
             ShowSigmaMessagebox = true;
-            if (t != null)
+            if (connectTimer != null)
             {
-                t.Stop();
-                t.Close();
-                t.Dispose();
-                t = null;
+                connectTimer.Stop();
+                connectTimer.Close();
+                connectTimer.Dispose();
+                connectTimer = null;
             }
         }
 
@@ -88,7 +88,7 @@ namespace TCPIP
                     case "BufferSize": serializedBufferSize = (uint)entry.Value; break;
                     case "port": serializedport = (int)entry.Value; break;
                     case "TCPIPAddress": serializedipaddress = Convert.ToString(entry.Value); break;
-                    case "selectedconmboindex": selectedconmboindex = (int)entry.Value; break;
+                    case "selectedconmboindex": selectedcomboindex = (int)entry.Value; break;
                 }
             }
             BackWardDeserialization(info, Revision);
@@ -124,7 +124,7 @@ namespace TCPIP
                 info.AddValue("BufferSize", ((ADAU1452EB_TCPIP)GetHWDriver(0)).BufferSize);
                 info.AddValue("port", port);
                 info.AddValue("TCPIPAddress", TCPIPAddress);
-                info.AddValue("selectedconmboindex", selectedconmboindex);
+                info.AddValue("selectedconmboindex", selectedcomboindex);
             }
             catch { }
         }
@@ -161,7 +161,7 @@ namespace TCPIP
         /// </summary>
         public override void Dispose()
         {
-            t?.Dispose();
+            connectTimer?.Dispose();
             CloseCommunication();
             base.Dispose();
         }
@@ -205,7 +205,7 @@ namespace TCPIP
                 if (tcpform == null)
                 {
                     tcpform = new TCPIPFormB(TCPIPAddress, ((ADAU1452EB_TCPIP)GetHWDriver(0)).BufferSize);
-                    tcpform.comboBox1.SelectedIndex = selectedconmboindex;
+                    tcpform.comboBox1.SelectedIndex = selectedcomboindex;
                     tcpform.comboBox1.SelectedIndexChanged += new EventHandler(comboBox1_SelectedIndexChanged);
                     tcpform.CloseConnection += new EventHandler(tcpform_CloseConnection);
                     tcpform.OpenConnection += new EventHandler(tcpform_OpenConnection);
@@ -291,7 +291,7 @@ namespace TCPIP
 
         private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
         {
-            selectedconmboindex = tcpform.comboBox1.SelectedIndex;
+            selectedcomboindex = tcpform.comboBox1.SelectedIndex;
         }
 
         private void tcpform_FormClosing(object sender, System.Windows.Forms.FormClosingEventArgs e)

@@ -25,12 +25,12 @@ namespace TCPIP
     public partial class TCPIPADAU1467 : BaseChannel, ISerializable
     {
 
-        System.Timers.Timer t;
+        System.Timers.Timer connectTimer;
         bool ShowSigmaMessagebox=false;
         uint serializedBufferSize = 1500;
         int serializedport;
         string serializedipaddress;
-        int selectedconmboindex = 8;
+        int selectedcomboindex = 8;
         TCPIPFormB tcpform;
         IPAddress TCPIPAddress;
         int port = 8086;
@@ -50,14 +50,14 @@ namespace TCPIP
             serializedipaddress = "";
             // This is the default position in comboBox1, which holds the buffer sizes. It is
             // restored from a saved design if one was stored.
-            selectedconmboindex=8;
+            selectedcomboindex=8;
             port = 8086;
             
-             t = new System.Timers.Timer(5000); // 5000 ms interval
-            t.AutoReset = false;
+             connectTimer = new System.Timers.Timer(5000); // 5000 ms interval
+            connectTimer.AutoReset = false;
             // Hook up the Elapsed event for the timer. 
-            t.Elapsed += new ElapsedEventHandler(t_Elapsed);
-            t.Start();
+            connectTimer.Elapsed += new ElapsedEventHandler(connectTimer_Elapsed);
+            connectTimer.Start();
         }
 
       
@@ -66,7 +66,7 @@ namespace TCPIP
         /// attempt runs off the UI thread. The timer is disposed here, so the handler runs only
         /// once.
         /// </summary>
-        private void t_Elapsed(System.Object sender, ElapsedEventArgs e)
+        private void connectTimer_Elapsed(System.Object sender, ElapsedEventArgs e)
         {
             
             // Open the communication after 5 seconds to open dialog box for connection establishment
@@ -74,12 +74,12 @@ namespace TCPIP
             // This is set only after the first automatic attempt. A failure in that attempt is
             // silent, and later failures in OpenCommunication and UpdateComs show a message box.
             ShowSigmaMessagebox = true;
-            if (t != null)
+            if (connectTimer != null)
             {
-                t.Stop();
-                t.Close();
-                t.Dispose();
-                t = null;
+                connectTimer.Stop();
+                connectTimer.Close();
+                connectTimer.Dispose();
+                connectTimer = null;
             }
         }
 
@@ -146,7 +146,7 @@ namespace TCPIP
                 // This stores the IPAddress object itself, which is null if no address was ever
                 // set.
                 info.AddValue("TCPIPAddress", TCPIPAddress);
-                info.AddValue("selectedconmboindex", selectedconmboindex);
+                info.AddValue("selectedconmboindex", selectedcomboindex);
 
 
 
@@ -203,7 +203,7 @@ namespace TCPIP
 		/// </summary>
 		public override void Dispose()
 		{
-            t?.Dispose();
+            connectTimer?.Dispose();
             this.CloseCommunication();
 			base.Dispose();
 		}
@@ -272,7 +272,7 @@ namespace TCPIP
                     tcpform = new TCPIPFormB(this.TCPIPAddress, ((ADAU1467EB_TCPIP)GetHWDriver(0)).BufferSize);
                     // The index and port are assigned before their change handlers are attached,
                     // so these initial values do not fire the handlers.
-                    tcpform.comboBox1.SelectedIndex = selectedconmboindex;
+                    tcpform.comboBox1.SelectedIndex = selectedcomboindex;
                     tcpform.comboBox1.SelectedIndexChanged += new EventHandler(comboBox1_SelectedIndexChanged);
                     tcpform.CloseConnection += new EventHandler(tcpform_CloseConnection);
                     tcpform.OpenConnection += new EventHandler(tcpform_OpenConnection);
@@ -400,7 +400,7 @@ namespace TCPIP
 
         private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
         {
-            selectedconmboindex = tcpform.comboBox1.SelectedIndex;
+            selectedcomboindex = tcpform.comboBox1.SelectedIndex;
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace TCPIP
                     case "BufferSize": serializedBufferSize = (uint)entry.Value; break;
                     case "port": serializedport = (int)entry.Value; break;
                     case "TCPIPAddress": serializedipaddress = Convert.ToString(entry.Value); break;
-                    case "selectedconmboindex": selectedconmboindex = (int)entry.Value; break;
+                    case "selectedconmboindex": selectedcomboindex = (int)entry.Value; break;
                 }
             }
             BackWardDeserialization(info, Revision);

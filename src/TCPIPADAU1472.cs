@@ -25,35 +25,35 @@ namespace TCPIP
         private ADAU1472EB_TCPIP driver;
         private JWebSocket jSocWorker;
         private TCPIPFormC tcpform;
-        private System.Timers.Timer t;
+        private System.Timers.Timer connectTimer;
         private bool ShowSigmaMessagebox;
         private IPAddress TCPIPAddress;
         private int port = 8086;
         // Default position in comboBox1, which holds the buffer sizes.
-        private int selectedconmboindex = 8;
+        private int selectedcomboindex = 8;
         private uint? serializedBufferSize;
 
         public TCPIPADAU1472()
         {
             // One-shot delayed connect: after 5000 ms the timer opens the connection to
             // TCPIPAddress, then disposes itself.
-            t = new System.Timers.Timer(5000);
-            t.Elapsed += new System.Timers.ElapsedEventHandler(t_Elapsed);
-            t.Start();
+            connectTimer = new System.Timers.Timer(5000);
+            connectTimer.Elapsed += new System.Timers.ElapsedEventHandler(connectTimer_Elapsed);
+            connectTimer.Start();
         }
 
-        void t_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        void connectTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             OpenCommunication(TCPIPAddress);
             // Set only after the first automatic attempt, so a failure of that attempt stays
             // silent while later ones show a message box.
             ShowSigmaMessagebox = true;
-            if (t != null)
+            if (connectTimer != null)
             {
-                t.Stop();
-                t.Close();
-                t.Dispose();
-                t = null;
+                connectTimer.Stop();
+                connectTimer.Close();
+                connectTimer.Dispose();
+                connectTimer = null;
             }
         }
 
@@ -75,7 +75,7 @@ namespace TCPIP
                     case "BufferSize": serializedBufferSize = (uint)entry.Value; break;
                     case "port": port = (int)entry.Value; break;
                     case "TCPIPAddress": TCPIPAddress = (IPAddress)entry.Value; break;
-                    case "selectedconmboindex": selectedconmboindex = (int)entry.Value; break;
+                    case "selectedconmboindex": selectedcomboindex = (int)entry.Value; break;
                 }
             }
         }
@@ -89,7 +89,7 @@ namespace TCPIP
             }
             info.AddValue("port", port);
             info.AddValue("TCPIPAddress", TCPIPAddress);
-            info.AddValue("selectedconmboindex", selectedconmboindex);
+            info.AddValue("selectedconmboindex", selectedcomboindex);
         }
 
         public override void FinishDeserialization()
@@ -114,7 +114,7 @@ namespace TCPIP
         public override void Dispose()
         {
             // A disposed channel does not connect any more.
-            t?.Dispose();
+            connectTimer?.Dispose();
             CloseCommunication();
             base.Dispose();
         }
@@ -144,7 +144,7 @@ namespace TCPIP
                 if (tcpform == null)
                 {
                     tcpform = new TCPIPFormC(TCPIPAddress, driver.BufferSize, jSocWorker != null && jSocWorker.IsAlive);
-                    tcpform.comboBox1.SelectedIndex = selectedconmboindex;
+                    tcpform.comboBox1.SelectedIndex = selectedcomboindex;
                     tcpform.comboBox1.SelectedIndexChanged += new EventHandler(comboBox1_SelectedIndexChanged);
                     tcpform.CloseConnection += new EventHandler(tcpform_CloseConnection);
                     tcpform.OpenConnection += new EventHandler(tcpform_OpenConnection);
@@ -183,7 +183,7 @@ namespace TCPIP
 
         private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
         {
-            selectedconmboindex = tcpform.comboBox1.SelectedIndex;
+            selectedcomboindex = tcpform.comboBox1.SelectedIndex;
         }
 
    

@@ -38,7 +38,7 @@ namespace TCPIP.Tests
         static BaseChannel New(Type type)
         {
             var channel = (BaseChannel)Activator.CreateInstance(type);
-            ((System.Timers.Timer)type.GetField("t", Private).GetValue(channel)).Dispose();
+            ((System.Timers.Timer)type.GetField("connectTimer", Private).GetValue(channel)).Dispose();
             return channel;
         }
 
@@ -114,7 +114,7 @@ namespace TCPIP.Tests
             ((ITCPIP)channel.Link(Pin(part))).BufferSize = 512;
             type.GetField("port", Private).SetValue(channel, 4321);
             type.GetField("TCPIPAddress", Private).SetValue(channel, IPAddress.Parse("10.0.0.7"));
-            type.GetField("selectedconmboindex", Private).SetValue(channel, 2);
+            type.GetField("selectedcomboindex", Private).SetValue(channel, 2);
             var file = new MemoryStream();
             new BinaryFormatter().Serialize(file, channel);
             channel.Dispose();
@@ -127,7 +127,7 @@ namespace TCPIP.Tests
             Assert.Equal(512u, driver.BufferSize);
             Assert.Equal(4321, Field(loaded, "port"));
             Assert.Equal(IPAddress.Parse("10.0.0.7"), Field(loaded, "TCPIPAddress"));
-            Assert.Equal(2, Field(loaded, "selectedconmboindex"));
+            Assert.Equal(2, Field(loaded, "selectedcomboindex"));
         }
 
         // A file of an older revision, with a legacy protocol name and none of the channel's values.
@@ -152,7 +152,7 @@ namespace TCPIP.Tests
             Assert.Equal(1500u, driver.BufferSize);
             Assert.Equal(8086, Field(loaded, "port"));
             Assert.Null(Field(loaded, "TCPIPAddress"));
-            Assert.Equal(8, Field(loaded, "selectedconmboindex"));
+            Assert.Equal(8, Field(loaded, "selectedcomboindex"));
         }
 
         [Theory]

@@ -22,7 +22,7 @@ namespace TCPIP.Tests
         public Rig(string part, bool open = true)
         {
             Channel = Program.MakeChannel(part);
-            Set(Channel, "t", null, stop: true);
+            Set(Channel, "connectTimer", null, stop: true);
             IC = Program.MakeIC(part);
             Driver = Channel.Link(new BaseHWPin(IC));
             Board = new EvalBoard(IPAddress.Loopback, 0, part == "ADAU1701" || part == "ADAU1953" ? Framing.Short : Framing.Long, TextWriter.Null);
