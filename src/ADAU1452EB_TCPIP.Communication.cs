@@ -58,7 +58,7 @@ namespace TCPIP
         protected static BitVector32.Section b1;
         protected static BitVector32.Section b2;
         protected static BitVector32.Section b3;
-        protected BitVector32 bv1;
+        protected BitVector32 pageaddress;
         /// <summary>
         /// lsb covers bits 0 to 7 and msb the eight bits above it, splitting a 16-bit value into
         /// two bytes.
@@ -142,7 +142,7 @@ namespace TCPIP
 
         public override bool Write(Package[] packs)
         {
-            int newSize = (int)(spiSpecMap as SigmaSpiSpecMap).SafeLoadDataRegs.Size;
+            int pageSize = (int)(spiSpecMap as SigmaSpiSpecMap).SafeLoadDataRegs.Size;
             if (packs.Length==0)
             {
                 return true;
@@ -171,7 +171,7 @@ namespace TCPIP
             {
                 // Each package is one word here, so a page holds as many packages as there are
                 // safeload data registers.
-                int totalpages = packs.Length / newSize;
+                int totalpages = packs.Length / pageSize;
                 if (totalpages < 1)
                 {
                     byte[] addresses = GetAddresses(packs[0], packs.Length, true);
@@ -183,21 +183,21 @@ namespace TCPIP
                 }
                 else
                 {
-                    int reminder = packs.Length % newSize;
+                    int remainingPacks = packs.Length % pageSize;
                     // One start address is produced per page, counting the partial page too.
-                    byte[] addresses = GetAddresses(packs[0], totalpages + (reminder == 0 ? 0 : 1), true);
+                    byte[] addresses = GetAddresses(packs[0], totalpages + (remainingPacks == 0 ? 0 : 1), true);
 
                     for (int i = 0; i < totalpages; i++)
                     {
-                        bool result = WriteSafeLoad(i, newSize, 0, addresses, packs);
+                        bool result = WriteSafeLoad(i, pageSize, 0, addresses, packs);
                         if (!result)
                         {
                             return false;
                         }
                     }
-                    if (reminder > 0)
+                    if (remainingPacks > 0)
                     {
-                        bool result = WriteSafeLoad(totalpages, reminder, 0, addresses, packs);
+                        bool result = WriteSafeLoad(totalpages, remainingPacks, 0, addresses, packs);
                         if (!result)
                         {
                             return false;
@@ -220,11 +220,11 @@ namespace TCPIP
             return true;
         }
         //Collects the bytes of one page and writes it through the safeload registers
-        protected virtual bool WriteSafeLoad(int pageNum, int numWordinPage, int zeroPading, byte[] addresses, params Package[] packs)
+        protected virtual bool WriteSafeLoad(int pageNum, int numWordinPage, int zeroPadding, byte[] addresses, params Package[] packs)
         {
             MemoryField safeLoadDataRegs = (spiSpecMap as SigmaSpiSpecMap).SafeLoadDataRegs;
             MemoryField safeLoadAddressRegs = (spiSpecMap as SigmaSpiSpecMap).SafeLoadAddressRegs;
-            int numPage = (int)safeLoadDataRegs.Size;
+            int pageSize = (int)safeLoadDataRegs.Size;
 
             byte[] dataBytes = new byte[numWordinPage * safeLoadDataRegs.BytesWrite];
             int dataIndex = 0;
@@ -234,7 +234,7 @@ namespace TCPIP
                     // A single package is sliced into consecutive words of this page. With several
                     // packages, each one supplies one word and only its first BytesWrite bytes are
                     // used.
-                    dataBytes[dataIndex] = (packs.Length == 1 ? packs[0].values[(pageNum * numPage + i) * safeLoadDataRegs.BytesWrite + j] : (packs[pageNum * numPage + i].values[j]));
+                    dataBytes[dataIndex] = (packs.Length == 1 ? packs[0].values[(pageNum * pageSize + i) * safeLoadDataRegs.BytesWrite + j] : (packs[pageNum * pageSize + i].values[j]));
                     dataIndex++;
                 }
             WriteData((ushort)safeLoadDataRegs.Start, dataBytes, dataIndex, true);
@@ -289,17 +289,17 @@ namespace TCPIP
             // The package is queued before the send, so the reply finds it waiting, and taken off
             // the queue again when the send failed.
             pack.status = ComStatus.WaitingForReply;
-            ArrayList newpack = new ArrayList();
-            newpack.Add(pack);
-            newpack.Add(0);
+            ArrayList queueEntry = new ArrayList();
+            queueEntry.Add(pack);
+            queueEntry.Add(0);
             lock (_packQueue)
-                _packQueue.Add(newpack);
+                _packQueue.Add(queueEntry);
             ackState = Flush();
 
             if (!ackState)
             {
                 lock (_packQueue)
-                    _packQueue.Remove(newpack);
+                    _packQueue.Remove(queueEntry);
                 return null;
             }
             PackageReturn returnMessage = new PackageReturn();
@@ -313,16 +313,16 @@ namespace TCPIP
             foreach (Package p1 in packs)
             {
                 ReadData((ushort)p1.address, p1.values.Length);
-                ArrayList newpack = new ArrayList();
-                newpack.Add(p1);
-                newpack.Add(0);
+                ArrayList queueEntry = new ArrayList();
+                queueEntry.Add(p1);
+                queueEntry.Add(0);
                 lock (_packQueue)
-                    _packQueue.Add(newpack);
+                    _packQueue.Add(queueEntry);
                 ackState = Flush();
                 if (ackState == false)
                 {
                     lock (_packQueue)
-                        _packQueue.Remove(newpack);
+                        _packQueue.Remove(queueEntry);
                     return null;
                 }
             }
@@ -341,16 +341,16 @@ namespace TCPIP
                 {
                     ReadData((ushort)p1.address, p1.values.Length);
                     size += p1.values.Length;
-                    ArrayList newpack = new ArrayList();
-                    newpack.Add(p1);
-                    newpack.Add(0);
+                    ArrayList queueEntry = new ArrayList();
+                    queueEntry.Add(p1);
+                    queueEntry.Add(0);
                     lock (_packQueue)
-                        _packQueue.Add(newpack);
+                        _packQueue.Add(queueEntry);
                     bool result = Flush();
                     if (!result)
                     {
                         lock (_packQueue)
-                            _packQueue.Remove(newpack);
+                            _packQueue.Remove(queueEntry);
                         return null;
                     }
                 }
@@ -395,7 +395,7 @@ namespace TCPIP
             length = new BitVector32(size);
             address = new BitVector32((int)addr);
             byte driverPlacement = (byte)driverplacement;
-            BitVector32 b = new BitVector32(dataindex + size);
+            BitVector32 totalLength = new BitVector32(dataindex + size);
 
             databuffer.Add((byte)SPIWrite);
             if (safeload)
@@ -407,10 +407,10 @@ namespace TCPIP
                 databuffer.Add((byte)NORMALBIT);
             }
             databuffer.Add(driverPlacement);
-            databuffer.Add((byte)b[b3]);
-            databuffer.Add((byte)b[b2]);
-            databuffer.Add((byte)b[b1]);
-            databuffer.Add((byte)b[b0]);
+            databuffer.Add((byte)totalLength[b3]);
+            databuffer.Add((byte)totalLength[b2]);
+            databuffer.Add((byte)totalLength[b1]);
+            databuffer.Add((byte)totalLength[b0]);
             databuffer.Add((byte)_chipAddress);
             databuffer.Add((byte)length[b3]);
             databuffer.Add((byte)length[b2]);
@@ -431,13 +431,13 @@ namespace TCPIP
             // The read header is also 14 bytes. Its trailing two zero bytes take the place of the
             // write request's safeload and placement bytes, so lengths sit at the same offsets
             // that Flush reads.
-            BitVector32 b = new BitVector32(dataindex);
+            BitVector32 totalLength = new BitVector32(dataindex);
 
             databuffer.Add((byte)SPIRead);
-            databuffer.Add((byte)b[b3]);
-            databuffer.Add((byte)b[b2]);
-            databuffer.Add((byte)b[b1]);
-            databuffer.Add((byte)b[b0]);
+            databuffer.Add((byte)totalLength[b3]);
+            databuffer.Add((byte)totalLength[b2]);
+            databuffer.Add((byte)totalLength[b1]);
+            databuffer.Add((byte)totalLength[b0]);
             databuffer.Add((byte)_chipAddress);
             databuffer.Add((byte)length[b3]);
             databuffer.Add((byte)length[b2]);
@@ -537,12 +537,12 @@ namespace TCPIP
             byte[] addresses = new byte[2*Pages];
             // Each later page starts one full page of data registers further on. For example, a
             // start of 0x0100 with 8 registers gives 0x0100, 0x0108 and so on.
-            bv1 = new BitVector32(addr);
+            pageaddress = new BitVector32(addr);
             for (int i = 0; i < addresses.Length; i = i + 2)//32 bit register so much increment by 2
             {
-                addresses[i] = (byte)bv1[msb];
-                addresses[i + 1] = (byte)bv1[lsb];//low byte
-                (bv1[all]) = (bv1.Data) + (int)dataregs.Size;
+                addresses[i] = (byte)pageaddress[msb];
+                addresses[i + 1] = (byte)pageaddress[lsb];//low byte
+                (pageaddress[all]) = (pageaddress.Data) + (int)dataregs.Size;
             }
             return addresses;
         }
@@ -595,7 +595,7 @@ namespace TCPIP
                     so.workSocket = m_socWorker;
                     // The receive is posted after the send; the caller queued the package before,
                     // so the reply is matched against _packQueue when it arrives.
-                    m_socWorker.BeginReceive(so.buffer, 0, size+14, SocketFlags.None,
+                    m_socWorker.BeginReceive(so.buffer, 0, size + dataindex, SocketFlags.None,
                                             new AsyncCallback(ReceiveCallBack), so);
                     // The timer runs while packages are pending; RemoveFromPackQueue stops it
                     // once the queue empties.
@@ -619,7 +619,7 @@ namespace TCPIP
                 // Retrieve the socket from the state object.
                 StateObject so = (StateObject)ar.AsyncState;
                 Socket server = so.workSocket;
-                int bytesSent = server.EndSend(ar);
+                server.EndSend(ar);
             }
             catch
             {
@@ -632,22 +632,22 @@ namespace TCPIP
             {
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket client = state.workSocket;
-                int bytesSent = client.EndReceive(ar);
+                int bytesReceived = client.EndReceive(ar);
                 byte[] rxBuffer = state.buffer;
                 UInt16 rxaddress;
-                byte[] tmp1 = new byte[2];
+                byte[] rxAddressBytes = new byte[2];
                 if (BitConverter.IsLittleEndian)
                 {
                     // The reply carries the echoed register address big-endian at offsets 10 and
                     // 11, so the bytes are swapped on little-endian hosts before conversion. For
                     // example, bytes 0x12, 0x34 give address 0x1234.
-                    tmp1 = new byte[2] { rxBuffer[11], rxBuffer[10] };
-                    rxaddress = BitConverter.ToUInt16(tmp1, 0);
+                    rxAddressBytes = new byte[2] { rxBuffer[11], rxBuffer[10] };
+                    rxaddress = BitConverter.ToUInt16(rxAddressBytes, 0);
                 }
                 else
                 {
-                    tmp1 = new byte[2] { rxBuffer[10], rxBuffer[11] };
-                    rxaddress = BitConverter.ToUInt16(tmp1, 0);
+                    rxAddressBytes = new byte[2] { rxBuffer[10], rxBuffer[11] };
+                    rxaddress = BitConverter.ToUInt16(rxAddressBytes, 0);
                 }
                 Package tmpPackage = null;
                 lock (_packQueue)
@@ -666,18 +666,18 @@ namespace TCPIP
                 }
                 if (tmpPackage != null)
                 {
-                    PackageReturn rm = new PackageReturn();
-                    rm.Name = tmpPackage.parameterName;
+                    PackageReturn readResult = new PackageReturn();
+                    readResult.Name = tmpPackage.parameterName;
                     // The reply data starts after the 14-byte header. A reply shorter than 14
                     // bytes makes this length negative and throws.
-                    byte[] data = new byte[bytesSent - 14];
+                    byte[] data = new byte[bytesReceived - dataindex];
                     // Data is copied only when the first byte is 11. Any other reply still reaches
                     // the callback, with an empty result.
                     if (rxBuffer[0] == 11)
                     {
                         for (int i = 0; i < data.Length; i++)
                         {
-                            data[i] = rxBuffer[i + 14];
+                            data[i] = rxBuffer[i + dataindex];
                         }
                         // A zero status byte at offset 12 means the read was acknowledged. Any
                         // other value is reported as a nack.
@@ -686,17 +686,17 @@ namespace TCPIP
                             if (tmpPackage.GetType() == typeof(FixInt32Package))
                             {
                                 (tmpPackage as FixInt32Package).Values = data;
-                                rm.ReturnData = ((double[])(new double[1]));
-                                rm.ReturnData.SetValue((tmpPackage as FixInt32Package).TruncatedValue, 0);
-                                rm.ReturnBytes = data;
-                                rm.ReadAddress = rxaddress;
+                                readResult.ReturnData = new double[1];
+                                readResult.ReturnData.SetValue((tmpPackage as FixInt32Package).TruncatedValue, 0);
+                                readResult.ReturnBytes = data;
+                                readResult.ReadAddress = rxaddress;
                             }
                             else
                             {
                                 tmpPackage.values = data;
-                                rm.ReturnData = data;
-                                rm.ReturnBytes = data;
-                                rm.ReadAddress = rxaddress;
+                                readResult.ReturnData = data;
+                                readResult.ReturnBytes = data;
+                                readResult.ReadAddress = rxaddress;
                             }
 
 
@@ -706,20 +706,20 @@ namespace TCPIP
                             SigmaMessageBox.Show("Nack received", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                     }
-                    AsyncReadHandler callback1 = _asyncReadCallback;
-                    if (null != callback1)
+                    AsyncReadHandler readCallback = _asyncReadCallback;
+                    if (null != readCallback)
                     {
-                        callback1(this, new AsyncReadArgs(tmpPackage, rm));
+                        readCallback(this, new AsyncReadArgs(tmpPackage, readResult));
                     }
 
                 }
             }
             catch (Exception)
             {
-                AsyncReadHandler callback1 = _asyncReadCallback;
-                if (null != callback1)
+                AsyncReadHandler readCallback = _asyncReadCallback;
+                if (null != readCallback)
                 {
-                    callback1(this, new AsyncReadArgs(null, null));
+                    readCallback(this, new AsyncReadArgs(null, null));
                 }
             }
 
@@ -777,10 +777,10 @@ namespace TCPIP
                         RemoveFromPackQueue(i);
                         // Steps back so the element that moved into the removed slot is not skipped.
                         i--;
-                        AsyncReadHandler callback1 = _asyncReadCallback;
-                        if (null != callback1)
+                        AsyncReadHandler readCallback = _asyncReadCallback;
+                        if (null != readCallback)
                         {
-                            callback1(this, new AsyncReadArgs(tmpPackage,null));
+                            readCallback(this, new AsyncReadArgs(tmpPackage,null));
                         }
                     }
                 }
