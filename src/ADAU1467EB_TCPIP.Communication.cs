@@ -108,7 +108,7 @@ namespace TCPIP
 
         public override bool Write(Package[] packs)
         {
-            int _maxParamPages = (int)((SigmaSpiSpecMap)this.spiSpecMap).SafeLoadDataRegs.Size;
+            int pageSize = (int)((SigmaSpiSpecMap)this.spiSpecMap).SafeLoadDataRegs.Size;
             SetPackPartProtocol(packs);
             #region Write in normal mode and no safe load
             // A single mode-3 pack makes the whole batch go through the single-pack Write, one
@@ -131,9 +131,9 @@ namespace TCPIP
                 // Batches are split into pages of SafeLoadDataRegs.Size words. For example Size 5
                 // and 12 packs give two full pages and a remainder page of 2, with three start
                 // addresses.
-                int numPacks = packs.Length / _maxParamPages;
+                int numPages = packs.Length / pageSize;
                 byte[] addresses;
-                if (numPacks < 1)
+                if (numPages < 1)
                 {
 
                     addresses = GetAddresses(packs[0], packs.Length, true);
@@ -142,17 +142,17 @@ namespace TCPIP
                 }
                 else
                 {
-                    int zeroPading = packs.Length % _maxParamPages;
-                    addresses = GetAddresses(packs[0], numPacks + (zeroPading == 0 ? 0 : 1), true);
-                    for (int k = 0; k < numPacks; k++)
+                    int remainingPacks = packs.Length % pageSize;
+                    addresses = GetAddresses(packs[0], numPages + (remainingPacks == 0 ? 0 : 1), true);
+                    for (int k = 0; k < numPages; k++)
                     {
-                        if (!WriteSafeLoad(k, _maxParamPages, 0, addresses, packs))
+                        if (!WriteSafeLoad(k, pageSize, 0, addresses, packs))
                             return false;
                     }
 
-                    if (zeroPading > 0)
+                    if (remainingPacks > 0)
                     {
-                        if (!WriteSafeLoad(numPacks, zeroPading, 0, addresses, packs))
+                        if (!WriteSafeLoad(numPages, remainingPacks, 0, addresses, packs))
                             return false;
                     }
                 }
@@ -170,7 +170,7 @@ namespace TCPIP
             return true;
         }
 
-        protected virtual bool WriteSafeLoad(int pageNum, int numWordinPage, int zeroPading, byte[] addresses, params Package[] packs)
+        protected virtual bool WriteSafeLoad(int pageNum, int numWordinPage, int zeroPadding, byte[] addresses, params Package[] packs)
         {
             // Reset before ReOrderPacks, which sets the flag only when both memory groups are
             // non-empty.
@@ -190,16 +190,16 @@ namespace TCPIP
             if (_isBetweenTwoPages)
             {
                 addresses = UpdateAddress(page0Packs[0]);
-                bool res1 = WriteSpecialSafeload(pageNum, page0Packs.Count, zeroPading, addresses, page0Packs.ToArray());
+                bool res1 = WriteSpecialSafeload(pageNum, page0Packs.Count, zeroPadding, addresses, page0Packs.ToArray());
                 addresses = UpdateAddress(page1Packs[0]);
-                bool res2 = WriteSpecialSafeload(pageNum, page1Packs.Count, zeroPading, addresses, page1Packs.ToArray());
+                bool res2 = WriteSpecialSafeload(pageNum, page1Packs.Count, zeroPadding, addresses, page1Packs.ToArray());
                 return res1 == res2 ? res1 : false;
             }
 
             #region Write data
             MemoryField dreg = (this.spiSpecMap as SigmaSpiSpecMap).SafeLoadDataRegs;
             MemoryField areg = (this.spiSpecMap as SigmaSpiSpecMap).SafeLoadAddressRegs;
-            int _maxParamPages = (int)dreg.Size;
+            int pageSize = (int)dreg.Size;
             byte[] buffer = new byte[numWordinPage * dreg.BytesWrite];
             int indx = 0;
             for (int i = 0; i < numWordinPage; i++)
@@ -210,7 +210,7 @@ namespace TCPIP
                     // each; otherwise each pack is one word. For example with Size 5, BytesWrite
                     // 4, page 1 and word 2, the single-pack bytes are (5 + 2) * 4 = 28 to 31, or
                     // else pack 7 is used.
-                    buffer[indx] = (packs.Length == 1 ? packs[0].values[(pageNum * _maxParamPages + i) * dreg.BytesWrite + j] : packs[pageNum * _maxParamPages + i].values[j]);
+                    buffer[indx] = (packs.Length == 1 ? packs[0].values[(pageNum * pageSize + i) * dreg.BytesWrite + j] : packs[pageNum * pageSize + i].values[j]);
                     indx++;
                 }
             }
@@ -223,7 +223,7 @@ namespace TCPIP
             // count goes in bytes 6 and 7 for lower memory, or in bytes 10 and 11 otherwise, and
             // all other bytes are zero.
             byte[] address = new byte[12];
-            BitVector32 n = new BitVector32(numWordinPage);
+            BitVector32 wordCount = new BitVector32(numWordinPage);
             address[0] = 0;
             address[1] = 0;
             address[2] = addresses[pageNum * 2];
@@ -233,8 +233,8 @@ namespace TCPIP
             {
                 address[4] = 0;
                 address[5] = 0;
-                address[6] = (byte)n[byte1];
-                address[7] = (byte)n[byte0];
+                address[6] = (byte)wordCount[byte1];
+                address[7] = (byte)wordCount[byte0];
                 address[8] = 0;
                 address[9] = 0;
                 address[10] = 0;
@@ -248,8 +248,8 @@ namespace TCPIP
                 address[7] = 0;
                 address[8] = 0;
                 address[9] = 0;
-                address[10] = (byte)n[byte1];
-                address[11] = (byte)n[byte0];
+                address[10] = (byte)wordCount[byte1];
+                address[11] = (byte)wordCount[byte0];
             }
             WriteData((ushort)areg.Start, address, 12, true);
             return Flush();
@@ -260,19 +260,19 @@ namespace TCPIP
         /// Same layout as WriteSafeLoad but without regrouping; used for one memory group at a
         /// time.
         /// </summary>
-        private bool WriteSpecialSafeload(int pageNum, int numWordinPage, int zeroPading, byte[] addresses, params Package[] packs)
+        private bool WriteSpecialSafeload(int pageNum, int numWordinPage, int zeroPadding, byte[] addresses, params Package[] packs)
         {
             #region Write data
             MemoryField dreg = (this.spiSpecMap as SigmaSpiSpecMap).SafeLoadDataRegs;
             MemoryField areg = (this.spiSpecMap as SigmaSpiSpecMap).SafeLoadAddressRegs;
-            int _maxParamPages = (int)dreg.Size;
+            int pageSize = (int)dreg.Size;
             byte[] buffer = new byte[numWordinPage * dreg.BytesWrite];
             int indx = 0;
             for (int i = 0; i < numWordinPage; i++)
             {
                 for (int j = 0; j < dreg.BytesWrite; j++)
                 {
-                    buffer[indx] = (packs.Length == 1 ? packs[0].values[(pageNum * _maxParamPages + i) * dreg.BytesWrite + j] : packs[pageNum * _maxParamPages + i].values[j]);
+                    buffer[indx] = (packs.Length == 1 ? packs[0].values[(pageNum * pageSize + i) * dreg.BytesWrite + j] : packs[pageNum * pageSize + i].values[j]);
                     indx++;
                 }
             }
@@ -280,7 +280,7 @@ namespace TCPIP
             #endregion
             #region Write address
             byte[] address = new byte[12];
-            BitVector32 n = new BitVector32(numWordinPage);
+            BitVector32 wordCount = new BitVector32(numWordinPage);
             address[0] = 0;
             address[1] = 0;
             address[2] = addresses[pageNum * 2];
@@ -290,8 +290,8 @@ namespace TCPIP
             {
                 address[4] = 0;
                 address[5] = 0;
-                address[6] = (byte)n[byte1];
-                address[7] = (byte)n[byte0];
+                address[6] = (byte)wordCount[byte1];
+                address[7] = (byte)wordCount[byte0];
                 address[8] = 0;
                 address[9] = 0;
                 address[10] = 0;
@@ -305,8 +305,8 @@ namespace TCPIP
                 address[7] = 0;
                 address[8] = 0;
                 address[9] = 0;
-                address[10] = (byte)n[byte1];
-                address[11] = (byte)n[byte0];
+                address[10] = (byte)wordCount[byte1];
+                address[11] = (byte)wordCount[byte0];
             }
             WriteData((ushort)areg.Start, address, 12, true);
             return Flush();
@@ -337,20 +337,20 @@ namespace TCPIP
             else
                 ReadData((ushort)pack.address, pack.values.Length);
             pack.status = ComStatus.Success;
-            ArrayList temp = new ArrayList();
-            temp.Add(pack);
-            temp.Add(0);
+            ArrayList queueEntry = new ArrayList();
+            queueEntry.Add(pack);
+            queueEntry.Add(0);
             // Each pending read is queued as [pack, age in timer ticks], before it is sent. The
             // data arrives later through the async read callback, not in the returned
             // PackageReturn.
             lock (_packQueue)
-                _packQueue.Add(temp);
-            bool test = Flush();
-            if (test)
+                _packQueue.Add(queueEntry);
+            bool sendOk = Flush();
+            if (sendOk)
                 return new PackageReturn();
             // A read whose send failed is taken off the queue again.
             lock (_packQueue)
-                _packQueue.Remove(temp);
+                _packQueue.Remove(queueEntry);
             return null;
         }
 
@@ -360,15 +360,15 @@ namespace TCPIP
             {
                 // Each read is flushed separately so that each gets its own reply receive.
                 ReadData((ushort)pack.address, pack.values.Length);
-                ArrayList temp = new ArrayList();
-                temp.Add(pack);
-                temp.Add(0);
+                ArrayList queueEntry = new ArrayList();
+                queueEntry.Add(pack);
+                queueEntry.Add(0);
                 lock (_packQueue)
-                    _packQueue.Add(temp);
+                    _packQueue.Add(queueEntry);
                 if (!Flush())
                 {
                     lock (_packQueue)
-                        _packQueue.Remove(temp);
+                        _packQueue.Remove(queueEntry);
                     return null;
                 }
             }
@@ -383,18 +383,18 @@ namespace TCPIP
             {
                 if (pack.read)
                 {
-                    ArrayList temp;
+                    ArrayList queueEntry;
                     ReadData((ushort)pack.address, pack.values.Length);
                     totalLength += pack.values.Length;
-                    temp = new ArrayList();
-                    temp.Add(pack);
-                    temp.Add(0);
+                    queueEntry = new ArrayList();
+                    queueEntry.Add(pack);
+                    queueEntry.Add(0);
                     lock (_packQueue)
-                        _packQueue.Add(temp);
+                        _packQueue.Add(queueEntry);
                     if (!Flush())
                     {
                         lock (_packQueue)
-                            _packQueue.Remove(temp);
+                            _packQueue.Remove(queueEntry);
                         return null;
                     }
                 }
@@ -431,20 +431,20 @@ namespace TCPIP
         {
             length = new BitVector32(size);
             address = new BitVector32(addr);
-            byte _driverplacement = (byte)(driverplacement);
-            BitVector32 val = new BitVector32(14 + size);
+            byte driverId = (byte)(driverplacement);
+            BitVector32 frameLength = new BitVector32(14 + size);
             databuffer.Add((byte)9); //Code in Test Protocol.
             if (safeload)
                 databuffer.Add((byte)0x1);
             else
                 databuffer.Add((byte)0x0);
-            databuffer.Add(_driverplacement);   //Specify the selected NORM testboard.
+            databuffer.Add(driverId);   //Specify the selected NORM testboard.
             // Four-byte fields go out b3 first down to b0; Flush decodes the same fields most
             // significant first.
-            databuffer.Add((byte)val[b3]);
-            databuffer.Add((byte)val[b2]);
-            databuffer.Add((byte)val[b1]);
-            databuffer.Add((byte)val[b0]);
+            databuffer.Add((byte)frameLength[b3]);
+            databuffer.Add((byte)frameLength[b2]);
+            databuffer.Add((byte)frameLength[b1]);
+            databuffer.Add((byte)frameLength[b0]);
             databuffer.Add((byte)(_chipAddress));
             databuffer.Add((byte)length[b3]);
             databuffer.Add((byte)length[b2]);
@@ -464,12 +464,12 @@ namespace TCPIP
         {
             length = new BitVector32(size);
             address = new BitVector32(addr);
-            BitVector32 val = new BitVector32(14);
+            BitVector32 frameLength = new BitVector32(14);
             databuffer.Add((byte)10); //Code in Test Protocol.					
-            databuffer.Add((byte)val[b3]);
-            databuffer.Add((byte)val[b2]);
-            databuffer.Add((byte)val[b1]);
-            databuffer.Add((byte)val[b0]);
+            databuffer.Add((byte)frameLength[b3]);
+            databuffer.Add((byte)frameLength[b2]);
+            databuffer.Add((byte)frameLength[b1]);
+            databuffer.Add((byte)frameLength[b0]);
             databuffer.Add((byte)(_chipAddress));
             databuffer.Add((byte)length[b3]);
             databuffer.Add((byte)length[b2]);
@@ -484,16 +484,16 @@ namespace TCPIP
         bool SafeLoad(Package pack)
         {
             MemoryField param = (this.spiSpecMap as SigmaSpiSpecMap).SafeLoadDataRegs;
-            int maxAddr = (int)param.Size;
+            int pageSize = (int)param.Size;
             byte[] addresses;
-            int numBytes, numBytesinGlobalPacks, numWordspacked, numPacks, numSafeLoad, zeroPading;
+            int wordBytes, numBytesinGlobalPacks, pageBytes, numPages, numSafeLoad, remainingBytes;
             SetPackPartProtocol(pack);
             MemoryField mem = spiSpecMap.GetMemoryField(pack.address);
             // Safe load applies only to parameter RAM; any other address returns false without
             // sending.
             if (this.spiSpecMap.ParameterRam.Contain((uint)pack.address))
             {
-                numBytes = this.spiSpecMap.ParameterRam.BytesWrite;
+                wordBytes = this.spiSpecMap.ParameterRam.BytesWrite;
                 numBytesinGlobalPacks = param.BytesWrite - this.spiSpecMap.ParameterRam.BytesWrite;
             }
             else
@@ -502,26 +502,26 @@ namespace TCPIP
             // Page size in bytes is words per page times bytes per parameter word. For example
             // Size 5, 4 bytes per word and 48 value bytes give 20-byte pages: two full pages, plus
             // an 8-byte remainder written as a page of 2 words.
-            numWordspacked = maxAddr * numBytes;
-            numPacks = pack.values.Length / numWordspacked;
-            if (numPacks < 1)
+            pageBytes = pageSize * wordBytes;
+            numPages = pack.values.Length / pageBytes;
+            if (numPages < 1)
             {
-                addresses = GetAddresses(pack, pack.values.Length / numBytes, true);
-                if (!WriteSafeLoad(0, pack.values.Length / numBytes, 0, addresses, pack))
+                addresses = GetAddresses(pack, pack.values.Length / wordBytes, true);
+                if (!WriteSafeLoad(0, pack.values.Length / wordBytes, 0, addresses, pack))
                     return false;
             }
             else
             {
-                zeroPading = pack.values.Length % numWordspacked;
-                addresses = GetAddresses(pack, numPacks + (zeroPading == 0 ? 0 : 1), true);
-                for (int k = 0; k < numPacks; k++)
+                remainingBytes = pack.values.Length % pageBytes;
+                addresses = GetAddresses(pack, numPages + (remainingBytes == 0 ? 0 : 1), true);
+                for (int k = 0; k < numPages; k++)
                 {
-                    if (!WriteSafeLoad(k, maxAddr, numBytesinGlobalPacks, addresses, pack))
+                    if (!WriteSafeLoad(k, pageSize, numBytesinGlobalPacks, addresses, pack))
                         return false;
                 }
-                if (zeroPading > 0)
+                if (remainingBytes > 0)
                 {
-                    if (!WriteSafeLoad(numPacks, zeroPading / numBytes, numBytesinGlobalPacks, addresses, pack))
+                    if (!WriteSafeLoad(numPages, remainingBytes / wordBytes, numBytesinGlobalPacks, addresses, pack))
                         return false;
                 }
             }
@@ -548,17 +548,17 @@ namespace TCPIP
         {
             int addr = (int)pack.address;
             MemoryField param = (this.spiSpecMap as SigmaSpiSpecMap).SafeLoadDataRegs;
-            byte[] _maxParamAddr = new byte[2 * Pages];
-            bv1 = new BitVector32(addr);
-            for (int k = 0; k < _maxParamAddr.Length; k += 2)
+            byte[] pageAddresses = new byte[2 * Pages];
+            pageaddress = new BitVector32(addr);
+            for (int k = 0; k < pageAddresses.Length; k += 2)
             {
-                _maxParamAddr[k] = (byte)bv1[msb];
-                _maxParamAddr[k + 1] = (byte)bv1[lsb];
+                pageAddresses[k] = (byte)pageaddress[msb];
+                pageAddresses[k + 1] = (byte)pageaddress[lsb];
                 // Setting through the all section keeps only the low 15 bits of the running
                 // address.
-                bv1[all] = bv1.Data + (int)param.Size;
+                pageaddress[all] = pageaddress.Data + (int)param.Size;
             }
-            return _maxParamAddr;
+            return pageAddresses;
         }
 
         bool Flush()
@@ -567,16 +567,16 @@ namespace TCPIP
             // commands never outlive a Flush call.
             if (databuffer.Count == 0)
                 return false;
-            var _buffer = new byte[databuffer.Count];
+            var frame = new byte[databuffer.Count];
             for (int i = 0; i < databuffer.Count; i++)
-                _buffer[i] = (byte)databuffer[i];
+                frame[i] = (byte)databuffer[i];
             if (m_socWorker.Connected)
             {
                 try
                 {
                     StateObject so = new StateObject();
                     so.workSocket = m_socWorker;
-                    m_socWorker.BeginSend(_buffer, 0, _buffer.Length, SocketFlags.None, new AsyncCallback(SendCallback), so);
+                    m_socWorker.BeginSend(frame, 0, frame.Length, SocketFlags.None, new AsyncCallback(SendCallback), so);
                 }
                 catch
                 {
@@ -589,20 +589,20 @@ namespace TCPIP
                 databuffer.Clear();
                 return false;
             }
-            byte x = (byte)0x0A;
+            byte readCommand = 0x0A;
             // Only the first queued command decides whether a reply receive is started, so each
             // read has to be flushed on its own, as Read and ReadWrite do.
-            if ((byte)databuffer[0] == x)
+            if ((byte)databuffer[0] == readCommand)
             {
                 try
                 {
                     // Bytes 6 to 9 of a read command hold the requested length, most significant
                     // first, as ReadData writes them. For example 00 00 00 08 gives 8, so the
                     // receive asks for 8 + 14 = 22 bytes: the 14-byte reply header plus the data.
-                    int length = (int)((_buffer[9] << 0) | (_buffer[8] << 8) | (_buffer[7] << 16) | (_buffer[6] << 24));
+                    int replyLength = frame[9] | frame[8] << 8 | frame[7] << 16 | frame[6] << 24;
                     StateObject so = new StateObject();
                     so.workSocket = m_socWorker;
-                    m_socWorker.BeginReceive(so.buffer, 0, length + 14, SocketFlags.None, new AsyncCallback(ReceiveCallBack), so);
+                    m_socWorker.BeginReceive(so.buffer, 0, replyLength + 14, SocketFlags.None, new AsyncCallback(ReceiveCallBack), so);
 
                     // Callers add the pending read to _packQueue before Flush, so the timeout
                     // timer runs from here until the queue empties.
@@ -665,8 +665,8 @@ namespace TCPIP
                 }
                 if (pack != null)
                 {
-                    PackageReturn pR = new PackageReturn();
-                    pR.Name = pack.parameterName;
+                    PackageReturn readResult = new PackageReturn();
+                    readResult.Name = pack.parameterName;
                     byte[] data = new byte[bytesRead - 14];
                     // Only reply code 0x0b fills in data, and byte 12 must be zero for success.
                     // Other codes still reach the callback with an empty result.
@@ -679,17 +679,17 @@ namespace TCPIP
                             if (pack.GetType() == typeof(FixInt32Package))
                             {
                                 (pack as FixInt32Package).Values = data;
-                                pR.ReturnData = new double[1];
-                                pR.ReturnData.SetValue((pack as FixInt32Package).TruncatedValue, 0);
-                                pR.ReturnBytes = data;
-                                pR.ReadAddress = startAddr;
+                                readResult.ReturnData = new double[1];
+                                readResult.ReturnData.SetValue((pack as FixInt32Package).TruncatedValue, 0);
+                                readResult.ReturnBytes = data;
+                                readResult.ReadAddress = startAddr;
                             }
                             else
                             {
                                 pack.values = data;
-                                pR.ReturnData = data;
-                                pR.ReturnBytes = data;
-                                pR.ReadAddress = startAddr;
+                                readResult.ReturnData = data;
+                                readResult.ReturnBytes = data;
+                                readResult.ReadAddress = startAddr;
                             }
                         }
                         else
@@ -699,7 +699,7 @@ namespace TCPIP
                         }
                     }
                     if (_asyncReadCallback != null)
-                        _asyncReadCallback(this, new AsyncReadArgs(pack, pR));
+                        _asyncReadCallback(this, new AsyncReadArgs(pack, readResult));
                 }
             }
             catch (Exception)
@@ -748,7 +748,7 @@ namespace TCPIP
         protected static BitVector32.Section b3;
 
 
-        protected BitVector32 bv1;
+        protected BitVector32 pageaddress;
 
         /// <summary>
         /// lsb is bits 0 to 7 and msb bits 8 to 15 of the address.
@@ -771,7 +771,7 @@ namespace TCPIP
 
         #endregion class utils
 
-        #region IDispose unmanaged code
+        #region IAsyncRead Members
 
         private event AsyncReadHandler _asyncReadCallback;
 
@@ -793,9 +793,9 @@ namespace TCPIP
         {
             lock (_packQueue)
             {
-                foreach (ArrayList temp in _packQueue)
+                foreach (ArrayList queueEntry in _packQueue)
                 {
-                    temp[1] = (int)(temp[1]) + 1;
+                    queueEntry[1] = (int)(queueEntry[1]) + 1;
                 }
                 for (int i = 0; i < _packQueue.Count; i++)
                 {
@@ -834,7 +834,7 @@ namespace TCPIP
         {
             page0Packs = new List<Package>();
             page1Packs = new List<Package>();
-            List<Package> sorted_array = new List<Package>();
+            List<Package> sortedPacks = new List<Package>();
 
             foreach (Package pack in packs)
             {
@@ -848,13 +848,13 @@ namespace TCPIP
             if (page1Packs.Count > 0)
                 page1Packs = page1Packs.OrderBy(pk1 => pk1.address).ToList();
 
-            sorted_array.AddRange(page0Packs);
-            sorted_array.AddRange(page1Packs);
+            sortedPacks.AddRange(page0Packs);
+            sortedPacks.AddRange(page1Packs);
 
             if (page0Packs.Count > 0 && page1Packs.Count > 0)
                 _isBetweenTwoPages = true;
 
-            return sorted_array.ToArray();
+            return sortedPacks.ToArray();
         }
 
 
@@ -863,14 +863,14 @@ namespace TCPIP
         /// </summary>
         private byte[] UpdateAddress(Package pack)
         {
-            byte[] _maxParamAddr = new byte[2];
-            bv1 = new BitVector32((int)pack.address);
-            for (int k = 0; k < _maxParamAddr.Length; k += 2)
+            byte[] pageAddresses = new byte[2];
+            pageaddress = new BitVector32((int)pack.address);
+            for (int k = 0; k < pageAddresses.Length; k += 2)
             {
-                _maxParamAddr[k] = (byte)bv1[msb];
-                _maxParamAddr[k + 1] = (byte)bv1[lsb];
+                pageAddresses[k] = (byte)pageaddress[msb];
+                pageAddresses[k + 1] = (byte)pageaddress[lsb];
             }
-            return _maxParamAddr;
+            return pageAddresses;
         }
         #endregion
     }
