@@ -41,13 +41,13 @@ namespace TCPIP
 
         #region ADAU1706EBZ_DebugV2.cs
 
-        private int wordlenghtinbytes;
+        private int wordlengthinbytes;
         private StreamWriter inputdataarrayfile;
         private StreamWriter databufferfile;
 
         #endregion
 
-        protected BitVector32 bv1;
+        protected BitVector32 pageaddress;
         protected static BitVector32.Section lsb;
         protected static BitVector32.Section msb;
         protected static BitVector32.Section all;
@@ -67,7 +67,7 @@ namespace TCPIP
             databuffer = new ArrayList();
             // Default frames carry at most 1500 bytes, header included, and 4-byte words.
             buffersize = 1500;
-            this.wordlenghtinbytes = 4;
+            this.wordlengthinbytes = 4;
         }
 
         public Socket SocWorker
@@ -105,13 +105,13 @@ namespace TCPIP
             {
                 if (pack.mode == 0 || pack.mode == 3)
                 {
-                    this.wordlenghtinbytes = 4;
+                    this.wordlengthinbytes = 4;
                     WriteData((UInt16)pack.address, pack.values, pack.values.Length * 1);
                     Flush();
                 }//end if
                 if (pack.mode == 1)
                 {
-                    this.wordlenghtinbytes = 4;
+                    this.wordlengthinbytes = 4;
                     SafeLoad(pack);
                     Flush();
                 }//end if
@@ -122,13 +122,13 @@ namespace TCPIP
             // and safeload address registers take 2. The safeload register and addresses below
             // 1024 take 4, and all others take 6, so 0x0400 already uses 6.
             if (pack.parameterName == ((SigmaSpiSpecMap)spiSpecMap).SafeLoadDataRegs.Name)
-                this.wordlenghtinbytes = 5;
+                this.wordlengthinbytes = 5;
             else if (pack.parameterName.Contains(((SigmaSpiSpecMap)spiSpecMap).SafeLoadRegs.BeginningOfName))
-                this.wordlenghtinbytes = 2; //ASUMES THAT YOU WRITE SAFELOAD1_ADDR IN ALL CAPS
+                this.wordlengthinbytes = 2; //ASUMES THAT YOU WRITE SAFELOAD1_ADDR IN ALL CAPS
             else if (pack.parameterName == ((SigmaSpiSpecMap)spiSpecMap).SafeLoadRegs.Name || pack.address < 1 << 10)
-                this.wordlenghtinbytes = 4;
+                this.wordlengthinbytes = 4;
             else
-                this.wordlenghtinbytes = 6;
+                this.wordlengthinbytes = 6;
 
             if (pack.mode == 1)
                 SafeLoad(pack);
@@ -142,7 +142,7 @@ namespace TCPIP
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool Write(Package[] packs)
         {
-            int startlength = (int)((SigmaSpiSpecMap)spiSpecMap).SafeLoadDataRegs.Size;
+            int pagesize = (int)((SigmaSpiSpecMap)spiSpecMap).SafeLoadDataRegs.Size;
             SetPackPartProtocol(packs);
             foreach (Package pack in packs)
             {
@@ -161,24 +161,24 @@ namespace TCPIP
             // each pack is written on its own.
             if ((packs[0]).mode == 1) // =0 is write immeiate and =1 is safeload...
             {
-                this.wordlenghtinbytes = 4; //all packets written must be divisible with 4,weather write or safeloadwrite
+                this.wordlengthinbytes = 4; //all packets written must be divisible with 4,weather write or safeloadwrite
                 // With a safeload register Size of 5 and 12 packs, this gives 2 whole pages and a
                 // rest of 2, which needs 3 page addresses.
-                int wholesafeloadpacks = packs.Length / startlength;//the safeload memory management has to be somewhat special...
-                if (wholesafeloadpacks < 1)
+                int wholepages = packs.Length / pagesize;//the safeload memory management has to be somewhat special...
+                if (wholepages < 1)
                 {
-                    byte[] addresss = GetAddresses(packs[0], packs.Length, true);
-                    WriteSafeLoad(0, packs.Length, 0, addresss, packs);
+                    byte[] pageaddresses = GetAddresses(packs[0], packs.Length, true);
+                    WriteSafeLoad(0, packs.Length, 0, pageaddresses, packs);
                 }//end if
                 else
                 {
-                    int rest = packs.Length % startlength;
-                    byte[] addresss = GetAddresses(packs[0], wholesafeloadpacks + (rest == 0 ? 0 : 1), true);
-                    for (int i = 0; i < wholesafeloadpacks; i++)
-                        WriteSafeLoad(i, startlength, 0, addresss, packs);
+                    int rest = packs.Length % pagesize;
+                    byte[] pageaddresses = GetAddresses(packs[0], wholepages + (rest == 0 ? 0 : 1), true);
+                    for (int i = 0; i < wholepages; i++)
+                        WriteSafeLoad(i, pagesize, 0, pageaddresses, packs);
 
                     if (rest > 0)
-                        WriteSafeLoad(wholesafeloadpacks, rest, 0, addresss, packs);
+                        WriteSafeLoad(wholepages, rest, 0, pageaddresses, packs);
                 }//end if
             }//end if
             else
@@ -190,7 +190,7 @@ namespace TCPIP
         }//end of Write
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        protected virtual void WriteSafeLoad(int pageNum, int numWordinPage, int zeroPading, byte[] addresses, params Package[] packs)
+        protected virtual void WriteSafeLoad(int pageNum, int numWordinPage, int zeroPadding, byte[] addresses, params Package[] packs)
         {
             List<byte> bytelist = new List<byte>();
             // Only this page's packs are sent, from the address of its first pack.
@@ -214,19 +214,19 @@ namespace TCPIP
         public override PackageReturn Read(Package pack)
         {
             SetPackPartProtocol(pack);
-            PackageReturn rt = new PackageReturn();
-            MemoryField ie;
+            PackageReturn readresult = new PackageReturn();
+            MemoryField readfield;
             // Without ProtocolInit nothing is queued or sent and null is returned.
             if (spiSpecMap != null)
-                ie = spiSpecMap.GetMemoryField((uint)pack.address);
+                readfield = spiSpecMap.GetMemoryField((uint)pack.address);
             else
                 return null;
 
             // The message reports the start of the memory field, not the requested address.
-            if (!ie.IsReadable)
-                throw new Exception("Cannot read from adress: " + ie.Start.ToString());
+            if (!readfield.IsReadable)
+                throw new Exception("Cannot read from adress: " + readfield.Start.ToString());
 
-            if (ie.IsRam)
+            if (readfield.IsRam)
                 ReadData((ushort)pack.address, pack.values.Length * 1);
             else
                 ReadData((ushort)pack.address, pack.values.Length * 1);
@@ -253,31 +253,30 @@ namespace TCPIP
             byte[] byteframe = new byte[iRx];
             for(int iRxi = 0; iRxi < iRx ; iRxi++)
                 byteframe[iRxi] = RecvBytes[iRxi];
-            Byte[] ByteReceived = (Byte[])pack.values;
-            rt.Name = pack.parameterName;
+            readresult.Name = pack.parameterName;
             // A reply must hold at least 4 bytes or this size is negative and throws. Byte 0 set
             // to 0x0b marks a read reply, byte 3 set to 0x00 means success, and the data starts at
             // byte 4.
-            byte[] ret8aray = new Byte[byteframe.Length - 4];
+            byte[] replydata = new Byte[byteframe.Length - 4];
             if (byteframe[0] == 0x0b)
             {
-                for (int i = 0; i < ret8aray.Length; i++)
-                    ret8aray[i] = byteframe[i + 4];
+                for (int i = 0; i < replydata.Length; i++)
+                    replydata[i] = byteframe[i + 4];
                 if (byteframe[3] == 0x00)
                 {
                     // Only the exact FixInt32Package type is decoded to one Double; subclasses
                     // take the raw byte path.
                     if (pack.GetType() == typeof(FixInt32Package))
                     {
-                        (pack as FixInt32Package).Values = ret8aray;
-                        rt.ReturnData = new Double[1];
-                        rt.ReturnData.SetValue((pack as FixInt32Package).TruncatedValue, 0);
+                        (pack as FixInt32Package).Values = replydata;
+                        readresult.ReturnData = new Double[1];
+                        readresult.ReturnData.SetValue((pack as FixInt32Package).TruncatedValue, 0);
                     }//end if   
                     else
                     {
-                        pack.values = ret8aray;
-                        rt.ReturnData = ret8aray;
-                        ((PackageReturn)rt).ReturnBytes = ret8aray;
+                        pack.values = replydata;
+                        readresult.ReturnData = replydata;
+                        readresult.ReturnBytes = replydata;
                     }//end else
                 }//end if
                 else
@@ -286,7 +285,7 @@ namespace TCPIP
                     SigmaMessageBox.Show("PacketQueueErro", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }//end else
             }//end if
-            return rt;
+            return readresult;
         }//end of Read
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -323,10 +322,10 @@ namespace TCPIP
                 return null;
 
             ulong trytoread = 0;
-            byte[] ret8aray = new byte[lengthread];
+            byte[] replydata = new byte[lengthread];
             int next = 0;
             // Each read is answered in pack order by 0x0b, two bytes, the status and the data, as
-            // Read(Package) parses it; the data of all replies is gathered in ret8aray.
+            // Read(Package) parses it; the data of all replies is gathered in replydata.
             while ((long)trytoread != lengthread)
             {
                 while (!packs[next].read) next++;
@@ -337,16 +336,16 @@ namespace TCPIP
                     if (iRx == 0) return null;
                     got += iRx;
                 }
-                Array.Copy(reply, 4, ret8aray, (int)trytoread, reply.Length - 4);
+                Array.Copy(reply, 4, replydata, (int)trytoread, reply.Length - 4);
                 trytoread += (ulong)(reply.Length - 4);
             }//end while
 
-		    PackageReturn rt = new PackageReturn();
+		    PackageReturn readresult = new PackageReturn();
             // One result slot per three packs: pack i lands in slot i / 3, so with 6 packs, packs
             // 3, 4 and 5 all write slot 1 and the last one wins.
-            rt.ReturnData = new Double[(int)packs.Length / 3];//precatch
-            rt.ReturnBytes = new Object[packs.Length / 3];
-            rt.Name = packs[0].parameterName;
+            readresult.ReturnData = new Double[(int)packs.Length / 3];//precatch
+            readresult.ReturnBytes = new Object[packs.Length / 3];
+            readresult.Name = packs[0].parameterName;
 		    if (trytoread>0)//get the total length of the readpacket
 		    {
 			    int start =0;
@@ -354,18 +353,18 @@ namespace TCPIP
                 {
                     if (packs[i].read)
                     {
-                        (packs[i] as FixInt32Package).Values = this.MakeSubArray(ret8aray,start,start + packs[i].values.Length);
+                        (packs[i] as FixInt32Package).Values = this.MakeSubArray(replydata,start,start + packs[i].values.Length);
                         start+=packs[i].values.Length;
                     }//end if
                     if (packs[i].GetType() == typeof(FixInt32Package))
                     {
-                        rt.ReturnData.SetValue((packs[i] as FixInt32Package).TruncatedValue, i / 3);
-                        ((PackageReturn)rt).ReturnBytes.SetValue(packs[i].values, i / 3);
+                        readresult.ReturnData.SetValue((packs[i] as FixInt32Package).TruncatedValue, i / 3);
+                        readresult.ReturnBytes.SetValue(packs[i].values, i / 3);
                     }
                 }//end foreach
 		    }//end if
 
-		    return rt;
+		    return readresult;
         }
 
 
@@ -383,29 +382,29 @@ namespace TCPIP
             // Each frame holds a 10-byte header, so the rest of BufferSize is split into whole
             // words. With 1500 and 4-byte words that is 1490 / 4 = 372 words per frame. BufferSize
             // must be at least 10 plus one word, or this is 0 and the division below throws.
-            int lenrounded = (int)(BufferSize - 10) / (wordlenghtinbytes);
-            int numberofdataframes = data.Length / (wordlenghtinbytes);
+            int wordsperframe = (int)(BufferSize - 10) / (wordlengthinbytes);
+            int numberofwords = data.Length / (wordlengthinbytes);
             // With 8 bytes of 4-byte words there are 2 words, so 2 / 372 + 1 = 1 frame.
-            int packets = numberofdataframes / lenrounded + 1;
+            int packets = numberofwords / wordsperframe + 1;
             int currentadd = addr;
 
             for (int i = 0; i < packets; i++)
             {
-                List<byte> rounded = new List<byte>();
-                for (int j = 0; j < (lenrounded * (wordlenghtinbytes)); j++)
-                    if (data.Length > (i * lenrounded * (wordlenghtinbytes) + j))
-                        rounded.Add(data[i * lenrounded * (wordlenghtinbytes) + j]);
+                List<byte> framedata = new List<byte>();
+                for (int j = 0; j < (wordsperframe * (wordlengthinbytes)); j++)
+                    if (data.Length > (i * wordsperframe * (wordlengthinbytes) + j))
+                        framedata.Add(data[i * wordsperframe * (wordlengthinbytes) + j]);
 
                 byte driverid = (byte)driverplacement;
                 // The length counts the 10 header bytes plus the data and is sent byte1 first,
                 // then byte0.
-                BitVector32 framelength = new BitVector32(10 + rounded.Count);
+                BitVector32 framelength = new BitVector32(10 + framedata.Count);
                 BitVector32 tempaddress = new BitVector32(currentadd);
                 // The address advances by words, not bytes: with 372 words per frame, a frame at
                 // 0x0000 is followed by one at 0x0174.
-                currentadd += lenrounded;
+                currentadd += wordsperframe;
 
-                length = new BitVector32(rounded.Count);
+                length = new BitVector32(framedata.Count);
                 // Opcode 9 with 0 is an immediate write; SafeLoad sends 9 with 1.
                 databuffer.Add((byte)9);
                 databuffer.Add((byte)0);
@@ -418,9 +417,9 @@ namespace TCPIP
                 databuffer.Add((byte)tempaddress[BaseHWdriver.byte1]);
                 databuffer.Add((byte)tempaddress[BaseHWdriver.byte0]);
 
-                for (int j = 0; j < lenrounded * (wordlenghtinbytes); j++)
-                    if (rounded.Count > j)
-                        databuffer.Add(rounded.ToArray()[j]);
+                for (int j = 0; j < wordsperframe * (wordlengthinbytes); j++)
+                    if (framedata.Count > j)
+                        databuffer.Add(framedata.ToArray()[j]);
 
                 // Each frame is sent on its own, so no send exceeds BufferSize from this frame
                 // alone. Bytes queued earlier, such as read requests from ReadWrite, go out in the
@@ -472,28 +471,28 @@ namespace TCPIP
         {
             // The chunking matches WriteData, but each chunk becomes its own Package at the
             // current address.
-            int lenrounded = (int)(BufferSize - 10) / (wordlenghtinbytes);
-            int numberofdataframes = pack.values.Length / (wordlenghtinbytes);
-            int packets = numberofdataframes / lenrounded + 1;
+            int wordsperframe = (int)(BufferSize - 10) / (wordlengthinbytes);
+            int numberofwords = pack.values.Length / (wordlengthinbytes);
+            int packets = numberofwords / wordsperframe + 1;
             int currentadd = (int)pack.address;
 
             for (int i = 0; i < packets; i++)
             {
                 Package lpack = new Package(pack.sender, pack.chip, (UInt32)currentadd);
-                currentadd += lenrounded;
+                currentadd += wordsperframe;
 
-                List<byte> rounded = new List<byte>();
-                for (int j = 0; j < (lenrounded * (wordlenghtinbytes)); j++)
-                    if (pack.values.Length > (i * lenrounded * (wordlenghtinbytes) + j))
-                        rounded.Add(pack.values[i * lenrounded * (wordlenghtinbytes) + j]);//still there are values to put in the byteframe to be written
+                List<byte> framedata = new List<byte>();
+                for (int j = 0; j < (wordsperframe * (wordlengthinbytes)); j++)
+                    if (pack.values.Length > (i * wordsperframe * (wordlengthinbytes) + j))
+                        framedata.Add(pack.values[i * wordsperframe * (wordlengthinbytes) + j]);//still there are values to put in the byteframe to be written
 
-                lpack.values = rounded.ToArray();
+                lpack.values = framedata.ToArray();
 
                 byte driverid = (byte)driverplacement;
                 BitVector32 framelength = new BitVector32(10 + lpack.values.Length);
                 BitVector32 tempaddress = new BitVector32((int)lpack.address);
 
-                length = new BitVector32(rounded.Count);
+                length = new BitVector32(framedata.Count);
                 databuffer.Add((byte)9);
                 databuffer.Add((byte)1);
                 databuffer.Add(driverid);//just driver id...
@@ -506,7 +505,7 @@ namespace TCPIP
                 databuffer.Add((byte)tempaddress[byte0]);
 
                 for (int j = 0; j < lpack.values.Length; j++)
-                    if (rounded.Count > j)
+                    if (framedata.Count > j)
                         databuffer.Add(lpack.values[j]);
 
                 Flush();
@@ -520,20 +519,20 @@ namespace TCPIP
             {
                 // Halting writes 0x11, 0xC0 to 0x1052 and resuming writes 0x02, 0x00. WriteData
                 // flushes each frame, so no extra Flush is needed here.
-                if ((bool)OnOff)
+                if (OnOff)
                 {
-                    int add = 0x1052;
+                    int directaccess = 0x1052;
                     byte[] data = new byte[2];
                     data[0] = 0x11;
                     data[1] = 0xC0;
-                    WriteData((UInt16)add, data, 2);
+                    WriteData((UInt16)directaccess, data, 2);
                 }
                 else
                 {
-                    int add1 = 0x1052;
+                    int directaccess = 0x1052;
                     byte[] data1 = new byte[2];
                     data1[0] = 0x02;
-                    WriteData((UInt16)add1, data1, 2);
+                    WriteData((UInt16)directaccess, data1, 2);
                 }
             }
 
@@ -552,14 +551,14 @@ namespace TCPIP
             if (safeLoad)
                 regaddress -= (int)safeloadregs.Start;
             byte[] ret = new byte[2 * Pages];
-            bv1 = new BitVector32(regaddress);
+            pageaddress = new BitVector32(regaddress);
             int i = 0;
             for (; i < ret.Length; i += 2)
             {
-                ret[i] = (byte)bv1[msb];
-                ret[i + 1] = (byte)bv1[lsb];
+                ret[i] = (byte)pageaddress[msb];
+                ret[i + 1] = (byte)pageaddress[lsb];
                 // The all section spans the low 15 bits, so the running address wraps above 32767.
-                bv1[all] = bv1.Data + (int)safeloadregs.Size;
+                pageaddress[all] = pageaddress.Data + (int)safeloadregs.Size;
             }
             return ret;
             #endregion
@@ -573,14 +572,14 @@ namespace TCPIP
 
             // The buffer is cleared even when the socket is not connected, so queued bytes are
             // then dropped and false is returned, as when nothing was queued.
-            byte[] returndata = new byte[databuffer.Count];
+            byte[] senddata = new byte[databuffer.Count];
 
             for (int i = 0; i < databuffer.Count; i++)
-                returndata[i] = (byte)databuffer[i];
+                senddata[i] = (byte)databuffer[i];
 
             // Send data to the remote host. 
             if(m_socWorker.Connected)
-                m_socWorker.Send(returndata);
+                m_socWorker.Send(senddata);
             else
             {
                 databuffer.Clear();
