@@ -254,10 +254,10 @@ namespace TCPIP
                     {
                         // Only the first IPv4 address is used, e.g. of three local addresses the first
                         // one is taken.
-                        foreach (IPAddress l in localhostentry.AddressList)
+                        foreach (IPAddress localaddress in localhostentry.AddressList)
                         {
-                            if (l.AddressFamily != AddressFamily.InterNetwork) continue;
-                            TCPIPAddress = l;
+                            if (localaddress.AddressFamily != AddressFamily.InterNetwork) continue;
+                            TCPIPAddress = localaddress;
                             break;
                         }
                     }
@@ -407,15 +407,15 @@ namespace TCPIP
         {
             if (i == -1) { return base.CreateCtrl(i); }
 
-            Label portnotfoundlb = new Label();
-            portnotfoundlb.Font = new Font("Segoe UI", 8.0f);
-            portnotfoundlb.Size = new Size(70, 25);
+            Label notconnectedlabel = new Label();
+            notconnectedlabel.Font = new Font("Segoe UI", 8.0f);
+            notconnectedlabel.Size = new Size(70, 25);
 
 
-            portnotfoundlb.Location = new Point(1, 0);
-            portnotfoundlb.Text = noconnectedstr;
-            portnotfoundlb.Visible = false;
-            return portnotfoundlb;
+            notconnectedlabel.Location = new Point(1, 0);
+            notconnectedlabel.Text = noconnectedstr;
+            notconnectedlabel.Visible = false;
+            return notconnectedlabel;
         }
 
         #endregion
@@ -531,7 +531,7 @@ namespace TCPIP
             {
                 foreach (ADAU1701EB_TCPIP subnode in driverTable.Values)
                 {
-                    subnode.BufferSize = (uint)uint.Parse(tcpform.comboBox1.SelectedItem.ToString());
+                    subnode.BufferSize = uint.Parse(tcpform.comboBox1.SelectedItem.ToString());
                 }
             }
 
