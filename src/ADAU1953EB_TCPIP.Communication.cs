@@ -29,12 +29,12 @@ namespace TCPIP
 		protected BitVector32 length;
         protected BitVector32 address;
         private uint buffersize = 1500;
-        private int wordlenghtinbytes = 3;
+        private int wordlengthinbytes = 3;
 		private StreamWriter inputdataarrayfile;
         private StreamWriter databufferfile;
 
 		//Safeloading
-		protected BitVector32 bv1;
+		protected BitVector32 pageaddress;
 		// Low byte of a 32 bit vector, bits 0 to 7.
 		static protected BitVector32.Section lsb = BitVector32.CreateSection(0xff);
 		// Next byte, bits 8 to 15, placed directly after lsb.
@@ -78,26 +78,26 @@ namespace TCPIP
 			{
 				// Mode 0 writes directly and mode 1 safe-loads; any other mode on an address up to
 				// 0xff sends nothing.
-				if (pack.mode == 0) { wordlenghtinbytes = 3; WriteData((ushort)pack.address, pack.values, pack.values.Length);}
-				if (pack.mode == 1) { wordlenghtinbytes = 3; SafeLoad(pack); }
+				if (pack.mode == 0) { wordlengthinbytes = 3; WriteData((ushort)pack.address, pack.values, pack.values.Length);}
+				if (pack.mode == 1) { wordlengthinbytes = 3; SafeLoad(pack); }
 			}
 			else
 			{
 				if(pack.address == 0x100 || pack.address == 0x101)
 				{
-					wordlenghtinbytes = 2;
+					wordlengthinbytes = 2;
 					this.WriteData((ushort)pack.address, pack.values, 2);
 				}
 				else
 				{
 					if(pack.address >= 0x102 && pack.address <= 0x109)
 					{
-						wordlenghtinbytes = 3;
+						wordlengthinbytes = 3;
 						this.WriteData((ushort)pack.address, pack.values, 3);
 					}
 					else if(pack.address >= 0x10A && pack.address <= 0x111)
 					{
-						wordlenghtinbytes = 2;
+						wordlengthinbytes = 2;
 						this.WriteData((ushort)pack.address, pack.values, 2);
 					}
 					else if(pack.address >= 0x112 && pack.address <= 0x116)
@@ -106,7 +106,7 @@ namespace TCPIP
 					}
 					else if(pack.address >= 0x200 && pack.address <= 0x400)
 					{
-						wordlenghtinbytes = 5;
+						wordlengthinbytes = 5;
 						this.WriteData((ushort)pack.address, pack.values, pack.values.Length);
 					}
 				}
@@ -123,7 +123,7 @@ namespace TCPIP
 
 			// The packages are joined into one buffer and safe-loaded from the first package's
 			// address, so they must be contiguous and in address order. The current
-			// wordlenghtinbytes is reused, not set here.
+			// wordlengthinbytes is reused, not set here.
 			if(packs[0].mode == 1)
 			{
 				Package newpack = new Package(packs[0].sender, packs[0].chip, packs[0].address);
@@ -150,22 +150,21 @@ namespace TCPIP
 
 		public override Analog.BaseLib.IC.PackageReturn Read(Analog.BaseLib.IC.Package pack)
 		{
-			byte[] temp;
 
 			SetPackPartProtocol(pack);
-			MemoryField mf = new MemoryField();
+			MemoryField readfield = new MemoryField();
 
 			if (this.spiSpecMap != null)
 			{
-				mf = this.spiSpecMap.GetMemoryField(pack.address);
+				readfield = this.spiSpecMap.GetMemoryField(pack.address);
 			}
 			else { return null; };
 
 			// The register map is checked before any frame is queued, so reading from an
 			// unreadable field queues nothing.
-			if (!mf.IsReadable) throw new Exception(TDResources.l("Exc_cant_read_from") + mf.Start);// Register not readable
+			if (!readfield.IsReadable) throw new Exception(TDResources.l("Exc_cant_read_from") + readfield.Start);// Register not readable
 			// Communication specific
-			if(mf.IsRam)
+			if(readfield.IsRam)
             {
 				this.ReadData((ushort)pack.address, pack.values.Length);
 			}
@@ -179,60 +178,59 @@ namespace TCPIP
 			if(!flush) { return null; }
 			// One Receive call takes at most 1024 bytes, so a reply longer than that, or split
 			// across packets, is cut short.
-			byte[] rec = new byte[1024];
-			int br = this.m_socWorker.Receive(rec);
+			byte[] receiveBuffer = new byte[1024];
+			int bytesReceived = this.m_socWorker.Receive(receiveBuffer);
 
-			char[] c = new char[br];
+			char[] c = new char[bytesReceived];
 			Decoder d = Encoding.UTF8.GetDecoder();
-			int charLen = d.GetChars(rec, 0, br, c, 0);
+			int charLen = d.GetChars(receiveBuffer, 0, bytesReceived, c, 0);
 			ASCIIEncoding e = new ASCIIEncoding();
-			byte[] byteString = new byte[br];
+			byte[] replyBytes = new byte[bytesReceived];
 
-			for (int i = 0; i < br; i++)
+			for (int i = 0; i < bytesReceived; i++)
 			{
-				byteString[i] = rec[i];
+				replyBytes[i] = receiveBuffer[i];
 			}
 
-			temp = pack.values;
-			PackageReturn ret = new PackageReturn();
-			ret.Name = pack.parameterName;
+			PackageReturn readResult = new PackageReturn();
+			readResult.Name = pack.parameterName;
 
 			// The first 4 bytes of the reply are a header, so a reply shorter than 4 bytes makes
 			// this array size negative and throws.
-			byte[] trimarray = new byte[byteString.Length - 4];
+			byte[] replyData = new byte[replyBytes.Length - 4];
 
 			// 0x0b marks a read reply and byte 3 is its status, where 0x00 means success. Any
-			// other first byte returns ret with no data.
-			if(byteString[0] == 0x0b)
+			// other first byte returns readResult with no data.
+			if(replyBytes[0] == 0x0b)
             {
-				for(int i = 0; i < trimarray.Length; i++)
+				for(int i = 0; i < replyData.Length; i++)
                 {
-					trimarray[i] = byteString[i + 4];
+					replyData[i] = replyBytes[i + 4];
                 }
-				if(byteString[3] == 0x00)
+				if(replyBytes[3] == 0x00)
                 {
                     if (pack.GetType() == typeof(FixInt32Package))
                     {
-                        ((FixInt32Package)pack).Values = trimarray;
-                        ret.ReturnData = new double[1];
-                        ret.ReturnData.SetValue(((FixInt32Package)pack).TruncatedValue, 0);
+                        ((FixInt32Package)pack).Values = replyData;
+                        readResult.ReturnData = new double[1];
+                        readResult.ReturnData.SetValue(((FixInt32Package)pack).TruncatedValue, 0);
                     }
                     else
                     {
-                        pack.values = trimarray;
-                        ret.ReturnData = trimarray;
-                        ret.ReturnBytes = trimarray;
+                        pack.values = replyData;
+                        readResult.ReturnData = replyData;
+                        readResult.ReturnBytes = replyData;
                     }
 					
 				}
 				else
                 {
-					// A failed read shows a dialog instead of throwing, and ret is still returned
+					// A failed read shows a dialog instead of throwing, and readResult is still returned
 					// with no data set.
 					SigmaMessageBox.Show(TDResources.l("Exc_register_read_nack"), TDResources.l("Exc_communication_error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
 				}
             }
-			return ret;
+			return readResult;
 
 		}
 
@@ -266,31 +264,31 @@ namespace TCPIP
 
 			if (flush)
 			{
-				ulong recUID = 0;
+				ulong bytesRead = 0;
 				byte[] recvBuffer = new byte[size];
 				int next = 0;
 				// Each read is answered in pack order by 0x0b, two bytes, the status and the data,
 				// as Read(Package) parses it; the data of all replies is gathered in recvBuffer.
-				while ((long)recUID != size)
+				while ((long)bytesRead != size)
 				{
 					while (!packs[next].read) next++;
 					byte[] reply = new byte[4 + packs[next++].values.Length];
 					for (int got = 0; got < reply.Length; )
 					{
-						int br = this.m_socWorker.Receive(reply, got, reply.Length - got, SocketFlags.None);
-						if (br == 0) return null;
-						got += br;
+						int bytesReceived = this.m_socWorker.Receive(reply, got, reply.Length - got, SocketFlags.None);
+						if (bytesReceived == 0) return null;
+						got += bytesReceived;
 					}
-					Array.Copy(reply, 4, recvBuffer, (int)recUID, reply.Length - 4);
-					recUID += (ulong)(reply.Length - 4);
+					Array.Copy(reply, 4, recvBuffer, (int)bytesRead, reply.Length - 4);
+					bytesRead += (ulong)(reply.Length - 4);
 				}
 
-				PackageReturn ret = new PackageReturn();
+				PackageReturn readResult = new PackageReturn();
                 // The result has one slot for every three packages, so package i fills slot i / 3.
-                ret.ReturnData = new double[packs.Length / 3];
-                ret.ReturnBytes = new object[packs.Length / 3];
-				ret.Name = packs[0].parameterName;
-				if(recUID > 0)
+                readResult.ReturnData = new double[packs.Length / 3];
+                readResult.ReturnBytes = new object[packs.Length / 3];
+				readResult.Name = packs[0].parameterName;
+				if(bytesRead > 0)
 				{
 					int position = 0;
 					for (int i = 0; i < packs.Length; i++)
@@ -303,12 +301,12 @@ namespace TCPIP
 
                         if (packs[i].GetType() == typeof(FixInt32Package))
                         {
-                            ret.ReturnData.SetValue(((FixInt32Package)packs[i]).TruncatedValue, i / 3);
-                            ret.ReturnBytes.SetValue(packs[i].values, i / 3);
+                            readResult.ReturnData.SetValue(((FixInt32Package)packs[i]).TruncatedValue, i / 3);
+                            readResult.ReturnBytes.SetValue(packs[i].values, i / 3);
                         }   
 					}
 				}
-				return ret;
+				return readResult;
 			}
 			else return null;
 		}
@@ -325,49 +323,49 @@ namespace TCPIP
 		private void WriteData(ushort addr, byte[] data, int size)
 		{
 			// Each frame carries a 10-byte header, so a chunk holds (BufferSize - 10) /
-			// wordlenghtinbytes whole words; with the default 1500 and 3-byte words that is 496
+			// wordlengthinbytes whole words; with the default 1500 and 3-byte words that is 496
 			// words, or 1488 data bytes per frame.
-			int packageSize = (int)(this.BufferSize - 10) / wordlenghtinbytes;
-			int newSize = data.Length / wordlenghtinbytes;
-			// One is always added, so an exact multiple of packageSize yields a trailing chunk
+			int wordsPerFrame = (int)(this.BufferSize - 10) / wordlengthinbytes;
+			int wordCount = data.Length / wordlengthinbytes;
+			// One is always added, so an exact multiple of wordsPerFrame yields a trailing chunk
 			// with no data bytes that is still framed and sent with only its header.
-			int requiredPackages = (newSize / packageSize) + 1;
+			int frameCount = (wordCount / wordsPerFrame) + 1;
 			int newAddress = addr;
-			for (int currentPackage = 0; currentPackage < requiredPackages; currentPackage++)
+			for (int frameIndex = 0; frameIndex < frameCount; frameIndex++)
 			{
-				List<byte> newData = new List<byte>();
-				for (int i = 0; i < (packageSize * wordlenghtinbytes); i++)
+				List<byte> frameData = new List<byte>();
+				for (int i = 0; i < (wordsPerFrame * wordlengthinbytes); i++)
 				{
-					if (data.Length > (currentPackage * (packageSize * wordlenghtinbytes) + i))
-						newData.Add(data[(currentPackage * (packageSize * wordlenghtinbytes) + i)]);
+					if (data.Length > (frameIndex * (wordsPerFrame * wordlengthinbytes) + i))
+						frameData.Add(data[(frameIndex * (wordsPerFrame * wordlengthinbytes) + i)]);
 				}
 
-				byte sigaddr = (byte)driverplacement;
+				byte driverId = (byte)driverplacement;
 				// The size field counts the 10 header bytes plus the payload, so 1488 data bytes
 				// give 1498, split big-endian into byte1 then byte0.
-				BitVector32 datasize = new BitVector32(10 + newData.Count);
-				BitVector32 original = new BitVector32(newAddress);
+				BitVector32 frameLength = new BitVector32(10 + frameData.Count);
+				BitVector32 frameAddress = new BitVector32(newAddress);
 				// The address advances by word count, not byte count, so each chunk starts
-				// packageSize registers after the one before it.
-				newAddress += packageSize;
-				length = new BitVector32(newData.Count);
+				// wordsPerFrame registers after the one before it.
+				newAddress += wordsPerFrame;
+				length = new BitVector32(frameData.Count);
 
 
                 databuffer.Add((byte)0x08);// "Write with Addressing"
                 databuffer.Add((byte)0x00);
-				databuffer.Add(sigaddr);
-				databuffer.Add((byte)datasize[byte1]); //  datasize[byte1]
-				databuffer.Add((byte)datasize[byte0]); //  datasize[byte0]
+				databuffer.Add(driverId);
+				databuffer.Add((byte)frameLength[byte1]); //  frameLength[byte1]
+				databuffer.Add((byte)frameLength[byte0]); //  frameLength[byte0]
 				databuffer.Add((byte)_chipAddress); //  (byte)chipid
 				databuffer.Add((byte)length[byte1]);
 				databuffer.Add((byte)length[byte0]);
-				databuffer.Add((byte)original[byte1]);
-				databuffer.Add((byte)original[byte0]);
+				databuffer.Add((byte)frameAddress[byte1]);
+				databuffer.Add((byte)frameAddress[byte0]);
 
-				for (int i = 0; i < (packageSize * wordlenghtinbytes); i++)
+				for (int i = 0; i < (wordsPerFrame * wordlengthinbytes); i++)
 				{
-					if (newData.Count > i)
-						databuffer.Add(newData.ToArray()[i]);
+					if (frameData.Count > i)
+						databuffer.Add(frameData.ToArray()[i]);
 				}
 				// Each chunk is sent as soon as it is framed, so databuffer holds at most one
 				// write frame at a time.
@@ -387,12 +385,12 @@ namespace TCPIP
 		{
 			length = new BitVector32(size);
 			address = new BitVector32(addr);
-			BitVector32 datasize = new BitVector32(8);
+			BitVector32 frameLength = new BitVector32(8);
 			// A read frame is always 8 bytes and is only queued here. It goes out with the next
 			// Flush, so the caller must flush and then receive the reply.
 			databuffer.Add((byte)0x0A);
-			databuffer.Add((byte)datasize[byte1]);
-			databuffer.Add((byte)datasize[byte0]);
+			databuffer.Add((byte)frameLength[byte1]);
+			databuffer.Add((byte)frameLength[byte0]);
 			databuffer.Add((byte)_chipAddress); 
 			databuffer.Add((byte)length[byte1]);
 			databuffer.Add((byte)length[byte0]);
@@ -402,48 +400,48 @@ namespace TCPIP
 
 		private void SafeLoad(Package pack)
 		{
-			// This uses the same chunking as WriteData; wordlenghtinbytes must already be set by
+			// This uses the same chunking as WriteData; wordlengthinbytes must already be set by
 			// the caller, and Write(Package) sets it to 3 before calling here.
-			int packageSize = (int)(this.BufferSize - 10) / wordlenghtinbytes;
-			int newSize = pack.values.Length / wordlenghtinbytes;
-			int requiredPackages = (newSize / packageSize) + 1;
+			int wordsPerFrame = (int)(this.BufferSize - 10) / wordlengthinbytes;
+			int wordCount = pack.values.Length / wordlengthinbytes;
+			int frameCount = (wordCount / wordsPerFrame) + 1;
 			int newAddress = (int)pack.address;
-			for (int currentPackage = 0; currentPackage < requiredPackages; currentPackage++)
+			for (int frameIndex = 0; frameIndex < frameCount; frameIndex++)
 			{
 				Package newpack = new Package(pack.sender, pack.chip, (uint)newAddress);
-				newAddress += packageSize;
-				List<byte> newData = new List<byte>();
-				for (int i = 0; i < (packageSize * wordlenghtinbytes); i++)
+				newAddress += wordsPerFrame;
+				List<byte> frameData = new List<byte>();
+				for (int i = 0; i < (wordsPerFrame * wordlengthinbytes); i++)
 				{
-					if (pack.values.Length > (currentPackage * (packageSize * wordlenghtinbytes) + i))
-						newData.Add(pack.values[(currentPackage * (packageSize * wordlenghtinbytes) + i)]);
+					if (pack.values.Length > (frameIndex * (wordsPerFrame * wordlengthinbytes) + i))
+						frameData.Add(pack.values[(frameIndex * (wordsPerFrame * wordlengthinbytes) + i)]);
 				}
-				newpack.values = newData.ToArray();
+				newpack.values = frameData.ToArray();
 
-				byte sigaddr = (byte)driverplacement;
-				BitVector32 datasize = new BitVector32(10 + newpack.values.Length);
-				BitVector32 original = new BitVector32((int)newpack.address);
-				length = new BitVector32(newData.Count);
+				byte driverId = (byte)driverplacement;
+				BitVector32 frameLength = new BitVector32(10 + newpack.values.Length);
+				BitVector32 frameAddress = new BitVector32((int)newpack.address);
+				length = new BitVector32(frameData.Count);
 
 
                 databuffer.Add((byte)0x08); // "Write with Addressing"
                 // The second byte is the only header difference from a plain write: 0x01 marks a
                 // safe-load frame, where WriteData sends 0x00.
                 databuffer.Add((byte)0x01); // "Safe Load"
-				databuffer.Add(sigaddr);
-				databuffer.Add((byte)datasize[byte1]);
-				databuffer.Add((byte)datasize[byte0]);
+				databuffer.Add(driverId);
+				databuffer.Add((byte)frameLength[byte1]);
+				databuffer.Add((byte)frameLength[byte0]);
 				databuffer.Add((byte)_chipAddress);
 				databuffer.Add((byte)length[byte1]);
 				databuffer.Add((byte)length[byte0]);
-				databuffer.Add((byte)original[byte1]);
-				databuffer.Add((byte)original[byte0]);
+				databuffer.Add((byte)frameAddress[byte1]);
+				databuffer.Add((byte)frameAddress[byte0]);
 
 
 
 				for (int i = 0; i < newpack.values.Length; i++)
 				{
-					if (newData.Count > i)
+					if (frameData.Count > i)
 						databuffer.Add(newpack.values[i]);
 				}
 				Flush();
@@ -453,7 +451,7 @@ namespace TCPIP
 
 		public override void Halt(bool OnOff)
 		{
-			if (OnOff == true)
+			if (OnOff)
 			{
 				// The value is written to 0x100 as a 2-byte word, and a 0xff wait is queued after
 				// it. The wait goes out with the next Flush.
@@ -470,20 +468,20 @@ namespace TCPIP
 
 		protected byte[] GetAddresses(Package pack, int Pages, bool safeLoad)
 		{
-			int Address = (int)pack.address;
+			int startAddress = (int)pack.address;
 			MemoryField reg = ((SigmaSpiSpecMap)spiSpecMap).SafeLoadDataRegs;
 			// For safe load, addresses are made relative to the first safe-load data register.
-			if (safeLoad) Address = Address - (int)reg.Start;
+			if (safeLoad) startAddress = startAddress - (int)reg.Start;
 
 			byte[] data = new byte[2*Pages];
-			bv1 = new BitVector32(Address);
+			pageaddress = new BitVector32(startAddress);
 			for (int i = 0; i < data.Length; i = i + 2)
 			{				
-				data[i] = (byte)bv1[msb];
-				data[i + 1] = (byte)bv1[lsb];
+				data[i] = (byte)pageaddress[msb];
+				data[i + 1] = (byte)pageaddress[lsb];
 				// Each page moves the address on by reg.Size, stored big-endian as msb then lsb,
 				// and masked to 15 bits by the all section.
-				bv1[all] = bv1.Data + (int)reg.Size;
+				pageaddress[all] = pageaddress.Data + (int)reg.Size;
 			}
 			return data;
 			
