@@ -210,7 +210,7 @@ namespace TCPIP
                     // The form is created only once; tcpform_closed clears it so the next request
                     // builds a new one.
                     tcpform = new TCPIPFormB(TCPIPAddress, ((ADAU1953EB_TCPIP)GetHWDriver(0)).BufferSize);
-                    tcpform.comboBox1.SelectedIndex = (int)selectedcomboindex;
+                    tcpform.comboBox1.SelectedIndex = selectedcomboindex;
                     tcpform.comboBox1.SelectedIndexChanged += new EventHandler(comboBox1_SelectedIndexChanged);
                     tcpform.CloseConnection += new EventHandler(tcpform_CloseConnection);
                     tcpform.OpenConnection += new EventHandler(tcpform_OpenConnection);
@@ -219,7 +219,7 @@ namespace TCPIP
                     tcpform.FormClosing += new FormClosingEventHandler(tcpform_FormClosing);
                     tcpform.BufferSizeChanged += new EventHandler(tcpform_BufferSizeChanged);
                     tcpform.ipaddresslabel.Validated += new EventHandler(ipaddresslabel_Validated);
-                    tcpform.PortCtrl.Value = (decimal)port;
+                    tcpform.PortCtrl.Value = port;
                     tcpform.PortCtrl.ValueChanged += new EventHandler(PortCtrl_ValueChanged);
                    
                 }
