@@ -194,21 +194,21 @@ namespace TCPIP
                     if (tmpPackage.address == rxaddress)
                     {
                         RemoveFromPackQueue(i);
-                        PackageReturn rm = new PackageReturn();
-                        rm.Name = tmpPackage.parameterName;
-                        rm.ReturnBytes = data;
-                        rm.ReadAddress = rxaddress;
+                        PackageReturn readResult = new PackageReturn();
+                        readResult.Name = tmpPackage.parameterName;
+                        readResult.ReturnBytes = data;
+                        readResult.ReadAddress = rxaddress;
                         if (tmpPackage.GetType() == typeof(FixInt32Package))
                         {
                             (tmpPackage as FixInt32Package).Values = data;
-                            rm.ReturnData = new double[] { (tmpPackage as FixInt32Package).TruncatedValue };
+                            readResult.ReturnData = new double[] { (tmpPackage as FixInt32Package).TruncatedValue };
                         }
                         else
                         {
                             tmpPackage.values = data;
-                            rm.ReturnData = data;
+                            readResult.ReturnData = data;
                         }
-                        return rm;
+                        return readResult;
                     }
                 }
             }
@@ -401,10 +401,10 @@ namespace TCPIP
                     RemoveFromPackQueue(i);
                     // Steps back so the element that moved into the removed slot is not skipped.
                     i--;
-                    AsyncReadHandler callback1 = _asyncReadCallback;
-                    if (null != callback1)
+                    AsyncReadHandler readCallback = _asyncReadCallback;
+                    if (null != readCallback)
                     {
-                        callback1(this, new AsyncReadArgs(tmpPackage, null));
+                        readCallback(this, new AsyncReadArgs(tmpPackage, null));
                     }
                 }
             }
