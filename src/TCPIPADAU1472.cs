@@ -340,7 +340,7 @@ namespace TCPIP
             driver.BufferSize = uint.Parse(tcpform.comboBox1.SelectedItem.ToString());
             // The value is read back from the driver and stored as the device's "Buffer Size"
             // property.
-            iIclild.Device.SetProperty("Buffer Size", (uint)driver.BufferSize);
+            iIclild.Device.SetProperty("Buffer Size", driver.BufferSize);
         }
 
         #endregion
