@@ -339,7 +339,7 @@ namespace TCPIP
 
             // The size field counts the 14 header bytes plus the payload, e.g. a 4-byte write
             // gives 18.
-            BitVector32 totallength = new BitVector32(14 + size);
+            BitVector32 framelength = new BitVector32(14 + size);
 
 
             databuffer.Add((byte)9);
@@ -351,10 +351,10 @@ namespace TCPIP
 
             databuffer.Add(driverid);
 
-            databuffer.Add((byte)totallength[b3]);
-            databuffer.Add((byte)totallength[b2]);
-            databuffer.Add((byte)totallength[b1]);
-            databuffer.Add((byte)totallength[b0]);
+            databuffer.Add((byte)framelength[b3]);
+            databuffer.Add((byte)framelength[b2]);
+            databuffer.Add((byte)framelength[b1]);
+            databuffer.Add((byte)framelength[b0]);
 
             databuffer.Add((byte)_chipAddress);
 
@@ -380,13 +380,13 @@ namespace TCPIP
 
             // A read request is always 14 bytes: no payload, just two trailing zero bytes after
             // the address.
-            BitVector32 totallength = new BitVector32(14);
+            BitVector32 framelength = new BitVector32(14);
 
             databuffer.Add((byte)10);
-            databuffer.Add((byte)totallength[b3]);
-            databuffer.Add((byte)totallength[b2]);
-            databuffer.Add((byte)totallength[b1]);
-            databuffer.Add((byte)totallength[b0]);
+            databuffer.Add((byte)framelength[b3]);
+            databuffer.Add((byte)framelength[b2]);
+            databuffer.Add((byte)framelength[b1]);
+            databuffer.Add((byte)framelength[b0]);
 
             databuffer.Add((byte)_chipAddress);
 

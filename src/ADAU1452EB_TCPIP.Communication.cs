@@ -395,7 +395,7 @@ namespace TCPIP
             length = new BitVector32(size);
             address = new BitVector32((int)addr);
             byte driverPlacement = (byte)driverplacement;
-            BitVector32 totalLength = new BitVector32(dataindex + size);
+            BitVector32 frameLength = new BitVector32(dataindex + size);
 
             databuffer.Add((byte)SPIWrite);
             if (safeload)
@@ -407,10 +407,10 @@ namespace TCPIP
                 databuffer.Add((byte)NORMALBIT);
             }
             databuffer.Add(driverPlacement);
-            databuffer.Add((byte)totalLength[b3]);
-            databuffer.Add((byte)totalLength[b2]);
-            databuffer.Add((byte)totalLength[b1]);
-            databuffer.Add((byte)totalLength[b0]);
+            databuffer.Add((byte)frameLength[b3]);
+            databuffer.Add((byte)frameLength[b2]);
+            databuffer.Add((byte)frameLength[b1]);
+            databuffer.Add((byte)frameLength[b0]);
             databuffer.Add((byte)_chipAddress);
             databuffer.Add((byte)length[b3]);
             databuffer.Add((byte)length[b2]);
@@ -431,13 +431,13 @@ namespace TCPIP
             // The read header is also 14 bytes. Its trailing two zero bytes take the place of the
             // write request's safeload and placement bytes, so lengths sit at the same offsets
             // that Flush reads.
-            BitVector32 totalLength = new BitVector32(dataindex);
+            BitVector32 frameLength = new BitVector32(dataindex);
 
             databuffer.Add((byte)SPIRead);
-            databuffer.Add((byte)totalLength[b3]);
-            databuffer.Add((byte)totalLength[b2]);
-            databuffer.Add((byte)totalLength[b1]);
-            databuffer.Add((byte)totalLength[b0]);
+            databuffer.Add((byte)frameLength[b3]);
+            databuffer.Add((byte)frameLength[b2]);
+            databuffer.Add((byte)frameLength[b1]);
+            databuffer.Add((byte)frameLength[b0]);
             databuffer.Add((byte)_chipAddress);
             databuffer.Add((byte)length[b3]);
             databuffer.Add((byte)length[b2]);
